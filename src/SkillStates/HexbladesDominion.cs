@@ -1,0 +1,11 @@
+/*
+ * The upgraded curse, identical to the base except that Scepter is true.
+ */
+namespace HexcasterMod.Survivors.Hexcaster.SkillStates
+{
+    // The Scepter's curse — the same slam, boosted, with a longer hold.
+    public class HexbladesDominion : HexbladesCurse
+    {
+        protected override bool Scepter => true;
+    }
+}
