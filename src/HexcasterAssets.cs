@@ -84,7 +84,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             }
 
             // A failed clone also returns the fallback, which may itself be null.
-            return EffectRecolor.CloneAndRecolor(effect, name) ?? fallback;
+            return EffectRecolor.CloneAndRecolor(effect, name, true) ?? fallback;
         }
 
         private static void CreateProjectiles()
@@ -157,7 +157,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             // hit and shockwave effect for the alternate skills.
             GameObject voidspike = EffectRecolor.CloneAndRecolor(
                 Addressables.LoadAssetAsync<GameObject>("RoR2/Base/ImpBoss/ImpVoidspikeExplosion.prefab").WaitForCompletion(),
-                "HexcasterEldritchBlastImpact");
+                "HexcasterEldritchBlastImpact", true);
             GameObject blastImpact = GreenEffect("RoR2/DLC1/VoidSurvivor/VoidSurvivorMegaBlasterExplosionSmall.prefab",
                 "HexcasterEldritchBlastBurst", voidspike);
 
@@ -184,14 +184,14 @@ namespace HexcasterMod.Survivors.Hexcaster
             // result is then recoloured.
             SkillStates.HexbladesCurse.eruptionEffect = EffectRecolor.CloneAndRecolor(
                 Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Vagrant/VagrantNovaExplosion.prefab").WaitForCompletion() ?? fallbackEffect,
-                "HexcasterCurseEruption");
+                "HexcasterCurseEruption", true);
             // No fallback is given here, so this field stays null when the prefab isn't a
             // spawnable effect.
             SkillStates.HexbladesCurse.coreEffect = GreenEffect("RoR2/Base/Nullifier/NullifierDeathBombExplosion.prefab", "HexcasterCurseCore");
 
             SkillStates.MistyStep.blinkEffect = EffectRecolor.CloneAndRecolor(
                 Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Imp/ImpBlinkEffect.prefab").WaitForCompletion(),
-                "HexcasterMistyStepEffect");
+                "HexcasterMistyStepEffect", true);
             // When the void muzzleflash isn't usable, the recoloured imp blink is reused.
             SkillStates.MistyStep.stepEffect = GreenEffect("RoR2/DLC1/VoidSurvivor/VoidBlinkMuzzleflash.prefab", "HexcasterMistyStepVoid", SkillStates.MistyStep.blinkEffect);
 
@@ -324,7 +324,7 @@ namespace HexcasterMod.Survivors.Hexcaster
         {
             SkillStates.GraspOfHadar.tracerEffect = EffectRecolor.CloneAndRecolor(
                 Load("RoR2/DLC1/VoidSurvivor/VoidSurvivorBeamTracer.prefab") ?? Load("RoR2/Base/Golem/TracerGolem.prefab"),
-                "HexcasterGraspTracer");
+                "HexcasterGraspTracer", true);
             SkillStates.GraspOfHadar.hitEffect = blastImpactEffect;
             SkillStates.Hexbreaker.shockwaveEffect = blastImpactEffect;
 
@@ -342,7 +342,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             // The recoloured nullifier explosion is used when it loads, and otherwise the curse
             // eruption takes its place.
             Components.HungerOfHadarZone.pulseEffect = EffectRecolor.CloneAndRecolor(
-                Load("RoR2/Base/Nullifier/NullifierExplosion.prefab"), "HexcasterHungerPulse")
+                Load("RoR2/Base/Nullifier/NullifierExplosion.prefab"), "HexcasterHungerPulse", true)
                     ?? SkillStates.HexbladesCurse.eruptionEffect;
         }
     }

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace HexcasterMod.Survivors.Hexcaster
 {
-    public static class HexcasterBuffs
+    public static partial class HexcasterBuffs
     {
         public static BuffDef hexDebuff;
         public static BuffDef favorBuff;
@@ -74,6 +74,8 @@ namespace HexcasterMod.Survivors.Hexcaster
                     ?? LoadIcon("RoR2/Base/Common/bdArmorBoost.asset"),
                 new Color(0.55f, 1f, 0.85f),
                 false, false);
+
+            InitHadar();
         }
 
         /// <summary>

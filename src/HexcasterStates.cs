@@ -25,6 +25,9 @@ namespace HexcasterMod.Survivors.Hexcaster
             Content.AddEntityState(typeof(HungerOfHadar));
             Content.AddEntityState(typeof(Hexbreaker));
             Content.AddEntityState(typeof(EldritchStorm));
+
+            Content.AddEntityState(typeof(CastHex));
+            Content.AddEntityState(typeof(ArmsOfHadar));
         }
     }
 }

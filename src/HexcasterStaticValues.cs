@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace HexcasterMod.Survivors.Hexcaster
 {
-    public static class HexcasterStaticValues
+    public static partial class HexcasterStaticValues
     {
         // Cursed Edge sweeping slash
         public const float sweepWidth = 13f;

@@ -7,6 +7,7 @@
  * reads DisplayFraction and PatronActive, showing filling favor as a percentage and a running
  * patron as seconds left.
  */
+using RoR2;
 using UnityEngine;
 using UnityEngine.UI;
 
