@@ -79,7 +79,7 @@ namespace BepInEx.Bootstrap
         internal static PluginInfo loading;
 
         // Loads every plugin class from the assemblies under the plugins folder, each on its own
-        // GameObject as BepInEx does; a plugin waits for the hard dependencies it names.
+        // GameObject as BepInEx does; a plugin waits for the plugins it depends on that are there.
         public static void Start()
         {
             Directory.CreateDirectory(Paths.ConfigPath);
@@ -100,9 +100,9 @@ namespace BepInEx.Bootstrap
                 int before = found.Count;
                 foreach (var plugin in found.ToArray())
                 {
-                    var needs = plugin.type.GetCustomAttributes<BepInDependency>().Where(d => d.Flags == BepInDependency.DependencyFlags.HardDependency);
-                    if (needs.Any(d => !PluginInfos.ContainsKey(d.DependencyGUID) && found.All(f => f.meta.GUID != d.DependencyGUID))) { found.Remove(plugin); continue; }
-                    if (needs.Any(d => !PluginInfos.ContainsKey(d.DependencyGUID))) continue;
+                    var needs = plugin.type.GetCustomAttributes<BepInDependency>().ToList();
+                    if (needs.Any(d => d.Flags == BepInDependency.DependencyFlags.HardDependency && !PluginInfos.ContainsKey(d.DependencyGUID) && found.All(f => f.meta.GUID != d.DependencyGUID))) { found.Remove(plugin); continue; }
+                    if (needs.Any(d => found.Any(f => f.meta.GUID == d.DependencyGUID))) continue;
                     found.Remove(plugin);
                     var info = new PluginInfo { Metadata = plugin.meta, Location = plugin.location };
                     PluginInfos[plugin.meta.GUID] = info;

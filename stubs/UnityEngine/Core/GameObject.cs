@@ -22,18 +22,29 @@ namespace UnityEngine
         public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, typeof(Transform)) { }
-        public GameObject(string name, params Type[] components) : this(name, typeof(Transform))
+        public GameObject(string name) : this(name, typeof(Transform), true) { }
+        public GameObject(string name, params Type[] components) : this(name, Array.Find(components, typeof(Transform).IsAssignableFrom) ?? typeof(Transform), true)
         {
             foreach (Type t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
-        internal GameObject(string name, Type transformType)
+        private GameObject(string name, Type transformType, bool withTransform)
         {
             this.name = name;
             transform = (Transform)Activator.CreateInstance(transformType, true);
             transform.Attach(this);
             all.Add(this);
             wasActive = activeInHierarchy;
+        }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else if (type == PrimitiveType.Capsule) go.AddComponent<CapsuleCollider>();
+            else go.AddComponent<BoxCollider>();
+            return go;
         }
 
         public bool activeSelf => selfActive;
@@ -151,10 +162,13 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
-            foreach (Component c in components.ToArray()) c.DestroyNow();
+            foreach (Component c in components.ToArray()) if (!(c is Transform)) c.DestroyNow();
             transform.SetParentSilently(null);
+            transform.destroyed = true;
             destroyed = true;
             all.Remove(this);
         }
     }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 }

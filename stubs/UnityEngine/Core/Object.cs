@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public class Object
     {
-        private static int nextId;
+        internal static int nextId;
         internal int instanceId = ++nextId;
         internal bool destroyed;
         private string objectName = "";
@@ -123,7 +123,7 @@ namespace UnityEngine
                 copy.RefreshActive(false);
                 return original is GameObject ? copy : (Object)map[original];
             }
-            var clone = (Object)Activator.CreateInstance(original.GetType(), true);
+            var clone = (Object)New(original.GetType());
             CopyFields(original, clone, new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
             clone.name = original.name + "(Clone)";
             return clone;
@@ -140,7 +140,7 @@ namespace UnityEngine
             foreach (Component c in source.components)
             {
                 if (c is Transform || c.destroyed) continue;
-                var cc = (Component)Activator.CreateInstance(c.GetType(), true);
+                var cc = (Component)New(c.GetType());
                 cc.Attach(copy);
                 map[c] = cc;
             }
@@ -154,6 +154,15 @@ namespace UnityEngine
         }
 
         private static readonly Assembly standIn = typeof(Cloner).Assembly;
+
+        private static object New(Type t)
+        {
+            if (t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+                return Activator.CreateInstance(t, true);
+            var made = (Object)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(t);
+            made.instanceId = ++Object.nextId;
+            return made;
+        }
 
         internal static void CopyFields(object from, object to, Dictionary<object, object> map)
         {

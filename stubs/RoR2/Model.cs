@@ -1,0 +1,151 @@
+// Stand-in for the game's RoR2 model parts: character model, item displays, skins, locators (game not available here).
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Rendering;
+
+namespace RoR2
+{
+    public class CharacterModel : MonoBehaviour
+    {
+        [Serializable]
+        public struct RendererInfo
+        {
+            public Renderer renderer;
+            public Material defaultMaterial;
+            public ShadowCastingMode defaultShadowCastingMode;
+            public bool ignoreOverlays;
+        }
+
+        public static Material ghostMaterial;
+        public CharacterBody body;
+        public ItemDisplayRuleSet itemDisplayRuleSet;
+        public bool autoPopulateLightInfos = true;
+        public RendererInfo[] baseRendererInfos = new RendererInfo[0];
+        [NonSerialized] public int invisibilityCount;
+        [NonSerialized] public bool materialsDirty = true;
+        [NonSerialized] public readonly List<ItemIndex> enabledItemDisplays = new List<ItemIndex>();
+    }
+
+    public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
+
+    [Serializable]
+    public struct ItemDisplayRule
+    {
+        public ItemDisplayRuleType ruleType;
+        public GameObject followerPrefab;
+        public string childName;
+        public Vector3 localPos;
+        public Vector3 localAngles;
+        public Vector3 localScale;
+    }
+
+    [Serializable]
+    public struct DisplayRuleGroup
+    {
+        public ItemDisplayRule[] rules;
+    }
+
+    public class ItemDisplayRuleSet : ScriptableObject
+    {
+        [Serializable]
+        public struct KeyAssetRuleGroup
+        {
+            public UnityEngine.Object keyAsset;
+            public AssetReference keyAssetAddress;
+            public DisplayRuleGroup displayRuleGroup;
+        }
+        public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
+    }
+
+    public class ChildLocator : MonoBehaviour
+    {
+        [Serializable]
+        public struct NameTransformPair
+        {
+            public string name;
+            public Transform transform;
+        }
+        public NameTransformPair[] transformPairs = new NameTransformPair[0];
+        public int FindChildIndex(string childName) => Array.FindIndex(transformPairs, p => p.name == childName);
+        public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
+        public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
+    }
+
+    public class ModelLocator : MonoBehaviour
+    {
+        public Transform modelTransform;
+        public Transform modelBaseTransform;
+    }
+
+    public class SkinDef : ScriptableObject
+    {
+        [Serializable]
+        public struct GameObjectActivation
+        {
+            public GameObject gameObject;
+            public bool shouldActivate;
+        }
+        [Serializable]
+        public struct MeshReplacement
+        {
+            public Renderer renderer;
+            public Mesh mesh;
+        }
+        public Sprite icon;
+        public string nameToken;
+        public UnlockableDef unlockableDef;
+        public GameObject rootObject;
+        public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
+        public GameObjectActivation[] gameObjectActivations = new GameObjectActivation[0];
+        public MeshReplacement[] meshReplacements = new MeshReplacement[0];
+    }
+
+    public class ModelSkinController : MonoBehaviour
+    {
+        public SkinDef[] skins = new SkinDef[0];
+    }
+
+    public class AimAnimator : MonoBehaviour
+    {
+        public float yawRangeMin = -135f, yawRangeMax = 135f;
+        public float giveupDuration;
+    }
+
+    public class RagdollController : MonoBehaviour
+    {
+        public Transform[] bones = new Transform[0];
+        public MonoBehaviour[] componentsToDisableOnRagdoll = new MonoBehaviour[0];
+    }
+
+    public class EffectComponent : MonoBehaviour
+    {
+        public bool applyScale;
+        [NonSerialized] public EffectData effectData;
+    }
+
+    public class EffectData
+    {
+        public Vector3 origin;
+        public Quaternion rotation = Quaternion.identity;
+        public float scale = 1f;
+        public Color32 color = new Color32(255, 255, 255, 255);
+        public Vector3 start;
+    }
+
+    public static class EffectManager
+    {
+        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit) { }
+        public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, bool transmit)
+            => SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = normal == Vector3.zero ? Quaternion.identity : Util.QuaternionSafeLookRotation(normal) }, transmit);
+        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
+        {
+            if (!obj) return;
+            ModelLocator locator = obj.GetComponent<ModelLocator>();
+            ChildLocator children = locator && locator.modelTransform ? locator.modelTransform.GetComponent<ChildLocator>() : null;
+            Transform muzzle = children ? children.FindChild(muzzleName) : null;
+            SpawnEffect(effectPrefab, new EffectData { origin = muzzle ? muzzle.position : obj.transform.position }, transmit);
+        }
+    }
+}
