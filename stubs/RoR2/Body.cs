@@ -56,26 +56,34 @@ namespace RoR2
         public bool isBoss => false;
         public bool hasEffectiveAuthority => true;
         public GameObject currentVehicle => null;
-        public Vector3 corePosition => transform.position;
+        public Vector3 corePosition => transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
 
-        private void Awake() { RecalculateStats(); }
-        private void Start() { instancesList.Add(this); onBodyStartGlobal?.Invoke(this); }
+        private void Awake() { instancesList.Add(this); RecalculateStats(); }
+        private void Start() { onBodyStartGlobal?.Invoke(this); }
         private void OnDestroy() { if (instancesList.Remove(this)) onBodyDestroyGlobal?.Invoke(this); }
 
+        private void FixedUpdate()
+        {
+            foreach (TimedBuff t in timedBuffs.ToArray())
+                if ((t.timer -= Time.fixedDeltaTime) <= 0f && timedBuffs.Remove(t)) RemoveBuff(t.buffIndex);
+        }
+
+        // level stats, the R2API coefficients and BoostHp (+10% health a stack); health follows a raised maximum
         public void RecalculateStats()
         {
-            float l = level - 1f;
-            maxHealth = baseMaxHealth + levelMaxHealth * l;
+            float l = level - 1f, oldMaxHealth = maxHealth;
+            R2API.RecalculateStatsAPI.StatHookEventArgs args = R2API.RecalculateStatsAPI.Collect(this);
+            int boostHp = inventory && RoR2Content.Items.BoostHp ? inventory.GetItemCount(RoR2Content.Items.BoostHp.itemIndex) : 0;
+            maxHealth = (baseMaxHealth + levelMaxHealth * l) * Mathf.Max(0.01f, 1f + 0.1f * boostHp + args.healthMultAdd);
             regen = baseRegen + levelRegen * l;
             armor = baseArmor + levelArmor * l;
             moveSpeed = baseMoveSpeed + levelMoveSpeed * l;
-            damage = baseDamage + levelDamage * l;
+            damage = (baseDamage + levelDamage * l) * Mathf.Max(0f, 1f + args.damageMultAdd);
             attackSpeed = baseAttackSpeed + levelAttackSpeed * l;
             crit = baseCrit + levelCrit * l;
-            R2API.RecalculateStatsAPI.StatHookEventArgs args = R2API.RecalculateStatsAPI.Collect(this);
-            maxHealth *= 1f + args.healthMultAdd;
-            damage *= 1f + args.damageMultAdd;
+            HealthComponent hc = healthComponent;
+            if (hc && hc.alive && oldMaxHealth > 0f) hc.health = Mathf.Min(hc.health + Mathf.Max(0f, maxHealth - oldMaxHealth), maxHealth);
         }
 
         public int GetBuffCount(BuffIndex buffType) => (int)buffType >= 0 && (int)buffType < buffs.Length ? buffs[(int)buffType] : 0;
@@ -88,17 +96,31 @@ namespace RoR2
             if ((int)buffType < 0) return;
             if ((int)buffType >= buffs.Length) Array.Resize(ref buffs, (int)buffType + 1);
             int old = buffs[(int)buffType];
+            if (old == newCount) return;
             buffs[(int)buffType] = newCount;
             BuffDef def = BuffCatalog.GetBuffDef(buffType);
             if (old == 0 && newCount > 0) On.RoR2.CharacterBody.Call_OnBuffFirstStackGained((s, b) => s.OnBuffFirstStackGained(b), this, def);
+            RecalculateStats();
         }
-        public void AddBuff(BuffIndex buffType) => SetBuffCount(buffType, GetBuffCount(buffType) + 1);
+        // a buff that doesn't stack stays at one
+        public void AddBuff(BuffIndex buffType)
+        {
+            BuffDef def = BuffCatalog.GetBuffDef(buffType);
+            if (!def || def.canStack || !HasBuff(buffType)) SetBuffCount(buffType, GetBuffCount(buffType) + 1);
+        }
         public void AddBuff(BuffDef buffDef) { if (buffDef) AddBuff(buffDef.buffIndex); }
         public void RemoveBuff(BuffIndex buffType) => SetBuffCount(buffType, Math.Max(0, GetBuffCount(buffType) - 1));
         public void RemoveBuff(BuffDef buffDef) { if (buffDef) RemoveBuff(buffDef.buffIndex); }
+        // a stacking buff gets one more timed stack; one that doesn't stack has its running timer raised to the duration
         public void AddTimedBuff(BuffDef buffDef, float duration)
         {
             if (!buffDef) return;
+            TimedBuff running = buffDef.canStack ? null : timedBuffs.Find(t => t.buffIndex == buffDef.buffIndex);
+            if (running != null)
+            {
+                if (running.timer < duration) { running.timer = duration; running.totalDuration = duration; }
+                return;
+            }
             timedBuffs.Add(new TimedBuff { buffIndex = buffDef.buffIndex, timer = duration, totalDuration = duration });
             AddBuff(buffDef);
         }
@@ -130,10 +152,35 @@ namespace RoR2
         public float combinedHealthFraction => combinedHealth / fullCombinedHealth;
 
         private void Start() { health = fullHealth; }
+        // barrier decays by a thirtieth of its maximum each second
+        private void FixedUpdate() { if (barrier > 0f) barrier = Mathf.Max(0f, barrier - fullBarrier / 30f * Time.fixedDeltaTime); }
 
         public void TakeDamage(DamageInfo damageInfo) => TakeDamageProcess(damageInfo);
         public void TakeDamageProcess(DamageInfo damageInfo) => On.RoR2.HealthComponent.Call_TakeDamageProcess((self, info) => self.TakeDamageBody(info), this, damageInfo);
-        private void TakeDamageBody(DamageInfo damageInfo) { }
+
+        // The damage step under the hooks: crit doubles, armor reduces, barrier absorbs first, then health.
+        private void TakeDamageBody(DamageInfo damageInfo)
+        {
+            if (!alive || godMode || damageInfo.rejected) return;
+            float damage = damageInfo.damage * (damageInfo.crit ? 2f : 1f);
+            float armor = body ? body.armor : 0f;
+            if ((damageInfo.damageType.damageType & DamageType.BypassArmor) == 0) damage *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
+            float toBarrier = Mathf.Min(barrier, damage);
+            barrier -= toBarrier;
+            health -= damage - toBarrier;
+            if (health <= 0f) Die(new DamageReport(damageInfo, this, damage));
+        }
+
+        // Death: the global events, the master told, the body's death behaviour (ragdoll) and the body destroyed.
+        private void Die(DamageReport report)
+        {
+            health = 0f;
+            GlobalEventManager.CharacterDied(report);
+            if (report.victimMaster) report.victimMaster.OnBodyDeath();
+            CharacterDeathBehavior death = GetComponent<CharacterDeathBehavior>();
+            if (death) death.OnDeath();
+            Destroy(gameObject);
+        }
 
         public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
         {
@@ -144,7 +191,13 @@ namespace RoR2
         }
         public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask);
         public void AddBarrier(float value) { if (alive) barrier = Mathf.Min(barrier + value, fullBarrier); }
-        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default) { }
+        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
+        {
+            if (!alive) return;
+            var info = new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth + fullCombinedHealth, position = transform.position, damageType = damageType, procCoefficient = 0f };
+            info.damageType.damageType |= DamageType.BypassArmor;
+            TakeDamage(info);
+        }
     }
 
     public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Lunar, Void, Count }
@@ -191,8 +244,11 @@ namespace RoR2
             body.master = this;
             TeamComponent team = bodyInstanceObject.GetComponent<TeamComponent>();
             if (team) team.teamIndex = teamIndex;
+            body.RecalculateStats();
             return body;
         }
+        // a monster's master goes with its body; a player's stays, without a body
+        internal void OnBodyDeath() { if (!GetComponent<PlayerCharacterMasterController>()) Destroy(gameObject); }
     }
 
     public class MinionOwnership : MonoBehaviour
@@ -204,11 +260,8 @@ namespace RoR2
     public class MasterSuicideOnTimer : MonoBehaviour
     {
         public float lifeTimer;
-    }
-
-    public class PlayerCharacterMasterController : MonoBehaviour
-    {
-        public NetworkUser networkUser;
+        private float timer;
+        private void FixedUpdate() { if ((timer += Time.fixedDeltaTime) >= lifeTimer) GetComponent<CharacterMaster>().TrueKill(); }
     }
 
     public class Inventory : MonoBehaviour
@@ -220,9 +273,12 @@ namespace RoR2
             if ((int)itemIndex < 0) return;
             if ((int)itemIndex >= itemStacks.Length) Array.Resize(ref itemStacks, (int)itemIndex + 1);
             itemStacks[(int)itemIndex] = Math.Max(0, itemStacks[(int)itemIndex] + count);
+            CharacterBody body = GetComponent<CharacterMaster>()?.GetBody();
+            if (body) body.RecalculateStats();
         }
         public void GiveItem(ItemDef itemDef, int count = 1) { if (itemDef) GiveItem(itemDef.itemIndex, count); }
         public void RemoveItem(ItemIndex itemIndex, int count = 1) => GiveItem(itemIndex, -count);
+        public int GetItemCount(ItemIndex itemIndex) => (int)itemIndex >= 0 && (int)itemIndex < itemStacks.Length ? itemStacks[(int)itemIndex] : 0;
         public void SetEquipmentIndex(EquipmentIndex newEquipmentIndex) { currentEquipmentIndex = newEquipmentIndex; }
     }
 
@@ -263,6 +319,21 @@ namespace RoR2
         public float mass = 100f;
         public bool isGrounded { get; set; } = true;
         public KinematicCharacterMotor Motor => GetComponent<KinematicCharacterMotor>();
+
+        // Plain motion: velocity and root motion move the body; the ground is y = 0. In the air gravity
+        // pulls; on the ground the body slows to a stop.
+        private void FixedUpdate()
+        {
+            float dt = Time.fixedDeltaTime;
+            Vector3 p = transform.position;
+            if (p.y > 0f || velocity.y > 0f) velocity += Physics.gravity * dt;
+            else velocity = Vector3.ClampMagnitude(new Vector3(velocity.x, 0f, velocity.z), Mathf.Max(0f, velocity.magnitude - 80f * dt));
+            p += velocity * dt + rootMotion;
+            rootMotion = Vector3.zero;
+            if (p.y <= 0f) { p.y = 0f; if (velocity.y < 0f) velocity.y = 0f; }
+            isGrounded = p.y <= 0f && velocity.y <= 0f;
+            transform.position = p;
+        }
     }
 
     public class CharacterDirection : MonoBehaviour
@@ -274,14 +345,40 @@ namespace RoR2
 
     public class InputBankTest : MonoBehaviour
     {
-        public Vector3 aimOrigin => transform.position;
+        public Vector3 aimOrigin => transform.position + Vector3.up;
         public Vector3 aimDirection { get; set; } = Vector3.forward;
+        // the skill buttons; the body's main state reads them each tick
+        public struct ButtonState
+        {
+            public bool down;
+            public bool wasDown;
+            public bool justPressed => down && !wasDown;
+        }
+        public ButtonState skill1, skill2, skill3, skill4;
     }
 
     public class CharacterDeathBehavior : MonoBehaviour
     {
         public EntityStateMachine deathStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
+
+        // the model leaves the body and, when it has a ragdoll, its bones drop under physics
+        internal void OnDeath()
+        {
+            ModelLocator locator = GetComponent<ModelLocator>();
+            RagdollController ragdoll = locator && locator.modelTransform ? locator.modelTransform.GetComponent<RagdollController>() : null;
+            if (!ragdoll) return;
+            ragdoll.transform.SetParent(null, true);
+            foreach (MonoBehaviour behaviour in ragdoll.componentsToDisableOnRagdoll) if (behaviour) behaviour.enabled = false;
+            foreach (Transform bone in ragdoll.bones)
+            {
+                if (!bone) continue;
+                Rigidbody rigidbody = bone.GetComponent<Rigidbody>();
+                if (rigidbody) rigidbody.isKinematic = false;
+                Collider collider = bone.GetComponent<Collider>();
+                if (collider) collider.enabled = true;
+            }
+        }
     }
 
     public class SetStateOnHurt : MonoBehaviour

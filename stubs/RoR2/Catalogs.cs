@@ -111,6 +111,7 @@ namespace RoR2
         public static MasterIndex FindMasterIndex(string masterName) => new MasterIndex(masterPrefabs.FindIndex(p => p.name == masterName));
         public static GameObject GetMasterPrefab(MasterIndex masterIndex) => masterIndex.i >= 0 && masterIndex.i < masterPrefabs.Count ? masterPrefabs[masterIndex.i] : null;
         public static GameObject FindMasterPrefab(string masterName) => GetMasterPrefab(FindMasterIndex(masterName));
+        public static MasterIndex FindAiMasterIndexForBody(BodyIndex bodyIndex) => new MasterIndex(masterPrefabs.FindIndex(p => BodyCatalog.FindBodyIndex(p.GetComponent<CharacterMaster>().bodyPrefab) == bodyIndex));
     }
 
     public static class SurvivorCatalog
@@ -118,6 +119,7 @@ namespace RoR2
         private static readonly List<SurvivorDef> survivorDefs = new List<SurvivorDef>();
         static SurvivorCatalog() { GameContent.Build(); }
         public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
+        public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex) => (int)survivorIndex >= 0 && (int)survivorIndex < survivorDefs.Count ? survivorDefs[(int)survivorIndex] : null;
         internal static void Add(SurvivorDef def) { def.survivorIndex = (SurvivorIndex)survivorDefs.Count; survivorDefs.Add(def); }
         public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex)
         {
@@ -188,6 +190,7 @@ namespace RoR2
                 foreach (GameObject p in pack.masterPrefabs) MasterCatalog.Add(p);
                 foreach (SurvivorDef d in pack.survivorDefs) SurvivorCatalog.Add(d);
                 foreach (BuffDef d in pack.buffDefs) BuffCatalog.Add(d);
+                foreach (ItemDef d in pack.itemDefs) ItemCatalog.Add(d);
                 foreach (EffectDef d in pack.effectDefs) EffectCatalog.Add(d);
                 foreach (NetworkSoundEventDef d in pack.networkSoundEventDefs) NetworkSoundEventCatalog.Add(d);
                 foreach (UnlockableDef d in pack.unlockableDefs) UnlockableCatalog.Add(d);

@@ -95,6 +95,12 @@ namespace RoR2
         public HurtBoxGroup hurtBoxGroup;
         public short indexInGroup = -1;
         public TeamIndex teamIndex => healthComponent && healthComponent.body && healthComponent.body.teamComponent ? healthComponent.body.teamComponent.teamIndex : TeamIndex.None;
+
+        // What attacks and searches can find: live hurt boxes of living bodies whose group isn't switched off.
+        internal static List<HurtBox> Live() => new List<HurtBox>(FindObjectsOfType<HurtBox>()).FindAll(h =>
+            h.healthComponent && h.healthComponent.alive && (!h.hurtBoxGroup || h.hurtBoxGroup.hurtBoxesDeactivatorCounter <= 0));
+        internal Bounds Box { get { Collider c = GetComponent<Collider>(); return c ? c.bounds : new Bounds(transform.position, Vector3.zero); } }
+        internal Vector3 ClosestPoint(Vector3 point) { Bounds b = Box; return Vector3.Max(b.min, Vector3.Min(point, b.max)); }
     }
 
     public class HurtBoxGroup : MonoBehaviour
@@ -105,7 +111,23 @@ namespace RoR2
         public int hurtBoxesDeactivatorCounter;
     }
 
-    public class HitBox : MonoBehaviour { }
+    // The hit box is the unit cube of its own transform (so its scale is its size), tested on its own axes
+    // against a hurt box's bounds.
+    public class HitBox : MonoBehaviour
+    {
+        internal bool Overlaps(Bounds b)
+        {
+            Vector3 c = transform.InverseTransformPoint(b.center), scale = transform.lossyScale;
+            Quaternion r = transform.rotation;
+            Vector3[] axes = { r * Vector3.right, r * Vector3.up, r * Vector3.forward };
+            for (int i = 0; i < 3; i++)
+            {
+                float reach = Vector3.Dot(new Vector3(Mathf.Abs(axes[i].x), Mathf.Abs(axes[i].y), Mathf.Abs(axes[i].z)), b.extents) / Mathf.Abs(scale[i]);
+                if (Mathf.Abs(c[i]) > 0.5f + reach) return false;
+            }
+            return true;
+        }
+    }
 
     public class HitBoxGroup : MonoBehaviour
     {
@@ -143,7 +165,37 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public AttackerFiltering attackerFiltering;
-        public Result Fire() => new Result { hitPoints = new HitPoint[0] };
+        // Each body with a hurt box within the radius is hit once, at its nearest hurt box; the attack's team
+        // is spared, and the attacker too unless AlwaysHitSelf.
+        public Result Fire()
+        {
+            var hits = new List<HitPoint>();
+            foreach (HurtBox hurtBox in HurtBox.Live())
+            {
+                Vector3 point = hurtBox.ClosestPoint(position);
+                float distanceSqr = (point - position).sqrMagnitude;
+                bool self = attacker && hurtBox.healthComponent.gameObject == attacker;
+                if (distanceSqr > radius * radius || (self ? attackerFiltering != AttackerFiltering.AlwaysHitSelf : hurtBox.teamIndex == teamIndex)) continue;
+                int same = hits.FindIndex(h => h.hurtBox.healthComponent == hurtBox.healthComponent);
+                if (same >= 0 && hits[same].distanceSqr <= distanceSqr) continue;
+                var hit = new HitPoint { hurtBox = hurtBox, hitPosition = point, hitNormal = Vector3.Normalize(position - point), distanceSqr = distanceSqr };
+                if (same >= 0) hits[same] = hit; else hits.Add(hit);
+            }
+            foreach (HitPoint hit in hits)
+            {
+                float t = radius > 0f ? Mathf.Sqrt(hit.distanceSqr) / radius : 0f;
+                float falloff = falloffModel == FalloffModel.Linear ? 1f - Mathf.Clamp01(t) : falloffModel == FalloffModel.SweetSpot && t > 0.5f ? 0.25f : 1f;
+                var damageInfo = new DamageInfo
+                {
+                    attacker = attacker, inflictor = inflictor, damage = baseDamage * falloff, crit = crit, position = hit.hitPosition,
+                    force = (-hit.hitNormal * baseForce + bonusForce) * falloff, procCoefficient = procCoefficient, procChainMask = procChainMask,
+                    damageType = damageType, damageColorIndex = damageColorIndex
+                };
+                R2API.DamageAPI.CopyModdedDamageTypes(this, damageInfo);
+                hit.hurtBox.healthComponent.TakeDamage(damageInfo);
+            }
+            return new Result { hitCount = hits.Count, hitPoints = hits.ToArray() };
+        }
     }
 
     public class BulletAttack
@@ -160,7 +212,25 @@ namespace RoR2
             public GameObject entityObject;
         }
         public delegate bool HitCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
-        public static readonly HitCallback defaultHitCallback = (BulletAttack bulletAttack, ref BulletHit hitInfo) => false;
+        // Damages an enemy hurt box; returns whether the bullet goes on (hurt boxes stop it when the stopper mask
+        // holds their layer, entityPrecise).
+        public static readonly HitCallback defaultHitCallback = (BulletAttack bulletAttack, ref BulletHit hitInfo) =>
+        {
+            CharacterBody ownerBody = bulletAttack.owner ? bulletAttack.owner.GetComponent<CharacterBody>() : null;
+            TeamIndex team = ownerBody && ownerBody.teamComponent ? ownerBody.teamComponent.teamIndex : TeamIndex.None;
+            if (hitInfo.hitHurtBox && hitInfo.hitHurtBox.healthComponent.alive && hitInfo.hitHurtBox.teamIndex != team)
+            {
+                var damageInfo = new DamageInfo
+                {
+                    attacker = bulletAttack.owner, inflictor = bulletAttack.weapon, damage = bulletAttack.damage, crit = bulletAttack.isCrit,
+                    position = hitInfo.point, force = hitInfo.direction * bulletAttack.force, procCoefficient = bulletAttack.procCoefficient,
+                    procChainMask = bulletAttack.procChainMask, damageType = bulletAttack.damageType, damageColorIndex = bulletAttack.damageColorIndex
+                };
+                R2API.DamageAPI.CopyModdedDamageTypes(bulletAttack, damageInfo);
+                hitInfo.hitHurtBox.healthComponent.TakeDamage(damageInfo);
+            }
+            return (bulletAttack.stopperMask & LayerIndex.entityPrecise.mask) == 0;
+        };
         public GameObject owner;
         public GameObject weapon;
         public Vector3 origin;
@@ -185,7 +255,37 @@ namespace RoR2
         public LayerMask hitMask;
         public LayerMask stopperMask;
         public HitCallback hitCallback = defaultHitCallback;
-        public void Fire() { }
+        // One straight shot (spread ignored): the hurt boxes whose bounds, grown by the radius, lie on the
+        // line within maxDistance, nearest first, each body once, until the callback stops it.
+        public void Fire()
+        {
+            Vector3 direction = aimVector.normalized;
+            HealthComponent ownerHealth = owner ? owner.GetComponent<HealthComponent>() : null;
+            var hits = new List<BulletHit>();
+            foreach (HurtBox hurtBox in HurtBox.Live())
+            {
+                Bounds b = hurtBox.Box;
+                b.extents += Vector3.one * radius;
+                float enter = 0f, exit = maxDistance;
+                for (int i = 0; i < 3 && enter <= exit; i++)
+                {
+                    if (Mathf.Abs(direction[i]) < 1e-6f) { if (origin[i] < b.min[i] || origin[i] > b.max[i]) exit = -1f; continue; }
+                    float t0 = (b.min[i] - origin[i]) / direction[i], t1 = (b.max[i] - origin[i]) / direction[i];
+                    enter = Mathf.Max(enter, Mathf.Min(t0, t1));
+                    exit = Mathf.Min(exit, Mathf.Max(t0, t1));
+                }
+                if (enter > exit || hurtBox.healthComponent == ownerHealth) continue;
+                hits.Add(new BulletHit { direction = direction, point = origin + direction * enter, surfaceNormal = -direction, distance = enter,
+                    collider = hurtBox.GetComponent<Collider>(), hitHurtBox = hurtBox, entityObject = hurtBox.healthComponent.gameObject });
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            var done = new HashSet<HealthComponent>();
+            foreach (BulletHit h in hits)
+            {
+                BulletHit hit = h;
+                if (done.Add(hit.hitHurtBox.healthComponent) && !hitCallback(this, ref hit)) break;
+            }
+        }
     }
 
     public class OverlapAttack
@@ -204,7 +304,37 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public NetworkSoundEventIndex impactSound = NetworkSoundEventIndex.Invalid;
-        public bool Fire(List<HurtBox> hitResults = null) => false;
+        private readonly List<HealthComponent> ignoredHealthComponentList = new List<HealthComponent>();
+
+        // Hits, once per attack, each body of another team with a hurt box inside one of the group's hit boxes.
+        public bool Fire(List<HurtBox> hitResults = null)
+        {
+            if (!hitBoxGroup) return false;
+            var hits = new List<HurtBox>();
+            foreach (HurtBox hurtBox in HurtBox.Live())
+            {
+                HealthComponent victim = hurtBox.healthComponent;
+                if (hurtBox.teamIndex == teamIndex || (attacker && victim.gameObject == attacker) || ignoredHealthComponentList.Contains(victim)) continue;
+                Bounds box = hurtBox.Box;
+                if (!Array.Exists(hitBoxGroup.hitBoxes, h => h && h.gameObject.activeInHierarchy && h.Overlaps(box))) continue;
+                ignoredHealthComponentList.Add(victim);
+                hits.Add(hurtBox);
+            }
+            foreach (HurtBox hurtBox in hits)
+            {
+                Vector3 away = attacker ? Vector3.Normalize(hurtBox.transform.position - attacker.transform.position) : Vector3.zero;
+                var damageInfo = new DamageInfo
+                {
+                    attacker = attacker, inflictor = inflictor, damage = damage, crit = isCrit, position = hurtBox.transform.position,
+                    force = forceVector + away * pushAwayForce, procCoefficient = procCoefficient, procChainMask = procChainMask,
+                    damageType = damageType, damageColorIndex = damageColorIndex
+                };
+                R2API.DamageAPI.CopyModdedDamageTypes(this, damageInfo);
+                hurtBox.healthComponent.TakeDamage(damageInfo);
+                hitResults?.Add(hurtBox);
+            }
+            return hits.Count > 0;
+        }
     }
 
     public class BullseyeSearch
@@ -218,7 +348,16 @@ namespace RoR2
         public SortMode sortMode = SortMode.Distance;
         public bool filterByLoS = true;
         private List<HurtBox> candidates = new List<HurtBox>();
-        public void RefreshCandidates() { candidates = new List<HurtBox>(); }
+        // Bullseye hurt boxes of the masked teams within the distance and the angle; line of sight is not checked.
+        public void RefreshCandidates()
+        {
+            Func<HurtBox, float> distance = h => (h.transform.position - searchOrigin).magnitude;
+            Func<HurtBox, float> angle = h => Vector3.Angle(searchDirection, h.transform.position - searchOrigin);
+            candidates = HurtBox.Live().FindAll(h => h.isBullseye && teamMaskFilter.HasTeam(h.teamIndex) && distance(h) <= maxDistanceFilter && angle(h) <= maxAngleFilter);
+            Func<HurtBox, float> key = sortMode == SortMode.Distance ? distance : sortMode == SortMode.Angle ? angle
+                : sortMode == SortMode.DistanceAndAngle ? h => distance(h) * angle(h) : (Func<HurtBox, float>)null;
+            if (key != null) candidates.Sort((a, b) => key(a).CompareTo(key(b)));
+        }
         public void FilterOutGameObject(GameObject gameObject) => candidates.RemoveAll(h => h.healthComponent && h.healthComponent.gameObject == gameObject);
         public IEnumerable<HurtBox> GetResults() => candidates;
     }

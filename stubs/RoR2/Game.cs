@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public class Run : MonoBehaviour
+    public partial class Run : MonoBehaviour
     {
         public static Run instance { get; private set; }
         public static event Action<Run, RunReport> onClientGameOverGlobal;
@@ -13,7 +13,6 @@ namespace RoR2
         [NonSerialized] public int stageClearCount;
         private void OnEnable() { instance = this; }
         private void OnDisable() { if (instance == this) instance = null; }
-        internal void GameOver(RunReport report) => onClientGameOverGlobal?.Invoke(this, report);
     }
 
     public class RunReport
@@ -57,13 +56,13 @@ namespace RoR2
         public static event Action<TeleporterInteraction> onTeleporterBeginChargingGlobal;
         private void OnEnable() { instance = this; }
         private void OnDisable() { if (instance == this) instance = null; }
-        internal void BeginCharging() => onTeleporterBeginChargingGlobal?.Invoke(this);
+        public void BeginCharging() => onTeleporterBeginChargingGlobal?.Invoke(this);
     }
 
     public static class Chat
     {
         public static readonly List<string> log = new List<string>();
-        public static void AddMessage(string message) => log.Add(message);
+        public static void AddMessage(string message) { log.Add(message); System.Console.WriteLine("[chat] " + message); }
     }
 
     public class Console : MonoBehaviour
@@ -78,11 +77,24 @@ namespace RoR2
         }
         public static Console instance { get; private set; }
         private readonly Dictionary<string, ConVar> convars = new Dictionary<string, ConVar>();
-        private void Awake() { instance = this; }
+        private void Awake()
+        {
+            instance = this;
+            AddConVar(new ConVar("volume_master", "100"));
+            AddConVar(new ConVar("volume_sfx", "100"));
+        }
         private void OnDestroy() { if (instance == this) instance = null; }
         public ConVar FindConVar(string name) => convars.TryGetValue(name, out ConVar c) ? c : null;
         internal void AddConVar(ConVar convar) => convars[convar.name] = convar;
-        public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false) { }
+        // the commands the self-test types: transition_command "gamemode ClassicRun; host 0;" and pregame_start_run
+        public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false)
+        {
+            foreach (string part in cmd.Replace("transition_command", "").Trim(' ', '"').Split(';'))
+            {
+                if (part.Trim() == "host 0") RoR2Application.Host();
+                else if (part.Trim() == "pregame_start_run" && PreGameController.instance) PreGameController.instance.StartRun();
+            }
+        }
     }
 
     public class NetworkUser : MonoBehaviour
@@ -91,6 +103,7 @@ namespace RoR2
         public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
         public void CallCmdSetBodyPreference(BodyIndex bodyIndex) { bodyIndexPreference = bodyIndex; }
         [NonSerialized] public BodyIndex bodyIndexPreference = BodyIndex.None;
+        public readonly Loadout loadout = new Loadout();
     }
 
     public class LocalUser
@@ -102,13 +115,6 @@ namespace RoR2
     {
         public static readonly List<LocalUser> readOnlyLocalUsersList = new List<LocalUser>();
         public static LocalUser GetFirstLocalUser() => readOnlyLocalUsersList.Count > 0 ? readOnlyLocalUsersList[0] : null;
-    }
-
-    public class PreGameController : MonoBehaviour
-    {
-        public static PreGameController instance { get; private set; }
-        private void Awake() { instance = this; }
-        private void OnDestroy() { if (instance == this) instance = null; }
     }
 
     public class CombatDirector : MonoBehaviour { }

@@ -58,6 +58,7 @@ namespace RoR2
             Buff("bdMercExpose", "RoR2/Base/Merc/bdMercExpose.asset", true);
             Buff("bdEliteIce", "RoR2/Base/EliteIce/bdEliteIce.asset", false);
             Buff("bdArmorBoost", "RoR2/Base/Common/bdArmorBoost.asset", false);
+            Buff("bdEntangle", "RoR2/Base/Treebot/bdEntangle.asset", true);
 
             RoR2Content.Items.BoostHp = Item("BoostHp", false);
             var displayed = new[] { "Syringe:UpperArmR", "Hoof:CalfL", "Crowbar:Chest", "Bear:Stomach", "Medkit:Pelvis", "Feather:Head" };

@@ -136,7 +136,16 @@ namespace RoR2
 
     public static class EffectManager
     {
-        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit) { }
+        // a live copy of the effect at the data's place, gone after a while
+        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
+        {
+            if (!effectPrefab) return;
+            GameObject effect = UnityEngine.Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
+            EffectComponent component = effect.GetComponent<EffectComponent>();
+            if (component) component.effectData = effectData;
+            if (component && component.applyScale) effect.transform.localScale = Vector3.one * effectData.scale;
+            UnityEngine.Object.Destroy(effect, 2f);
+        }
         public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, bool transmit)
             => SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = normal == Vector3.zero ? Quaternion.identity : Util.QuaternionSafeLookRotation(normal) }, transmit);
         public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)

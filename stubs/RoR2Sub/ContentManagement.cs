@@ -31,6 +31,7 @@ namespace RoR2.ContentManagement
         public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
         public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
         public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
+        public NamedAssetCollection<ItemDef> itemDefs = new NamedAssetCollection<ItemDef>();
         public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
         public NamedAssetCollection<NetworkSoundEventDef> networkSoundEventDefs = new NamedAssetCollection<NetworkSoundEventDef>();
         public NamedAssetCollection<UnlockableDef> unlockableDefs = new NamedAssetCollection<UnlockableDef>();
@@ -46,6 +47,7 @@ namespace RoR2.ContentManagement
             dest.skillFamilies.Add(src.skillFamilies.ToArray());
             dest.entityStateTypes.Add(src.entityStateTypes.ToArray());
             dest.buffDefs.Add(src.buffDefs.ToArray());
+            dest.itemDefs.Add(src.itemDefs.ToArray());
             dest.effectDefs.Add(src.effectDefs.ToArray());
             dest.networkSoundEventDefs.Add(src.networkSoundEventDefs.ToArray());
             dest.unlockableDefs.Add(src.unlockableDefs.ToArray());

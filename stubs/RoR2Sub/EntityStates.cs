@@ -88,9 +88,34 @@ namespace EntityStates
 
     public class BaseCharacterMain : BaseState { }
 
-    public class GenericCharacterMain : BaseCharacterMain { }
+    // the body's main state: runs the skills whose buttons are down (a must-press skill on the press only)
+    public class GenericCharacterMain : BaseCharacterMain
+    {
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (!inputBank || !skillLocator) return;
+            Perform(skillLocator.primary, ref inputBank.skill1);
+            Perform(skillLocator.secondary, ref inputBank.skill2);
+            Perform(skillLocator.utility, ref inputBank.skill3);
+            Perform(skillLocator.special, ref inputBank.skill4);
+        }
 
-    public class SpawnTeleporterState : BaseState { }
+        private static void Perform(GenericSkill skill, ref InputBankTest.ButtonState button)
+        {
+            if (skill && skill.skillDef && (skill.skillDef.mustKeyPress ? button.justPressed : button.down)) skill.ExecuteIfReady();
+            button.wasDown = button.down;
+        }
+    }
+
+    public class SpawnTeleporterState : BaseState
+    {
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            outer.SetNextStateToMain();
+        }
+    }
 
     public class Idle : EntityState { }
 }

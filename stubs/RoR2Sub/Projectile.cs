@@ -1,15 +1,48 @@
-// Stand-in for the game's RoR2.Projectile (game not available here): projectile components as data.
+// Stand-in for the game's RoR2.Projectile (game not available here): projectiles that fly, steer, hit hurt boxes and deal their damage.
 using System.Collections.Generic;
+using R2API;
 using UnityEngine;
 
 namespace RoR2.Projectile
 {
+    // Watches the path the projectile moved along each tick; the first live hurt box of another
+    // team on it is hit by the impact components, then the projectile goes.
     public class ProjectileController : MonoBehaviour
     {
         public GameObject ghostPrefab;
         public GameObject owner;
         public float procCoefficient = 1f;
         public int catalogIndex = -1;
+        private Vector3 lastPosition;
+
+        internal TeamIndex teamIndex { get { TeamFilter filter = GetComponent<TeamFilter>(); return filter ? filter.teamIndex : TeamIndex.None; } }
+
+        private void Start()
+        {
+            lastPosition = transform.position;
+            if (ghostPrefab) Instantiate(ghostPrefab, transform);
+        }
+
+        private void FixedUpdate()
+        {
+            Vector3 path = transform.position - lastPosition;
+            Vector3 from = lastPosition;
+            lastPosition = transform.position;
+            if (path.sqrMagnitude < 1e-8f) return;
+            foreach (RaycastHit hit in Physics.SphereCastAll(new Ray(from, path.normalized), 0.5f, path.magnitude, ~0, QueryTriggerInteraction.Collide))
+            {
+                HurtBox hurtBox = hit.collider.GetComponent<HurtBox>();
+                if (!hurtBox || !hurtBox.healthComponent || !hurtBox.healthComponent.alive || hurtBox.teamIndex == teamIndex
+                    || hurtBox.healthComponent.gameObject == owner) continue;
+                transform.position = hit.point;
+                ProjectileSingleTargetImpact single = GetComponent<ProjectileSingleTargetImpact>();
+                if (single) single.Impact(hurtBox);
+                ProjectileImpactExplosion explosion = GetComponent<ProjectileImpactExplosion>();
+                if (explosion) explosion.Detonate();
+                Destroy(gameObject);
+                return;
+            }
+        }
     }
 
     public class ProjectileDamage : MonoBehaviour
@@ -26,6 +59,14 @@ namespace RoR2.Projectile
         public float desiredForwardSpeed;
         public float lifetime = 5f;
         public bool updateAfterFiring;
+        private float stopwatch;
+
+        private void FixedUpdate()
+        {
+            transform.position += transform.forward * desiredForwardSpeed * Time.fixedDeltaTime;
+            stopwatch += Time.fixedDeltaTime;
+            if (stopwatch >= lifetime) Destroy(gameObject);
+        }
     }
 
     public class ProjectileTargetComponent : MonoBehaviour
@@ -33,10 +74,22 @@ namespace RoR2.Projectile
         public Transform target;
     }
 
+    // turns the projectile toward its target at rotationSpeed degrees a second
     public class ProjectileSteerTowardTarget : MonoBehaviour
     {
         public float rotationSpeed;
         public bool yAxisOnly;
+
+        private void FixedUpdate()
+        {
+            ProjectileTargetComponent targetComponent = GetComponent<ProjectileTargetComponent>();
+            if (!targetComponent || !targetComponent.target) return;
+            Vector3 wanted = targetComponent.target.position - transform.position;
+            if (yAxisOnly) wanted.y = 0f;
+            float angle = Vector3.Angle(transform.forward, wanted);
+            if (wanted.sqrMagnitude < 1e-6f || angle < 1e-3f) return;
+            transform.rotation = Quaternion.Slerp(transform.rotation, Util.QuaternionSafeLookRotation(wanted), Mathf.Min(1f, rotationSpeed * Time.fixedDeltaTime / angle));
+        }
     }
 
     public class ProjectileDirectionalTargetFinder : MonoBehaviour { }
@@ -46,6 +99,27 @@ namespace RoR2.Projectile
     public class ProjectileSingleTargetImpact : MonoBehaviour
     {
         public GameObject impactEffect;
+
+        internal void Impact(HurtBox hurtBox)
+        {
+            ProjectileController controller = GetComponent<ProjectileController>();
+            ProjectileDamage projectileDamage = GetComponent<ProjectileDamage>();
+            var damageInfo = new DamageInfo
+            {
+                damage = projectileDamage.damage,
+                crit = projectileDamage.crit,
+                attacker = controller.owner,
+                inflictor = gameObject,
+                position = transform.position,
+                force = transform.forward * projectileDamage.force,
+                procCoefficient = controller.procCoefficient,
+                damageType = projectileDamage.damageType,
+                damageColorIndex = projectileDamage.damageColorIndex,
+            };
+            DamageAPI.CopyModdedDamageTypes(GetComponent<DamageAPI.ModdedDamageTypeHolderComponent>(), damageInfo);
+            hurtBox.healthComponent.TakeDamage(damageInfo);
+            EffectManager.SimpleImpactEffect(impactEffect, transform.position, -transform.forward, true);
+        }
     }
 
     public class ProjectileImpactExplosion : MonoBehaviour
@@ -54,6 +128,31 @@ namespace RoR2.Projectile
         public GameObject explosionEffect;
         public float blastRadius;
         public BlastAttack.FalloffModel falloffModel = BlastAttack.FalloffModel.Linear;
+
+        internal void Detonate()
+        {
+            ProjectileController controller = GetComponent<ProjectileController>();
+            ProjectileDamage projectileDamage = GetComponent<ProjectileDamage>();
+            var blastAttack = new BlastAttack
+            {
+                attacker = controller.owner,
+                inflictor = gameObject,
+                teamIndex = controller.teamIndex,
+                position = transform.position,
+                radius = blastRadius,
+                falloffModel = falloffModel,
+                baseDamage = projectileDamage.damage,
+                baseForce = projectileDamage.force,
+                crit = projectileDamage.crit,
+                procCoefficient = controller.procCoefficient,
+                damageType = projectileDamage.damageType,
+                damageColorIndex = projectileDamage.damageColorIndex,
+            };
+            DamageAPI.CopyModdedDamageTypes(GetComponent<DamageAPI.ModdedDamageTypeHolderComponent>(), blastAttack);
+            blastAttack.Fire();
+            EffectManager.SimpleImpactEffect(impactEffect, transform.position, -transform.forward, true);
+            EffectManager.SpawnEffect(explosionEffect, new EffectData { origin = transform.position, scale = blastRadius }, true);
+        }
     }
 
     public struct FireProjectileInfo
@@ -71,11 +170,40 @@ namespace RoR2.Projectile
 
     public class ProjectileManager : MonoBehaviour
     {
-        public static ProjectileManager instance;
+        private static ProjectileManager _instance;
+        public static ProjectileManager instance
+        {
+            get
+            {
+                if (!_instance)
+                {
+                    var go = new GameObject("ProjectileManager");
+                    DontDestroyOnLoad(go);
+                    _instance = go.AddComponent<ProjectileManager>();
+                }
+                return _instance;
+            }
+        }
 
-        private void Awake() { instance = this; }
-
-        public void FireProjectile(FireProjectileInfo fireProjectileInfo) { }
+        public void FireProjectile(FireProjectileInfo fireProjectileInfo)
+        {
+            GameObject projectile = Instantiate(fireProjectileInfo.projectilePrefab, fireProjectileInfo.position, fireProjectileInfo.rotation);
+            ProjectileController controller = projectile.GetComponent<ProjectileController>();
+            if (controller) controller.owner = fireProjectileInfo.owner;
+            TeamFilter teamFilter = projectile.GetComponent<TeamFilter>();
+            TeamComponent ownerTeam = fireProjectileInfo.owner ? fireProjectileInfo.owner.GetComponent<TeamComponent>() : null;
+            if (teamFilter && ownerTeam) teamFilter.teamIndex = ownerTeam.teamIndex;
+            ProjectileDamage projectileDamage = projectile.GetComponent<ProjectileDamage>();
+            if (projectileDamage)
+            {
+                projectileDamage.damage = fireProjectileInfo.damage;
+                projectileDamage.crit = fireProjectileInfo.crit;
+                projectileDamage.force = fireProjectileInfo.force;
+                if (fireProjectileInfo.damageTypeOverride.HasValue) projectileDamage.damageType = fireProjectileInfo.damageTypeOverride.Value;
+            }
+            ProjectileTargetComponent targetComponent = projectile.GetComponent<ProjectileTargetComponent>();
+            if (targetComponent && fireProjectileInfo.target) targetComponent.target = fireProjectileInfo.target.transform;
+        }
     }
 
     public static class ProjectileCatalog

@@ -42,7 +42,14 @@ namespace RoR2.Skills
             return state;
         }
 
-        public virtual void OnExecute(GenericSkill skillSlot) { }
+        public virtual void OnExecute(GenericSkill skillSlot)
+        {
+            skillSlot.stateMachine.SetInterruptState(InstantiateNextState(skillSlot), interruptPriority);
+            skillSlot.stock -= stockToConsume;
+            if (resetCooldownTimerOnUse) skillSlot.rechargeStopwatch = 0f;
+        }
+
+        public virtual void OnFixedUpdate(GenericSkill skillSlot) { }
     }
 
     public class SteppedSkillDef : SkillDef
@@ -55,6 +62,7 @@ namespace RoR2.Skills
         public class InstanceData : BaseSkillInstanceData
         {
             public int step;
+            public float stepResetTimer;
         }
 
         public int stepCount = 2;
@@ -73,6 +81,15 @@ namespace RoR2.Skills
         {
             base.OnExecute(skillSlot);
             if (skillSlot.skillInstanceData is InstanceData data) data.step = (data.step + 1) % stepCount;
+        }
+
+        // the step is kept while the skill's state runs and for stepGraceDuration after, then starts over
+        public override void OnFixedUpdate(GenericSkill skillSlot)
+        {
+            if (!(skillSlot.skillInstanceData is InstanceData data)) return;
+            EntityStateMachine machine = skillSlot.stateMachine;
+            if (machine && machine.state != null && machine.state.GetType() == activationState.stateType) data.stepResetTimer = 0f;
+            else if ((data.stepResetTimer += Time.fixedDeltaTime) > stepGraceDuration) data.step = 0;
         }
     }
 

@@ -60,6 +60,7 @@ namespace HexcasterMod.Tests
             BepInEx.Logging.ManualLogSource.Logged += (level, line) => { lock (log) log.AppendLine(line); };
             Paths.SetGameRoot(Root);
             Chainloader.Start();
+            RoR2.ContentManagement.ContentManager.LoadContent();
             StandInLoop.Run(StandInLoop.FrameTime);
             Log = log.ToString();
         }

@@ -1,5 +1,12 @@
+using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
+using HexcasterMod.Survivors.Hexcaster;
+using RoR2;
+using RoR2.ContentManagement;
+using RoR2.Skills;
+using UnityEngine;
 using Xunit;
 
 namespace HexcasterMod.Tests
@@ -10,13 +17,68 @@ namespace HexcasterMod.Tests
         private readonly LoadedGame game;
         public PluginLoadTests(LoadedGame game) { this.game = game; }
 
+        private static HexcasterSurvivor Survivor => HexcasterSurvivor.instance;
+
         [Fact]
         public void ChainloaderLoadsThePluginWithItsConfigAndLog()
         {
-            Assert.True(Chainloader.PluginInfos.ContainsKey(HexcasterPlugin.MODUID));
             Assert.Same(HexcasterPlugin.instance, Chainloader.PluginInfos[HexcasterPlugin.MODUID].Instance);
-            Assert.True(File.Exists(GameFolder.ConfigFile(game.Root)));
             Assert.Contains("[Hexcaster] loading Hexcaster", game.Log);
+            Assert.Contains("Balance version = 13", File.ReadAllText(GameFolder.ConfigFile(game.Root)));
+        }
+
+        [Fact]
+        public void LoadRegistersBodySurvivorSkillsBuffsStatesProjectilesAndTokens()
+        {
+            Assert.Same(Survivor.bodyPrefab, BodyCatalog.FindBodyPrefab("HexcasterBody"));
+            Assert.Contains(SurvivorCatalog.allSurvivorDefs, s => s.bodyPrefab == Survivor.bodyPrefab);
+
+            string[] slots = Survivor.bodyPrefab.GetComponents<GenericSkill>().Select(s => s.skillFamily.defaultSkillDef.skillName).ToArray();
+            Assert.Equal(new[] { "HexcasterRapier", "HexcasterEldritchBlast", "HexcasterMistyStep", "HexcasterHexbladesCurse", "HexcasterPatronVoiceText" }, slots);
+
+            ContentPack pack = ContentManager.allLoadedContentPacks.Single(p => p.identifier == "HexcasterMod");
+            Assert.Contains(HexcasterBuffs.hadarBuff, pack.buffDefs);
+            Assert.Same(HexcasterBuffs.hexDebuff, BuffCatalog.GetBuffDef(HexcasterBuffs.hexDebuff.buffIndex));
+            Assert.Contains(typeof(Survivors.Hexcaster.SkillStates.CastHex), pack.entityStateTypes);
+            Assert.Contains(typeof(Survivors.Hexcaster.SkillStates.ArmsOfHadar), pack.entityStateTypes);
+            Assert.Contains(pack.projectilePrefabs, p => p.name == "HexcasterEldritchBlastProjectile");
+            Assert.Equal("Hexcaster", RoR2.Language.GetString("PELBELIA_HEXCASTER_NAME"));
+        }
+
+        [Fact]
+        public void CodeBuiltGearIsAttachedToTheModel()
+        {
+            GameObject model = Survivor.characterModelObject;
+            Transform[] all = model.GetComponentsInChildren<Transform>(true);
+            Assert.NotNull(all.SingleOrDefault(t => t.name == "HexbreakerShieldL"));
+            Assert.NotNull(all.SingleOrDefault(t => t.name == "HexbreakerShieldR"));
+            Assert.Equal(13, all.Count(t => t.name.StartsWith("PatronArmor_")));
+
+            ChildLocator locator = model.GetComponent<ChildLocator>();
+            Assert.Equal("meshHexcasterRapierStatic", locator.FindChild("SwordModel").GetComponent<MeshFilter>().sharedMesh.name);
+            SkinDef skin = model.GetComponent<ModelSkinController>().skins[0];
+            Assert.NotNull(skin.icon);
+            Renderer body = locator.FindChild("Model").GetComponent<Renderer>();
+            Assert.Equal("matHexcasterBody", skin.rendererInfos.Single(r => r.renderer == body).defaultMaterial.name);
+        }
+
+        [Fact]
+        public void CommandosItemDisplaysAreConvertedOntoHisBonesAndTheRagdollIsBuilt()
+        {
+            Assert.Same(Survivor.prefabCharacterModel, HexcasterItemDisplays.model);
+            ItemDisplayRuleSet rules = Survivor.prefabCharacterModel.itemDisplayRuleSet;
+            Assert.Equal(6, rules.keyAssetRuleGroups.Length);
+            Assert.Contains("Item displays: converted 6", game.Log);
+            Assert.Equal("Spine1", Survivor.characterModelObject.GetComponent<ChildLocator>().FindChild("Stomach").name);
+            Assert.Contains(Survivor.characterModelObject.GetComponent<RagdollController>().bones, b => b.name == "Head");
+        }
+
+        [Fact]
+        public void TheAiMasterIsRegisteredWithTheBody()
+        {
+            GameObject master = MasterCatalog.FindMasterPrefab("HexcasterMonsterMaster");
+            Assert.Same(Survivor.bodyPrefab, master.GetComponent<CharacterMaster>().bodyPrefab);
+            Assert.Contains(master.GetComponents<RoR2.CharacterAI.AISkillDriver>(), d => d.customName == "UseSpecial");
         }
     }
 }

@@ -13,7 +13,8 @@
 //   component <Type> [<member>=<value> ...]
 //       indented one level below its object; Type is a class name (RoR2.ChildLocator or ChildLocator);
 //       a member is a field or property, public or not, set from the value by its type: numbers, true/false,
-//       enum names, words; x,y[,z] for vectors and r,g,b[,a] for colours; a|b|c for arrays; an asset of
+//       enum names, words; x,y[,z] for vectors and r,g,b[,a] for colours; a|b|c for arrays; a:b for a struct's
+//       fields in order (name:/path for a ChildLocator pair); an asset of
 //       the bundle by name; /path/below/the/root for a GameObject, Transform or component under the asset
 //       (a lone / is the root itself). Members are set once the whole file is read.
 using System;
@@ -188,6 +189,13 @@ namespace UnityEngine
                 Transform t = text == "/" ? root.transform : root.transform.Find(text.Substring(1));
                 if (!t || type == typeof(Transform)) return t;
                 return type == typeof(GameObject) ? (object)t.gameObject : t.GetComponent(type);
+            }
+            if (text.Contains(":"))
+            {
+                object fields = Activator.CreateInstance(type);
+                string[] parts = text.Split(':');
+                for (int i = 0; i < parts.Length; i++) type.GetFields()[i].SetValue(fields, Value(type.GetFields()[i].FieldType, parts[i], root));
+                return fields;
             }
             float[] n = Array.ConvertAll(text.Split(','), x => float.Parse(x, CultureInfo.InvariantCulture));
             if (type == typeof(Vector2)) return new Vector2(n[0], n[1]);

@@ -47,7 +47,7 @@ namespace HexcasterMod.Modules.Characters
             instance = this as T;
             if (assetBundle == null)
             {
-                string path = Path.Combine(Path.GetDirectoryName(typeof(T).Assembly.Location), "AssetBundles", assetBundleName);
+                string path = Path.Combine(Path.GetDirectoryName(HexcasterPlugin.instance.Info.Location), "AssetBundles", assetBundleName);
                 assetBundle = AssetBundle.LoadFromFile(path);
                 if (!assetBundle)
                 {
