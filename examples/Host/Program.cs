@@ -22,8 +22,23 @@ public static class Program
 
     public static int Main(string[] args)
     {
+        bool selfTest = Load(args.Length > 0 ? args[0] : AppContext.BaseDirectory);
+        string line;
+        while (!StandInLoop.quitRequested && (line = Console.ReadLine()) != null) Input(line);
+        // the self-test plays on by itself until it quits the game
+        if (selfTest) StandInLoop.Run(float.PositiveInfinity);
+        return 0;
+    }
+
+    // What BepInEx and the game do at start: the plugins, the content, the title screen. True when
+    // the mod's self-test flag was there.
+    public static bool Load(string gameRoot)
+    {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        Paths.SetGameRoot(args.Length > 0 ? args[0] : AppContext.BaseDirectory);
+        Paths.SetGameRoot(gameRoot);
+        // the system's winmm, which the game finds on Windows: here the stand-in beside the host
+        System.Runtime.Loader.AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) =>
+            name == "winmm.dll" ? System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, name)) : IntPtr.Zero;
         // the mod deletes its self-test flag when it reads it
         bool selfTest = File.Exists(Path.Combine(Paths.ConfigPath, "hexcaster_autotest.flag"));
         Chainloader.Start();
@@ -31,23 +46,21 @@ public static class Program
         RoR2Application.Boot();
         StandInLoop.Run(StandInLoop.FrameTime);
         foreach (SurvivorDef s in SurvivorCatalog.allSurvivorDefs) PrintSurvivor(survivor = s);
+        return selfTest;
+    }
 
-        string line;
-        while (!StandInLoop.quitRequested && (line = Console.ReadLine()) != null)
+    // One input of the player's, then the living bodies
+    public static void Input(string line)
+    {
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0 || words[0].StartsWith("#")) return;
+        Console.WriteLine("> " + line.Trim());
+        try { Do(words); }
+        catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
         {
-            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0 || words[0].StartsWith("#")) continue;
-            Console.WriteLine("> " + line.Trim());
-            try { Do(words); }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
-            {
-                Console.WriteLine("? " + e.Message);
-            }
-            PrintBodies();
+            Console.WriteLine("? " + e.Message);
         }
-        // the self-test plays on by itself until it quits the game
-        if (selfTest) StandInLoop.Run(float.PositiveInfinity);
-        return 0;
+        PrintBodies();
     }
 
     // The survivor's entry as the character select shows it: name, subtitle, each slot's skills.
@@ -91,9 +104,9 @@ public static class Program
         return user;
     }
 
-    private static CharacterBody Player() => LocalUserManager.GetFirstLocalUser().currentNetworkUser?.GetCurrentBody() ?? throw new ArgumentException("no player body: run first");
+    public static CharacterBody Player() => LocalUserManager.GetFirstLocalUser().currentNetworkUser?.GetCurrentBody() ?? throw new ArgumentException("no player body: run first");
 
-    private static CharacterBody Monster(string n) => spawned.ElementAtOrDefault(int.Parse(n) - 1)?.GetBody() ?? throw new ArgumentException("no monster " + n);
+    public static CharacterBody Monster(string n) => spawned.ElementAtOrDefault(int.Parse(n) - 1)?.GetBody() ?? throw new ArgumentException("no monster " + n);
 
     private static void Do(string[] words)
     {

@@ -80,6 +80,14 @@ namespace RoR2
             run.selectedDifficulty = selectedDifficulty;
             foreach (LocalUser localUser in LocalUserManager.readOnlyLocalUsersList)
                 if (localUser.currentNetworkUser) run.AddPlayer(localUser.currentNetworkUser);
+            // each local user's HUD follows that user's master, for as long as the run lasts
+            foreach (LocalUser localUser in LocalUserManager.readOnlyLocalUsersList)
+            {
+                GameObject hud = new GameObject("HUD");
+                hud.transform.SetParent(runObject.transform);
+                hud.AddComponent<RoR2.UI.HUD>().targetMaster = localUser.currentNetworkUser ? localUser.currentNetworkUser.master : null;
+            }
+            AchievementManager.Install();
             run.AdvanceStage("golemplains");
         }
     }
@@ -116,6 +124,7 @@ namespace RoR2
 
         internal void End()
         {
+            AchievementManager.Uninstall();
             foreach (PlayerCharacterMasterController player in PlayerCharacterMasterController.instances.ToArray()) DestroyImmediate(player.gameObject);
             DestroyImmediate(gameObject);
         }

@@ -7,8 +7,12 @@ namespace RoR2.UI
     {
         public GameObject mainUIPanel;
         public GameObject targetBodyObject;
+        public CharacterMaster targetMaster;
 
         private void Awake() { On.RoR2.UI.HUD.Call_Awake(self => { }, this); }
+
+        // the HUD shows its master's current body
+        private void Update() { targetBodyObject = targetMaster ? targetMaster.GetBodyObject() : null; }
     }
 
     public class HGTextMeshProUGUI : TMPro.TextMeshProUGUI { }

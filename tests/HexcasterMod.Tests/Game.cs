@@ -58,11 +58,22 @@ namespace HexcasterMod.Tests
             _ = typeof(HexcasterPlugin).Assembly;
             var log = new System.Text.StringBuilder();
             BepInEx.Logging.ManualLogSource.Logged += (level, line) => { lock (log) log.AppendLine(line); };
-            Paths.SetGameRoot(Root);
-            Chainloader.Start();
-            RoR2.ContentManagement.ContentManager.LoadContent();
-            StandInLoop.Run(StandInLoop.FrameTime);
+            Program.Load(Root);
             Log = log.ToString();
+        }
+    }
+
+    // The host's inputs, as the player types them; returns what it printed.
+    public static class Player
+    {
+        public static string Do(params string[] inputs)
+        {
+            var printed = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(printed);
+            try { foreach (string input in inputs) Program.Input(input); }
+            finally { Console.SetOut(console); }
+            return printed.ToString();
         }
     }
 
