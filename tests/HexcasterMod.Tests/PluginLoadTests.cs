@@ -63,6 +63,19 @@ namespace HexcasterMod.Tests
         }
 
         [Fact]
+        public void RecoloredEffectsAreRegisteredAndTheBoltHasItsBuiltGhost()
+        {
+            ContentPack pack = ContentManager.allLoadedContentPacks.Single(p => p.identifier == "HexcasterMod");
+            foreach (string name in new[] { "HexcasterEldritchBlastImpact", "HexcasterCurseEruption", "HexcasterMistyStepEffect", "HexcasterGraspTracer", "HexcasterHungerPulse" })
+            {
+                GameObject effect = pack.effectDefs.Single(e => e.prefab.name == name).prefab;
+                Assert.Equal(EffectRecolor.purple, effect.GetComponentInChildren<Light>(true).color);
+            }
+            GameObject bolt = pack.projectilePrefabs.Single(p => p.name == "HexcasterEldritchBlastProjectile");
+            Assert.Equal("HexcasterEldritchBlastGhost", bolt.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab.name);
+        }
+
+        [Fact]
         public void CommandosItemDisplaysAreConvertedOntoHisBonesAndTheRagdollIsBuilt()
         {
             Assert.Same(Survivor.prefabCharacterModel, HexcasterItemDisplays.model);
