@@ -26,6 +26,38 @@ namespace RoR2
         [NonSerialized] public int invisibilityCount;
         [NonSerialized] public bool materialsDirty = true;
         [NonSerialized] public readonly List<ItemIndex> enabledItemDisplays = new List<ItemIndex>();
+        private readonly Dictionary<ItemIndex, List<GameObject>> itemDisplayObjects = new Dictionary<ItemIndex, List<GameObject>>();
+
+        // the displays of the items the body holds, placed by the rule set on the named children
+        private void Update()
+        {
+            Inventory inventory = body ? body.inventory : null;
+            if (!inventory || !itemDisplayRuleSet) return;
+            foreach (ItemDisplayRuleSet.KeyAssetRuleGroup group in itemDisplayRuleSet.keyAssetRuleGroups)
+            {
+                if (!(group.keyAsset is ItemDef item)) continue;
+                bool held = inventory.GetItemCount(item.itemIndex) > 0;
+                if (held == enabledItemDisplays.Contains(item.itemIndex)) continue;
+                if (!held)
+                {
+                    enabledItemDisplays.Remove(item.itemIndex);
+                    foreach (GameObject display in itemDisplayObjects[item.itemIndex]) Destroy(display);
+                    continue;
+                }
+                enabledItemDisplays.Add(item.itemIndex);
+                var displays = itemDisplayObjects[item.itemIndex] = new List<GameObject>();
+                foreach (ItemDisplayRule rule in group.displayRuleGroup.rules ?? new ItemDisplayRule[0])
+                {
+                    Transform parent = GetComponent<ChildLocator>()?.FindChild(rule.childName);
+                    if (rule.ruleType != ItemDisplayRuleType.ParentedPrefab || !rule.followerPrefab || !parent) continue;
+                    GameObject display = Instantiate(rule.followerPrefab, parent);
+                    display.transform.localPosition = rule.localPos;
+                    display.transform.localRotation = Quaternion.Euler(rule.localAngles);
+                    display.transform.localScale = rule.localScale;
+                    displays.Add(display);
+                }
+            }
+        }
     }
 
     public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }

@@ -1,0 +1,28 @@
+using HexcasterMod.Survivors.Hexcaster.Components;
+using Xunit;
+
+namespace HexcasterMod.Tests
+{
+    [Collection("game")]
+    public class LobbyTests
+    {
+        public LobbyTests(LoadedGame game) { }
+
+        [Fact]
+        public void PickingHimInTheLobbyOpensThePortalThatHidesThenRevealsHim()
+        {
+            // a fresh lobby, as the title screen's console opens it (`pick` opens one only before
+            // the first network user exists)
+            RoR2.Console.instance.SubmitCmd(null, "transition_command \"gamemode ClassicRun; host 0;\"");
+            Player.Do("pick Primary HexcasterRapier");
+            HexPortalIntro intro = UnityEngine.Object.FindObjectOfType<HexPortalIntro>();
+            Assert.NotNull(intro);
+            // still hidden after the frame that built the portal (a failed build reveals him at once)
+            Assert.True(intro.HiddenNow);
+
+            Player.Do("wait 2");
+            Assert.True(intro.Age > 1.2f);
+            Assert.False(intro.HiddenNow);
+        }
+    }
+}
