@@ -88,6 +88,8 @@ namespace RoR2
             commandoSurvivor.bodyPrefab = commando;
             commandoSurvivor.displayNameToken = "COMMANDO_BODY_NAME";
             SurvivorCatalog.Add(commandoSurvivor);
+            Language.strings["COMMANDO_BODY_NAME"] = "Commando";
+            Language.strings["LEMURIAN_BODY_NAME"] = "Lemurian";
 
             legacy["Prefabs/NetworkedObjects/SurvivorPod"] = Asset("SurvivorPod", typeof(NetworkIdentity));
             legacy["Prefabs/Crosshair/StandardCrosshair"] = Asset("StandardCrosshair");
