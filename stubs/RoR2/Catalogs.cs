@@ -77,7 +77,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         private static readonly List<GameObject> bodyPrefabs = new List<GameObject>();
-        static BodyCatalog() { GameContent.Build(); }
         internal static void Add(GameObject prefab)
         {
             CharacterBody body = prefab.GetComponent<CharacterBody>();
@@ -105,7 +104,6 @@ namespace RoR2
             public static bool operator !=(MasterIndex a, MasterIndex b) => a.i != b.i;
         }
         private static readonly List<GameObject> masterPrefabs = new List<GameObject>();
-        static MasterCatalog() { GameContent.Build(); }
         internal static void Add(GameObject prefab) => masterPrefabs.Add(prefab);
         public static MasterIndex FindMasterIndex(GameObject masterPrefab) => new MasterIndex(masterPrefabs.IndexOf(masterPrefab));
         public static MasterIndex FindMasterIndex(string masterName) => new MasterIndex(masterPrefabs.FindIndex(p => p.name == masterName));
@@ -117,7 +115,6 @@ namespace RoR2
     public static class SurvivorCatalog
     {
         private static readonly List<SurvivorDef> survivorDefs = new List<SurvivorDef>();
-        static SurvivorCatalog() { GameContent.Build(); }
         public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
         public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex) => (int)survivorIndex >= 0 && (int)survivorIndex < survivorDefs.Count ? survivorDefs[(int)survivorIndex] : null;
         internal static void Add(SurvivorDef def) { def.survivorIndex = (SurvivorIndex)survivorDefs.Count; survivorDefs.Add(def); }
@@ -131,7 +128,6 @@ namespace RoR2
     public static class BuffCatalog
     {
         private static readonly List<BuffDef> buffDefs = new List<BuffDef>();
-        static BuffCatalog() { GameContent.Build(); }
         internal static void Add(BuffDef def) { def.buffIndex = (BuffIndex)buffDefs.Count; buffDefs.Add(def); }
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => (int)buffIndex >= 0 && (int)buffIndex < buffDefs.Count ? buffDefs[(int)buffIndex] : null;
     }
@@ -139,7 +135,6 @@ namespace RoR2
     public static class ItemCatalog
     {
         private static readonly List<ItemDef> itemDefs = new List<ItemDef>();
-        static ItemCatalog() { GameContent.Build(); }
         internal static void Add(ItemDef def) { def.itemIndex = (ItemIndex)itemDefs.Count; itemDefs.Add(def); }
         public static ItemIndex FindItemIndex(string itemName) { ItemDef d = itemDefs.Find(i => i.name == itemName); return d ? d.itemIndex : ItemIndex.None; }
     }
@@ -147,7 +142,6 @@ namespace RoR2
     public static class EffectCatalog
     {
         private static readonly List<EffectDef> effectDefs = new List<EffectDef>();
-        static EffectCatalog() { GameContent.Build(); }
         internal static void Add(EffectDef def) { def.index = (EffectIndex)effectDefs.Count; effectDefs.Add(def); }
     }
 
@@ -172,7 +166,6 @@ namespace RoR2
     public static class SceneCatalog
     {
         private static readonly List<SceneDef> sceneDefs = new List<SceneDef>();
-        static SceneCatalog() { GameContent.Build(); }
         public static SceneDef mostRecentSceneDef { get; internal set; }
         internal static void Add(SceneDef def) => sceneDefs.Add(def);
         public static SceneDef GetSceneDefFromSceneName(string sceneName) => sceneDefs.Find(d => d.cachedName == sceneName);
@@ -183,7 +176,6 @@ namespace RoR2
     {
         internal static void Assign(ContentPack[] packs)
         {
-            GameContent.Build();
             foreach (ContentPack pack in packs)
             {
                 foreach (GameObject p in pack.bodyPrefabs) BodyCatalog.Add(p);

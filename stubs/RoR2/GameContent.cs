@@ -32,19 +32,13 @@ namespace RoR2
     internal static class GameContent
     {
         private static readonly Dictionary<string, UnityEngine.Object> legacy = new Dictionary<string, UnityEngine.Object>();
-        private static bool built;
+
+        internal static UnityEngine.Object LoadLegacy(string path) => legacy.TryGetValue(path, out UnityEngine.Object o) ? o : null;
 
         // the game's content is there before any mod loads
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Load() => Build();
-
-        internal static UnityEngine.Object LoadLegacy(string path) { Build(); return legacy.TryGetValue(path, out UnityEngine.Object o) ? o : null; }
-
         internal static void Build()
         {
-            if (built) return;
-            built = true;
-
             Shader standard = Shader.Find("Hopoo Games/Deferred/Standard");
             Addressables.Register("RoR2/Base/Shaders/HGStandard.shader", standard);
             Material ghost = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "matGhostEffect" };
