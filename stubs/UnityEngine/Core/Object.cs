@@ -166,14 +166,13 @@ namespace UnityEngine
 
         internal static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
-            for (Type t = from.GetType(); t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
+            for (Type t = from.GetType(); t != null && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
             {
                 bool all = t.Assembly == standIn;
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
                     if (!all && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
-                    if (t == typeof(Component) || t == typeof(GameObject)) continue;
                     f.SetValue(to, CloneValue(f.GetValue(from), map));
                 }
             }
