@@ -158,7 +158,8 @@ namespace RoR2
         public void TakeDamage(DamageInfo damageInfo) => TakeDamageProcess(damageInfo);
         public void TakeDamageProcess(DamageInfo damageInfo) => On.RoR2.HealthComponent.Call_TakeDamageProcess((self, info) => self.TakeDamageBody(info), this, damageInfo);
 
-        // The damage step under the hooks: crit doubles, armor reduces, barrier absorbs first, then health.
+        // The damage step under the hooks: crit doubles, armor reduces, barrier absorbs first, then health;
+        // then the hit's force and slow.
         private void TakeDamageBody(DamageInfo damageInfo)
         {
             if (!alive || godMode || damageInfo.rejected) return;
@@ -168,6 +169,18 @@ namespace RoR2
             float toBarrier = Mathf.Min(barrier, damage);
             barrier -= toBarrier;
             health -= damage - toBarrier;
+            // the hit's force moves the victim: its motor gains force / mass as velocity (off the ground when
+            // lifted), else a non-kinematic rigidbody takes it as an impulse
+            CharacterMotor motor = GetComponent<CharacterMotor>();
+            Rigidbody rigidbody = GetComponent<Rigidbody>();
+            if (motor)
+            {
+                motor.velocity += damageInfo.force / motor.mass;
+                if (damageInfo.force.y > 0f) motor.isGrounded = false;
+            }
+            else if (rigidbody && !rigidbody.isKinematic) rigidbody.AddForce(damageInfo.force, ForceMode.Impulse);
+            // SlowOnHit slows the victim for two seconds
+            if ((damageInfo.damageType.damageType & DamageType.SlowOnHit) != 0 && body) body.AddTimedBuff(RoR2Content.Buffs.Slow60, 2f);
             if (health <= 0f) Die(new DamageReport(damageInfo, this, damage));
         }
 

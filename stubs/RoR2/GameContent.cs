@@ -26,6 +26,7 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef Slow50;
+            public static BuffDef Slow60;
         }
     }
 
@@ -48,6 +49,7 @@ namespace RoR2
                 Addressables.Register(key, CloudMaterial(key));
 
             RoR2Content.Buffs.Slow50 = Buff("bdSlow50", null, true);
+            RoR2Content.Buffs.Slow60 = Buff("bdSlow60", null, true);
             Buff("bdDeathMark", "RoR2/Base/DeathMark/bdDeathMark.asset", true);
             Buff("bdMercExpose", "RoR2/Base/Merc/bdMercExpose.asset", true);
             Buff("bdEliteIce", "RoR2/Base/EliteIce/bdEliteIce.asset", false);

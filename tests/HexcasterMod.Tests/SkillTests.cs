@@ -43,8 +43,15 @@ namespace HexcasterMod.Tests
             Assert.True(Hexed("1"));
 
             Program.Player().AddTimedBuff(HexcasterBuffs.patronBuff, 10);
-            Player.Do("wait 1", "press Primary 2");
+            Player.Do("wait 1", $"spawn CommandoBody 0 0 {Program.Player().transform.position.z + 2f}");
+            // one sturdy enough to live through the slam, which hurls him away
+            CharacterBody sturdy = Program.Monster("2");
+            sturdy.baseMaxHealth = 1000f;
+            sturdy.RecalculateStats();
+            float distance = sturdy.transform.position.z;
+            Player.Do("press Primary 2");
             Assert.Equal("slam", Hexbreaker.lastThirdHit);
+            Assert.True(sturdy.transform.position.z > distance + 30f);
         }
 
         [Fact]
@@ -122,6 +129,7 @@ namespace HexcasterMod.Tests
 
             Player.Do("attack 1 5");
             Assert.True(Hexed("1"));
+            Assert.True(Program.Monster("1").HasBuff(RoR2Content.Buffs.Slow60));
             // hexed first, so the retaliation takes the hex bonus too
             Assert.Equal(110f - player.damage * HexcasterStaticValues.agathysRetaliateCoefficient * (1f + HexcasterStaticValues.hexDamageBonus), Program.Monster("1").healthComponent.health, 1);
 
