@@ -106,12 +106,16 @@ namespace RoR2
             user.master = master;
         }
 
-        // the next stage's scene loads; its Stage spawns the players and the teleporter is there
+        // the next stage's scene loads with its ground, a world collider whose top is y = 0; its Stage
+        // spawns the players and the teleporter is there
         public void AdvanceStage(string sceneName)
         {
             if (SceneCatalog.mostRecentSceneDef) stageClearCount++;
             SceneCatalog.mostRecentSceneDef = SceneCatalog.GetSceneDefFromSceneName(sceneName);
             SceneManager.LoadScene(sceneName);
+            BoxCollider ground = new GameObject("Ground") { layer = LayerIndex.world.intVal }.AddComponent<BoxCollider>();
+            ground.center = new Vector3(0f, -5f, 0f);
+            ground.size = new Vector3(10000f, 10f, 10000f);
             new GameObject("Stage").AddComponent<Stage>().sceneDef = SceneCatalog.mostRecentSceneDef;
             new GameObject("Teleporter").AddComponent<TeleporterInteraction>();
         }

@@ -57,10 +57,15 @@ namespace HexcasterMod.Tests
         [Fact]
         public void EldritchBlastHexesThenHomesOnTheHexedAndThePatronBoltBurstsWider()
         {
-            Player.Do("pick Secondary HexcasterEldritchBlast", "run", "spawn CommandoBody 6 0 30", "spawn CommandoBody 12 0 30", "aim 6 1 30", "press Secondary", "wait 1");
+            Player.Do("pick Secondary HexcasterEldritchBlast", "run", "spawn CommandoBody 6 0 30", "spawn CommandoBody 12 0 30", "aim 6 1 30");
+            Program.Player().baseCrit = 0f;
+            Program.Player().RecalculateStats();
+            Player.Do("press Secondary", "wait 1");
             Assert.True(Hexed("1"));
             Assert.False(Hexed("2"));
+            // a direct hit deals the full 320%
             float health = Program.Monster("1").healthComponent.health;
+            Assert.Equal(110f - Program.Player().damage * HexcasterStaticValues.eldritchBlastDamageCoefficient, health, 2);
             // aimed 11 degrees wide of the hexed one, the bolt turns onto it
             Player.Do("aim 0 1 30", "press Secondary", "wait 1");
             Assert.True(Program.Monster("1").healthComponent.health < health);
@@ -158,10 +163,12 @@ namespace HexcasterMod.Tests
             Player.Do("press Primary 0.6");
             Assert.True(Program.Player().healthComponent.health > health);
 
-            Player.Do("run", "spawn CommandoBody 0 0 5", "override Special HexcasterHungerOfHadar", "press Special 0.6", "wait 1");
+            // the zone opens on the ground where he aims, not at his feet
+            Player.Do("run", "spawn CommandoBody 0 0 14", "spawn CommandoBody 0 0 -6", "override Special HexcasterHungerOfHadar", "aim 0 0 14", "press Special 0.6", "wait 1");
             Assert.True(Hexed("1"));
             Assert.True(Program.Monster("1").HasBuff(RoR2Content.Buffs.Slow50));
             Assert.True(Program.Monster("1").healthComponent.health < 110f);
+            Assert.Equal(110f, Program.Monster("2").healthComponent.health);
         }
     }
 }

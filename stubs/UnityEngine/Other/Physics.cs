@@ -165,7 +165,8 @@ namespace UnityEngine
             return hits.Length > 0;
         }
 
-        // Every collider whose bounds, grown by the radius, the ray enters within maxDistance, nearest first.
+        // Every collider whose bounds, grown by the radius, the ray enters within maxDistance, nearest first;
+        // the hit point is where the sphere there touches the collider's bounds.
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var hits = new List<RaycastHit>();
@@ -190,7 +191,8 @@ namespace UnityEngine
                 if (missed || axis < 0) continue;
                 Vector3 normal = Vector3.zero;
                 normal[axis] = ray.direction[axis] > 0f ? -1f : 1f;
-                hits.Add(new RaycastHit { point = ray.GetPoint(enter), normal = normal, distance = enter, collider = c });
+                Bounds touched = c.bounds;
+                hits.Add(new RaycastHit { point = Vector3.Max(touched.min, Vector3.Min(ray.GetPoint(enter), touched.max)), normal = normal, distance = enter, collider = c });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits.ToArray();
