@@ -42,6 +42,8 @@ namespace HexcasterMod.Survivors.Hexcaster
             step.requireSkillReady = true;
             step.maxUserHealthFraction = 0.5f;
             step.shouldSprint = true;
+            // Misty Step dashes along the aim, so this driver aims where it moves, away from the enemy
+            step.aimType = AISkillDriver.AimType.MoveDirection;
 
             // Eldritch Blast while keeping distance
             AISkillDriver blast = AddDriver("UseSecondary", SkillSlot.Secondary, 8f, 60f, AISkillDriver.MovementType.StrafeMovetarget);

@@ -25,7 +25,7 @@ namespace HexcasterMod.Tests
         [Fact]
         public void HexedHitsAndKillsFillFavorWhichDrains()
         {
-            Player.Do("run", "spawn CommandoBody 0 0 8", "aim 0 1 8", "press Secondary 0.1", "wait 1");
+            Player.Do("run", "spawn CommandoBody 0 0 30", "aim 0 1 30", "press Secondary 0.1", "wait 1");
             Assert.True(Program.Monster("1").HasBuff(HexcasterBuffs.hexDebuff));
             Assert.Equal(0, Favor);
             Player.Do("press Secondary 0.1", "wait 1");

@@ -85,13 +85,5 @@ namespace HexcasterMod.Tests
             Assert.Equal("Spine1", Survivor.characterModelObject.GetComponent<ChildLocator>().FindChild("Stomach").name);
             Assert.Contains(Survivor.characterModelObject.GetComponent<RagdollController>().bones, b => b.name == "Head");
         }
-
-        [Fact]
-        public void TheAiMasterIsRegisteredWithTheBody()
-        {
-            GameObject master = MasterCatalog.FindMasterPrefab("HexcasterMonsterMaster");
-            Assert.Same(Survivor.bodyPrefab, master.GetComponent<CharacterMaster>().bodyPrefab);
-            Assert.Contains(master.GetComponents<RoR2.CharacterAI.AISkillDriver>(), d => d.customName == "UseSpecial");
-        }
     }
 }

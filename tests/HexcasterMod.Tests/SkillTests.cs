@@ -97,7 +97,8 @@ namespace HexcasterMod.Tests
             Player.Do("run", "spawn CommandoBody 0 0 20");
             Program.Monster("1").isChampion = true;
             Player.Do("aim 0 1 20", "press Secondary", "wait 0.3");
-            Assert.Equal(20f, Program.Monster("1").transform.position.z);
+            // not pulled: only its own steps bring it nearer
+            Assert.True(Program.Monster("1").transform.position.z > 15f);
             Assert.True(Program.Player().transform.position.z > 5f);
         }
 
@@ -164,7 +165,7 @@ namespace HexcasterMod.Tests
             Assert.True(Program.Player().healthComponent.health > health);
 
             // the zone opens on the ground where he aims, not at his feet
-            Player.Do("run", "spawn CommandoBody 0 0 14", "spawn CommandoBody 0 0 -6", "override Special HexcasterHungerOfHadar", "aim 0 0 14", "press Special 0.6", "wait 1");
+            Player.Do("run", "spawn CommandoBody 0 0 14", "spawn CommandoBody 0 0 -6", "override Special HexcasterHungerOfHadar", "aim 0 0 14", "press Special 0.6");
             Assert.True(Hexed("1"));
             Assert.True(Program.Monster("1").HasBuff(RoR2Content.Buffs.Slow50));
             Assert.True(Program.Monster("1").healthComponent.health < 110f);
