@@ -60,6 +60,8 @@ namespace HexcasterMod.Tests
             BepInEx.Logging.ManualLogSource.Logged += (level, line) => { lock (log) log.AppendLine(line); };
             Program.Load(Root);
             Log = log.ToString();
+            // no chance crits: the tests count his damage and the kills it makes
+            HexcasterMod.Survivors.Hexcaster.HexcasterSurvivor.instance.bodyPrefab.GetComponent<RoR2.CharacterBody>().baseCrit = 0f;
         }
     }
 

@@ -57,10 +57,7 @@ namespace HexcasterMod.Tests
         [Fact]
         public void EldritchBlastHexesThenHomesOnTheHexedAndThePatronBoltBurstsWider()
         {
-            Player.Do("pick Secondary HexcasterEldritchBlast", "run", "spawn CommandoBody 6 0 30", "spawn CommandoBody 12 0 30", "aim 6 1 30");
-            Program.Player().baseCrit = 0f;
-            Program.Player().RecalculateStats();
-            Player.Do("press Secondary", "wait 1");
+            Player.Do("pick Secondary HexcasterEldritchBlast", "run", "spawn CommandoBody 6 0 30", "spawn CommandoBody 12 0 30", "aim 6 1 30", "press Secondary", "wait 1");
             Assert.True(Hexed("1"));
             Assert.False(Hexed("2"));
             // a direct hit deals the full 320%
