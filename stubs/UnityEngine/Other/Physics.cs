@@ -172,7 +172,7 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (Collider c in Live(layerMask, queryTriggerInteraction))
             {
-                Bounds b = c.bounds;
+                Bounds touched = c.bounds, b = touched;
                 b.extents += Vector3.one * radius;
                 float enter = 0f, exit = maxDistance;
                 int axis = -1;
@@ -191,7 +191,6 @@ namespace UnityEngine
                 if (missed || axis < 0) continue;
                 Vector3 normal = Vector3.zero;
                 normal[axis] = ray.direction[axis] > 0f ? -1f : 1f;
-                Bounds touched = c.bounds;
                 hits.Add(new RaycastHit { point = Vector3.Max(touched.min, Vector3.Min(ray.GetPoint(enter), touched.max)), normal = normal, distance = enter, collider = c });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
