@@ -79,6 +79,8 @@ namespace RoR2
             legacy["Prefabs/CharacterBodies/CommandoBody"] = commando;
             legacy["Prefabs/CharacterMasters/CommandoMonsterMaster"] = Master("CommandoMonsterMaster", commando);
             Master("LemurianMaster", lemurian);
+            Master("BrotherMaster", Body("BrotherBody", "BROTHER_BODY_NAME", 1000f, 16f, null));
+            Master("BrotherHurtMaster", Body("BrotherHurtBody", "BROTHERHURT_BODY_NAME", 1400f, 16f, null));
             SurvivorDef commandoSurvivor = ScriptableObject.CreateInstance<SurvivorDef>();
             commandoSurvivor.name = commandoSurvivor.cachedName = "Commando";
             commandoSurvivor.bodyPrefab = commando;
@@ -86,6 +88,7 @@ namespace RoR2
             SurvivorCatalog.Add(commandoSurvivor);
             Language.strings["COMMANDO_BODY_NAME"] = "Commando";
             Language.strings["LEMURIAN_BODY_NAME"] = "Lemurian";
+            Language.strings["BROTHER_BODY_NAME"] = Language.strings["BROTHERHURT_BODY_NAME"] = "Mithrix";
 
             legacy["Prefabs/NetworkedObjects/SurvivorPod"] = Asset("SurvivorPod", typeof(NetworkIdentity));
             legacy["Prefabs/Crosshair/StandardCrosshair"] = Asset("StandardCrosshair");
@@ -107,6 +110,14 @@ namespace RoR2
             }) Addressables.Register("RoR2/Base/" + key + ".prefab", Effect(key));
             foreach (string key in new[] { "VoidSurvivor/VoidSurvivorMegaBlasterExplosionSmall", "VoidSurvivor/VoidSurvivorMegaBlasterExplosion", "VoidSurvivor/VoidBlinkMuzzleflash", "VoidSurvivor/VoidSurvivorBeamTracer" })
                 Addressables.Register("RoR2/DLC1/" + key + ".prefab", Effect(key));
+
+            // the shop portal: what the lobby intro strips (network identity, collider, effect) and what it keeps (the ring, the particles)
+            GameObject shopPortal = Asset("PortalShop", typeof(NetworkIdentity), typeof(SphereCollider), typeof(EffectComponent));
+            GameObject ring = Child(shopPortal.transform, "Ring", new Vector3(0f, 2f, 0f), typeof(MeshFilter), typeof(MeshRenderer));
+            ring.GetComponent<MeshFilter>().sharedMesh = Ring(2f, 1.6f);
+            ring.GetComponent<MeshRenderer>().sharedMaterial = CloudMaterial("matPortalShopRing");
+            Particles(shopPortal.transform, "PortalShop");
+            Addressables.Register("RoR2/Base/PortalShop/PortalShop.prefab", shopPortal);
 
             GameObject needleGhost = Asset("LunarNeedleGhost", typeof(ProjectileGhostController));
             Particles(needleGhost.transform, "LunarNeedleGhost");
@@ -139,6 +150,28 @@ namespace RoR2
         {
             string name = key.Substring(key.LastIndexOf('/') + 1).Replace(".mat", "");
             return new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = name };
+        }
+
+        // a flat upright ring about its centre, facing along Z
+        private static Mesh Ring(float outer, float inner)
+        {
+            const int segments = 16;
+            var mesh = new Mesh { name = "meshRing" };
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int i = 0; i < segments; i++)
+            {
+                float angle = i * Mathf.PI * 2f / segments;
+                Vector3 direction = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
+                vertices.Add(direction * outer);
+                vertices.Add(direction * inner);
+                int a = i * 2, b = (i + 1) % segments * 2;
+                triangles.AddRange(new[] { a, b, a + 1, a + 1, b, b + 1 });
+            }
+            mesh.SetVertices(vertices);
+            mesh.SetTriangles(triangles, 0);
+            mesh.RecalculateBounds();
+            return mesh;
         }
 
         private static BuffDef Buff(string name, string address, bool isDebuff)

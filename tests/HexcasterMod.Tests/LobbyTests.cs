@@ -1,4 +1,5 @@
 using HexcasterMod.Survivors.Hexcaster.Components;
+using UnityEngine;
 using Xunit;
 
 namespace HexcasterMod.Tests
@@ -19,6 +20,11 @@ namespace HexcasterMod.Tests
             Assert.NotNull(intro);
             // still hidden after the frame that built the portal (a failed build reveals him at once)
             Assert.True(intro.HiddenNow);
+            // the default setting's intro wears the game's shop portal, stripped to its visuals
+            Transform shop = GameObject.Find("HexPortal").transform.Find("GamePortalHolder/GamePortal");
+            Assert.NotNull(shop.Find("Ring").GetComponent<MeshRenderer>());
+            Assert.Null(shop.GetComponent<Collider>());
+            Assert.Null(shop.GetComponent<RoR2.EffectComponent>());
 
             Player.Do("wait 2");
             Assert.True(intro.Age > 1.2f);

@@ -47,12 +47,8 @@ namespace HexcasterMod.Tests
                 AssertSaid("leave", 5, Said("wait 30"));
 
                 AssertSaid("moon", 4, Said("stage moon2"));
-                Player.Do("spawn LemurianBody 0 0 30", "spawn LemurianBody 5 0 30");
-                Program.Monster("1").name = "BrotherBody";
-                Assert.Equal(new[] { "mithrix_02" }, Said("wait 1.1"));
-                Program.Monster("2").name = "BrotherHurtBody";
-                Program.Monster("1").name = "Lemurian";
-                AssertSaid("mithrix_beaten", 2, Said("kill 2", "wait 1.1"));
+                Assert.Equal(new[] { "mithrix_02" }, Said("spawn BrotherBody 0 0 30", "wait 1.1"));
+                AssertSaid("mithrix_beaten", 2, Said("kill 1", "spawn BrotherHurtBody 5 0 30", "kill 2", "wait 1.1"));
             }
             finally { HexcasterStaticValues.whisperMinGap = gap; }
         }
