@@ -28,9 +28,16 @@ namespace RoR2
         [NonSerialized] public readonly List<ItemIndex> enabledItemDisplays = new List<ItemIndex>();
         private readonly Dictionary<ItemIndex, List<GameObject>> itemDisplayObjects = new Dictionary<ItemIndex, List<GameObject>>();
 
-        // the displays of the items the body holds, placed by the rule set on the named children
+        // each renderer draws with its default material, given again when the infos are marked dirty;
+        // then the displays of the items the body holds, placed by the rule set on the named children
         private void Update()
         {
+            if (materialsDirty)
+            {
+                materialsDirty = false;
+                foreach (RendererInfo info in baseRendererInfos)
+                    if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
+            }
             Inventory inventory = body ? body.inventory : null;
             if (!inventory || !itemDisplayRuleSet) return;
             foreach (ItemDisplayRuleSet.KeyAssetRuleGroup group in itemDisplayRuleSet.keyAssetRuleGroups)
@@ -137,6 +144,36 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
+
+        // the model wears the loadout's skin when it starts; the stand-in's loadout chooses none, so the first
+        private void Start()
+        {
+            if (skins.Length == 0) return;
+            SkinDef skin = skins[0];
+            CharacterModel.RendererInfo[] infos = (CharacterModel.RendererInfo[])skin.rendererInfos.Clone();
+            for (int i = 0; i < infos.Length; i++) infos[i].renderer = Part(skin, infos[i].renderer)?.GetComponent<Renderer>();
+            CharacterModel model = GetComponent<CharacterModel>();
+            model.baseRendererInfos = infos;
+            model.materialsDirty = true;
+            foreach (SkinDef.GameObjectActivation activation in skin.gameObjectActivations)
+                Part(skin, activation.gameObject)?.gameObject.SetActive(activation.shouldActivate);
+            foreach (SkinDef.MeshReplacement replacement in skin.meshReplacements)
+            {
+                Renderer renderer = Part(skin, replacement.renderer)?.GetComponent<Renderer>();
+                if (renderer is SkinnedMeshRenderer skinned) skinned.sharedMesh = replacement.mesh;
+                else if (renderer && renderer.GetComponent<MeshFilter>()) renderer.GetComponent<MeshFilter>().sharedMesh = replacement.mesh;
+            }
+        }
+
+        // the skin names parts of its root object; this model holds the same part at the same path
+        private Transform Part(SkinDef skin, UnityEngine.Object part)
+        {
+            if (!part) return null;
+            Transform root = skin.rootObject ? skin.rootObject.transform : transform;
+            string path = null;
+            for (Transform t = Cloner.TransformOf(part); t && t != root; t = t.parent) path = path == null ? t.name : t.name + "/" + path;
+            return path == null ? transform : transform.Find(path);
+        }
     }
 
     public class AimAnimator : MonoBehaviour

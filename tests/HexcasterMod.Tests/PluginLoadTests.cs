@@ -60,6 +60,11 @@ namespace HexcasterMod.Tests
             Assert.NotNull(skin.icon);
             Renderer body = locator.FindChild("Model").GetComponent<Renderer>();
             Assert.Equal("matHexcasterBody", skin.rendererInfos.Single(r => r.renderer == body).defaultMaterial.name);
+
+            // in a run his body wears that skin
+            Player.Do("run", "wait 0.1");
+            ChildLocator worn = Program.Player().modelLocator.modelTransform.GetComponent<ChildLocator>();
+            Assert.Same(skin.rendererInfos.Single(r => r.renderer == body).defaultMaterial, worn.FindChild("Model").GetComponent<Renderer>().sharedMaterial);
         }
 
         [Fact]
