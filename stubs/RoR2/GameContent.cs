@@ -114,7 +114,8 @@ namespace RoR2
             // the shop portal: what the lobby intro strips (network identity, collider, effect) and what it keeps (the ring, the particles)
             GameObject shopPortal = Asset("PortalShop", typeof(NetworkIdentity), typeof(SphereCollider), typeof(EffectComponent));
             GameObject ring = Child(shopPortal.transform, "Ring", new Vector3(0f, 2f, 0f), typeof(MeshFilter), typeof(MeshRenderer));
-            ring.GetComponent<MeshFilter>().sharedMesh = Ring(2f, 1.6f);
+            // blank art: a ring 4 m across, upright and facing along Z
+            ring.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "meshRing", bounds = new Bounds(Vector3.zero, new Vector3(4f, 4f, 0f)) };
             ring.GetComponent<MeshRenderer>().sharedMaterial = CloudMaterial("matPortalShopRing");
             Particles(shopPortal.transform, "PortalShop");
             Addressables.Register("RoR2/Base/PortalShop/PortalShop.prefab", shopPortal);
@@ -150,28 +151,6 @@ namespace RoR2
         {
             string name = key.Substring(key.LastIndexOf('/') + 1).Replace(".mat", "");
             return new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = name };
-        }
-
-        // a flat upright ring about its centre, facing along Z
-        private static Mesh Ring(float outer, float inner)
-        {
-            const int segments = 16;
-            var mesh = new Mesh { name = "meshRing" };
-            var vertices = new List<Vector3>();
-            var triangles = new List<int>();
-            for (int i = 0; i < segments; i++)
-            {
-                float angle = i * Mathf.PI * 2f / segments;
-                Vector3 direction = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
-                vertices.Add(direction * outer);
-                vertices.Add(direction * inner);
-                int a = i * 2, b = (i + 1) % segments * 2;
-                triangles.AddRange(new[] { a, b, a + 1, a + 1, b, b + 1 });
-            }
-            mesh.SetVertices(vertices);
-            mesh.SetTriangles(triangles, 0);
-            mesh.RecalculateBounds();
-            return mesh;
         }
 
         private static BuffDef Buff(string name, string address, bool isDebuff)

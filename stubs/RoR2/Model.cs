@@ -158,11 +158,7 @@ namespace RoR2
             foreach (SkinDef.GameObjectActivation activation in skin.gameObjectActivations)
                 Part(skin, activation.gameObject)?.gameObject.SetActive(activation.shouldActivate);
             foreach (SkinDef.MeshReplacement replacement in skin.meshReplacements)
-            {
-                Renderer renderer = Part(skin, replacement.renderer)?.GetComponent<Renderer>();
-                if (renderer is SkinnedMeshRenderer skinned) skinned.sharedMesh = replacement.mesh;
-                else if (renderer && renderer.GetComponent<MeshFilter>()) renderer.GetComponent<MeshFilter>().sharedMesh = replacement.mesh;
-            }
+                if (Part(skin, replacement.renderer)?.GetComponent<SkinnedMeshRenderer>() is SkinnedMeshRenderer skinned) skinned.sharedMesh = replacement.mesh;
         }
 
         // the skin names parts of its root object; this model holds the same part at the same path
