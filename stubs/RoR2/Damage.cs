@@ -100,7 +100,6 @@ namespace RoR2
         internal static List<HurtBox> Live() => new List<HurtBox>(FindObjectsOfType<HurtBox>()).FindAll(h =>
             h.healthComponent && h.healthComponent.alive && (!h.hurtBoxGroup || h.hurtBoxGroup.hurtBoxesDeactivatorCounter <= 0));
         internal Bounds Box { get { Collider c = GetComponent<Collider>(); return c ? c.bounds : new Bounds(transform.position, Vector3.zero); } }
-        internal Vector3 ClosestPoint(Vector3 point) { Bounds b = Box; return Vector3.Max(b.min, Vector3.Min(point, b.max)); }
     }
 
     public class HurtBoxGroup : MonoBehaviour
@@ -172,7 +171,7 @@ namespace RoR2
             var hits = new List<HitPoint>();
             foreach (HurtBox hurtBox in HurtBox.Live())
             {
-                Vector3 point = hurtBox.ClosestPoint(position);
+                Vector3 point = hurtBox.Box.ClosestPoint(position);
                 float distanceSqr = (point - position).sqrMagnitude;
                 bool self = attacker && hurtBox.healthComponent.gameObject == attacker;
                 if (distanceSqr > radius * radius || (self ? attackerFiltering != AttackerFiltering.AlwaysHitSelf : hurtBox.teamIndex == teamIndex)) continue;

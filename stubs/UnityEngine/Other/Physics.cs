@@ -191,7 +191,7 @@ namespace UnityEngine
                 if (missed || axis < 0) continue;
                 Vector3 normal = Vector3.zero;
                 normal[axis] = ray.direction[axis] > 0f ? -1f : 1f;
-                hits.Add(new RaycastHit { point = Vector3.Max(touched.min, Vector3.Min(ray.GetPoint(enter), touched.max)), normal = normal, distance = enter, collider = c });
+                hits.Add(new RaycastHit { point = touched.ClosestPoint(ray.GetPoint(enter)), normal = normal, distance = enter, collider = c });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits.ToArray();
@@ -201,10 +201,7 @@ namespace UnityEngine
         {
             var found = new List<Collider>();
             foreach (Collider c in Live(layerMask, queryTriggerInteraction))
-            {
-                Bounds b = c.bounds;
-                if ((Vector3.Max(b.min, Vector3.Min(position, b.max)) - position).sqrMagnitude <= radius * radius) found.Add(c);
-            }
+                if ((c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) found.Add(c);
             return found.ToArray();
         }
 
