@@ -43,7 +43,7 @@ namespace RoR2.CharacterAI
             });
             if (!driver) return;
 
-            Vector3 flat = new Vector3(toTarget.x, 0f, toTarget.z).normalized;
+            Vector3 flatToTarget = new Vector3(toTarget.x, 0f, toTarget.z), flat = flatToTarget.normalized;
             Vector3 move = driver.movementType == AISkillDriver.MovementType.ChaseMoveTarget ? flat
                 : driver.movementType == AISkillDriver.MovementType.FleeMoveTarget ? -flat
                 : driver.movementType == AISkillDriver.MovementType.StrafeMovetarget ? Vector3.Cross(Vector3.up, flat) : Vector3.zero;
@@ -51,7 +51,10 @@ namespace RoR2.CharacterAI
             else if (driver.aimType == AISkillDriver.AimType.AtCurrentEnemy || driver.aimType == AISkillDriver.AimType.AtMoveTarget)
                 inputs.aimDirection = (target.corePosition - inputs.aimOrigin).normalized;
             body.characterDirection.forward = inputs.aimDirection;
-            body.characterMotor.rootMotion += move * body.moveSpeed * Time.fixedDeltaTime;
+            // a chaser steps no farther than its target, so it stops on it
+            float step = body.moveSpeed * Time.fixedDeltaTime;
+            if (driver.movementType == AISkillDriver.MovementType.ChaseMoveTarget) step = Mathf.Min(step, flatToTarget.magnitude);
+            body.characterMotor.rootMotion += move * step;
 
             if (driver.skillSlot == SkillSlot.Primary) inputs.skill1.down = true;
             else if (driver.skillSlot == SkillSlot.Secondary) inputs.skill2.down = true;

@@ -5,8 +5,9 @@ using UnityEngine;
 
 namespace RoR2.Projectile
 {
-    // Watches the path the projectile moved along each tick; the first live hurt box of another
-    // team on it is hit by the impact components, then the projectile goes.
+    // Watches the path the projectile moved along each tick, and what its sphere already overlaps where
+    // it was, as its own collider would touch it; the first live hurt box of another team there is hit
+    // by the impact components, then the projectile goes.
     public class ProjectileController : MonoBehaviour
     {
         public GameObject ghostPrefab;
@@ -28,20 +29,25 @@ namespace RoR2.Projectile
             Vector3 path = transform.position - lastPosition;
             Vector3 from = lastPosition;
             lastPosition = transform.position;
+            foreach (Collider overlapped in Physics.OverlapSphere(from, 0.5f, ~0, QueryTriggerInteraction.Collide))
+                if (Hit(overlapped, overlapped.bounds.ClosestPoint(from))) return;
             if (path.sqrMagnitude < 1e-8f) return;
             foreach (RaycastHit hit in Physics.SphereCastAll(new Ray(from, path.normalized), 0.5f, path.magnitude, ~0, QueryTriggerInteraction.Collide))
-            {
-                HurtBox hurtBox = hit.collider.GetComponent<HurtBox>();
-                if (!hurtBox || !hurtBox.healthComponent || !hurtBox.healthComponent.alive || hurtBox.teamIndex == teamIndex
-                    || hurtBox.healthComponent.gameObject == owner) continue;
-                transform.position = hit.point;
-                ProjectileSingleTargetImpact single = GetComponent<ProjectileSingleTargetImpact>();
-                if (single) single.Impact(hurtBox);
-                ProjectileImpactExplosion explosion = GetComponent<ProjectileImpactExplosion>();
-                if (explosion) explosion.Detonate();
-                Destroy(gameObject);
-                return;
-            }
+                if (Hit(hit.collider, hit.point)) return;
+        }
+
+        private bool Hit(Collider collider, Vector3 point)
+        {
+            HurtBox hurtBox = collider.GetComponent<HurtBox>();
+            if (!hurtBox || !hurtBox.healthComponent || !hurtBox.healthComponent.alive || hurtBox.teamIndex == teamIndex
+                || hurtBox.healthComponent.gameObject == owner) return false;
+            transform.position = point;
+            ProjectileSingleTargetImpact single = GetComponent<ProjectileSingleTargetImpact>();
+            if (single) single.Impact(hurtBox);
+            ProjectileImpactExplosion explosion = GetComponent<ProjectileImpactExplosion>();
+            if (explosion) explosion.Detonate();
+            Destroy(gameObject);
+            return true;
         }
     }
 
