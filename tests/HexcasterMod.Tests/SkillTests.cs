@@ -69,7 +69,7 @@ namespace HexcasterMod.Tests
             Assert.Equal(110f, Program.Monster("2").healthComponent.health);
             // one walking at him into the bolt takes the direct hit too
             Player.Do("run", "spawn CommandoBody 0 0 20.4", "aim 0 1 20.4", "press Secondary", "wait 1.5");
-            Assert.Equal(110f - Program.Player().damage * HexcasterStaticValues.eldritchBlastDamageCoefficient, Program.Monster("1").healthComponent.health, 2);
+            Assert.Equal(health, Program.Monster("1").healthComponent.health, 2);
 
             // the Patron's bolt bursts wide enough to reach the one 6m beside where it lands
             Player.Do("run", "spawn CommandoBody 6 0 30", "spawn CommandoBody 12 0 30", "aim 6 1 30");
