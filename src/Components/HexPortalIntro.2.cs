@@ -21,6 +21,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         private static bool materialsLoaded;
 
         private GameObject portal;
+        private Mesh disc;
         private ParticleSystem smoke, rim, stars, sparks;
         private Light glow;
 
@@ -115,7 +116,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         /// The portal is parented to this object, but it is also destroyed when the component is
         /// disabled, so no half-played portal outlives the effect.
         /// </summary>
-        void OnDisable() { if (this.portal) Destroy(this.portal); }
+        void OnDisable() { if (this.portal) Destroy(this.portal); if (this.disc) Destroy(this.disc); }
 
         // ────────────────────────────────────────────────────────── build
 
@@ -179,7 +180,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             voidPiece.transform.SetParent(this.portal.transform, false);
             // The hole and every particle emitter share rx and ry, so the smoke and fire sit on
             // the edge of the black disc.
-            voidPiece.AddComponent<MeshFilter>().sharedMesh = Disc(this.rx, this.ry);
+            voidPiece.AddComponent<MeshFilter>().sharedMesh = this.disc = Disc(this.rx, this.ry);
             MeshRenderer vmr = voidPiece.AddComponent<MeshRenderer>();
             vmr.sharedMaterial = voidMat;
             vmr.shadowCastingMode = ShadowCastingMode.Off;
@@ -553,11 +554,11 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             {
                 float a = i * Mathf.PI * 2f / n;
                 v[i] = new Vector3(Mathf.Cos(a) * rx, Mathf.Sin(a) * ry, 0f);
-                // Each triangle runs centre, next, current. This winding makes the front face
+                // Each triangle runs centre, current, next. This winding makes the front face
                 // point along +Z. The modulo closes the fan back to vertex 0.
                 t[i * 3] = n;
-                t[i * 3 + 1] = (i + 1) % n;
-                t[i * 3 + 2] = i;
+                t[i * 3 + 1] = i;
+                t[i * 3 + 2] = (i + 1) % n;
             }
 
             Mesh m = new Mesh { vertices = v, triangles = t };

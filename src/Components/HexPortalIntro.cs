@@ -57,6 +57,8 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         float height = 2f;
 
         GameObject portal;
+        //  the portal's own disc mesh, destroyed with it
+        Mesh disc;
         ParticleSystem smoke, rim, stars, sparks;
         Light glow;
         /// <summary>
@@ -245,6 +247,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             // The portal is parented beside him rather than under him, so without this it would
             // outlive the component.
             if (portal) { Destroy(portal); }
+            if (disc) { Destroy(disc); }
         }
 
         //  flat black material for the portal's mouth
@@ -322,7 +325,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
 
             GameObject cell = new GameObject("Void");
             cell.transform.SetParent(portal.transform, false);
-            cell.AddComponent<MeshFilter>().sharedMesh = Disc(rx, ry);
+            cell.AddComponent<MeshFilter>().sharedMesh = disc = Disc(rx, ry);
             MeshRenderer mrb = cell.AddComponent<MeshRenderer>();
             mrb.sharedMaterial = voidMat;
             // The hole casts no shadow and takes none, so it stays flat black.
@@ -675,7 +678,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
                 verts[i] = new Vector3(Mathf.Cos(a) * rx, Mathf.Sin(a) * ry, 0f);
                 // The modulo closes the fan, so the last triangle joins the final rim point back
                 // to point 0.
-                tris[i * 3] = n; tris[i * 3 + 1] = (i + 1) % n; tris[i * 3 + 2] = i;
+                tris[i * 3] = n; tris[i * 3 + 1] = i; tris[i * 3 + 2] = (i + 1) % n;
             }
             Mesh m = new Mesh { vertices = verts, triangles = tris };
             m.RecalculateBounds();

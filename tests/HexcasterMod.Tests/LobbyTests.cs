@@ -25,6 +25,12 @@ namespace HexcasterMod.Tests
             Assert.NotNull(shop.Find("Ring").GetComponent<MeshRenderer>());
             Assert.Null(shop.GetComponent<Collider>());
             Assert.Null(shop.GetComponent<RoR2.EffectComponent>());
+            // its black mouth faces the way he steps out, towards the camera in front of him
+            Transform portal = GameObject.Find("HexPortal").transform;
+            Mesh mouth = portal.Find("Void").GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] v = mouth.vertices;
+            int[] t = mouth.triangles;
+            Assert.True(Vector3.Dot(portal.TransformDirection(Vector3.Cross(v[t[1]] - v[t[0]], v[t[2]] - v[t[0]])), portal.forward) > 0f);
 
             Player.Do("wait 2");
             Assert.True(intro.Age > 1.2f);
