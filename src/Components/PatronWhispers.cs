@@ -157,8 +157,8 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         /// the static events are subscribed in OnEnable and removed in OnDisable, so a disabled or
         /// destroyed component stops receiving them
         /// </summary>
-        void OnEnable() { GlobalEventManager.onCharacterDeathServer += OnDeath; TeleporterInteraction.onTeleporterBeginChargingGlobal += OnTeleporter; }
-        void OnDisable() { GlobalEventManager.onCharacterDeathServer -= OnDeath; TeleporterInteraction.onTeleporterBeginChargingGlobal -= OnTeleporter; }
+        void OnEnable() { GlobalEventManager.onCharacterDeathGlobal += OnDeath; TeleporterInteraction.onTeleporterBeginChargingGlobal += OnTeleporter; }
+        void OnDisable() { GlobalEventManager.onCharacterDeathGlobal -= OnDeath; TeleporterInteraction.onTeleporterBeginChargingGlobal -= OnTeleporter; }
 
         bool Speaking()
         {

@@ -83,7 +83,8 @@ namespace RoR2
     {
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport> onCharacterDeathServer;
-        internal static void CharacterDied(DamageReport report) { onCharacterDeathServer?.Invoke(report); onCharacterDeathGlobal?.Invoke(report); }
+        // the server's event is raised on the server alone; the global one on every machine
+        internal static void CharacterDied(DamageReport report) { if (UnityEngine.Networking.NetworkServer.active) onCharacterDeathServer?.Invoke(report); onCharacterDeathGlobal?.Invoke(report); }
     }
 
     public class HurtBox : MonoBehaviour

@@ -4,6 +4,7 @@ using HexcasterMod.Survivors.Hexcaster;
 using HexcasterMod.Survivors.Hexcaster.Components;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 namespace HexcasterMod.Tests
@@ -48,7 +49,10 @@ namespace HexcasterMod.Tests
 
                 AssertSaid("moon", 4, Said("stage moon2"));
                 Assert.Equal(new[] { "mithrix_02" }, Said("spawn BrotherBody 0 0 30", "wait 1.1"));
-                AssertSaid("mithrix_beaten", 2, Said("kill 1", "spawn BrotherHurtBody 5 0 30", "kill 2", "wait 1.1"));
+                // his end as a client playing him sees it, where the server's death event never comes
+                NetworkServer.active = false;
+                try { AssertSaid("mithrix_beaten", 2, Said("kill 1", "spawn BrotherHurtBody 5 0 30", "kill 2", "wait 1.1")); }
+                finally { NetworkServer.active = true; }
             }
             finally { HexcasterStaticValues.whisperMinGap = gap; }
         }
