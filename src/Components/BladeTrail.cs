@@ -4,7 +4,7 @@
  * than lifetime. Setup waits for the first emitting frame: Init loads a shared recolored material,
  * picks the blade's long axis and creates the unparented renderer object, and if no material is
  * found the component stops for good. OnDisable clears the ribbon and OnDestroy removes the
- * separate object.
+ * separate object and its mesh.
  */
 using System.Collections.Generic;
 using HexcasterMod.Modules;
@@ -212,6 +212,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             // The ribbon object has no parent, so it would outlive the weapon unless destroyed
             // here.
             if (trailObject) Object.Destroy(trailObject);
+            if (mesh) Object.Destroy(mesh);
         }
     }
 }

@@ -106,7 +106,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
                     procCoefficient = 0f,
                     position = target.corePosition,
                     damageType = damageType,
-                    damageColorIndex = DamageColorIndex.CritHeal
+                    damageColorIndex = DamageColorIndex.Fragile
                 });
             }
         }

@@ -438,6 +438,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             var live = Camera.main;
             var go = new GameObject("HexAutoTestCamera");
             RenderTexture target = null;
+            Texture2D tex = null;
             try
             {
                 var cam = go.AddComponent<Camera>();
@@ -455,19 +456,19 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
                 // call, including any renderers LookShots has just hidden.
                 cam.Render();
                 RenderTexture.active = target;
-                var tex = new Texture2D(1280, 720, TextureFormat.RGB24, false);
+                tex = new Texture2D(1280, 720, TextureFormat.RGB24, false);
                 tex.ReadPixels(new Rect(0, 0, 1280, 720), 0, 0);
                 tex.Apply();
                 File.WriteAllBytes(Path.Combine(outDir, name + ".png"), tex.EncodeToPNG());
-                Destroy(tex);
             }
             catch (Exception e) { Log.Warning("[AutoTest] screenshot " + name + " failed: " + e.Message); }
             finally
             {
-                // Clearing the active target and removing the temporary camera happen even when
-                // encoding or writing fails, so later frames render normally.
+                // Clearing the active target and removing the temporary camera and textures happen
+                // even when encoding or writing fails, so later frames render normally.
                 RenderTexture.active = null;
-                if (target) target.Release();
+                if (target) { target.Release(); Destroy(target); }
+                if (tex) Destroy(tex);
                 Destroy(go);
             }
         }

@@ -1,7 +1,7 @@
 /*
  * Shows armour plates on the body's model while the body has the Agathys buff. Start gathers every
  * model child whose name starts with PatronArmor_ and remembers its scale. Update polls the buff
- * ten times a second and, when the state changes, flips shown, sets the shared flag, and on
+ * ten times a second and, when the state changes, flips shown, updates the shared count, and on
  * turning on plays a sound and activates the plates. Every frame a blend value then moves toward 1
  * or 0 and scales the plates from it. Plates are turned off once fully folded.
  */
@@ -23,8 +23,9 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
         private float blend;
         private float checkTimer;
 
-        /// <summary>Set whenever a plate set is shown or hidden.</summary>
-        public static bool AnyShown;
+        /// <summary>How many plate sets are shown, counted whenever one is shown or hidden.</summary>
+        static int shownCount;
+        public static bool AnyShown => shownCount > 0;
 
         public bool Shown => shown;
 
@@ -55,7 +56,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
                           && body.HasBuff(HexcasterBuffs.agathysBuff);
                 if (on != shown) {
                     shown = on;
-                    AnyShown = on;
+                    shownCount += on ? 1 : -1;
                     if (on) {
                         Util.PlaySound("Play_loader_m1_impact", gameObject);
                         for (int i = 0; i < plates.Count; i++)
@@ -80,6 +81,10 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
                 // Plates turn off only after folding reaches zero, so the shrink plays out first.
                 if (!shown && blend <= 0f) plates[i].gameObject.SetActive(false);
             }
+        }
+
+        void OnDestroy() {
+            if (shown) shownCount--;
         }
 
         /// <summary>An ease with a single overshoot, used while the plates unfold.</summary>

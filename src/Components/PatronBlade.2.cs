@@ -150,7 +150,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
                     transform.position = Vector3.SmoothDamp(transform.position, point, ref velocity, returnTime, 32f);
                     // Point down at what it intends to fall on - the target if it has one,
                     // the way it is drifting if it doesn't.
-                    Vector3 fallDir = target ? (target.transform.position - transform.position) : (velocity.sqrMagnitude > 4f ? velocity : Vector3.up);
+                    Vector3 fallDir = target ? (target.transform.position - transform.position) : (velocity.sqrMagnitude > 4f ? velocity : Vector3.down);
                     if (fallDir.sqrMagnitude > 0.01f)
                         transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(fallDir.normalized, Vector3.up), 1f - Mathf.Exp(-8f * Time.deltaTime));
 

@@ -146,7 +146,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
                     transform.position = Vector3.SmoothDamp(transform.position, hover, ref velocity,
                         returnTime, 32f);
                     Vector3 look = target ? target.transform.position - transform.position
-                        : velocity.sqrMagnitude > 4f ? velocity : Vector3.up;
+                        : velocity.sqrMagnitude > 4f ? velocity : Vector3.down;
                     if (look.sqrMagnitude > 0.01f) {
                         transform.rotation = Quaternion.Slerp(transform.rotation,
                             Quaternion.LookRotation(look.normalized, Vector3.up),
