@@ -34,6 +34,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             finally
             {
                 purple = saved;
+                Object.Destroy(rampOverride);
                 rampOverride = null;
             }
         }

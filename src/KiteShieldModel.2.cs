@@ -143,11 +143,11 @@ namespace HexcasterMod.Survivors.Hexcaster
                     int b = start + 1 + (i + 1) % n;
                     if (side == 0)
                     {
-                        tris.Add(start); tris.Add(b); tris.Add(a);
+                        tris.Add(start); tris.Add(a); tris.Add(b);
                     }
                     else
                     {
-                        tris.Add(start); tris.Add(a); tris.Add(b);
+                        tris.Add(start); tris.Add(b); tris.Add(a);
                     }
                 }
             }
@@ -160,8 +160,8 @@ namespace HexcasterMod.Survivors.Hexcaster
                 verts.Add(face(p1, thickness * 0.5f));
                 verts.Add(face(p1, -thickness * 0.5f));
                 verts.Add(face(p0, -thickness * 0.5f));
-                tris.Add(i0); tris.Add(i0 + 1); tris.Add(i0 + 2);
-                tris.Add(i0); tris.Add(i0 + 2); tris.Add(i0 + 3);
+                tris.Add(i0); tris.Add(i0 + 2); tris.Add(i0 + 1);
+                tris.Add(i0); tris.Add(i0 + 3); tris.Add(i0 + 2);
             }
             var mesh = new Mesh { name = "HexbreakerKiteShield" };
             mesh.SetVertices(verts);

@@ -161,8 +161,8 @@ namespace HexcasterMod.Survivors.Hexcaster {
 					var b = c0 + 1 + (i + 1) % n;
 					// The two sides are wound in opposite orders, so each one faces away from the
 					// other.
-					if (side == 0) { tris.Add(c0); tris.Add(b); tris.Add(a); }
-					else { tris.Add(c0); tris.Add(a); tris.Add(b); }
+					if (side == 0) { tris.Add(c0); tris.Add(a); tris.Add(b); }
+					else { tris.Add(c0); tris.Add(b); tris.Add(a); }
 				}
 			}
 			// Each edge gets its own four vertices, shared with nothing else, so
@@ -176,8 +176,8 @@ namespace HexcasterMod.Survivors.Hexcaster {
 				verts.Add(point(b, thickness * 0.5f));
 				verts.Add(point(b, -thickness * 0.5f));
 				verts.Add(point(a, -thickness * 0.5f));
-				tris.Add(v); tris.Add(v + 1); tris.Add(v + 2);
-				tris.Add(v); tris.Add(v + 2); tris.Add(v + 3);
+				tris.Add(v); tris.Add(v + 2); tris.Add(v + 1);
+				tris.Add(v); tris.Add(v + 3); tris.Add(v + 2);
 			}
 
 			var mesh = new Mesh { name = "HexbreakerKiteShield" };

@@ -52,6 +52,15 @@ namespace HexcasterMod.Tests
             Transform[] all = model.GetComponentsInChildren<Transform>(true);
             Assert.NotNull(all.SingleOrDefault(t => t.name == "HexbreakerShieldL"));
             Assert.NotNull(all.SingleOrDefault(t => t.name == "HexbreakerShieldR"));
+            // each shield's slabs face outward: their signed volume is positive
+            foreach (MeshFilter slab in all.Single(t => t.name == "HexbreakerShieldL").GetComponentsInChildren<MeshFilter>(true))
+            {
+                Vector3[] v = slab.sharedMesh.vertices;
+                int[] tri = slab.sharedMesh.triangles;
+                float volume = 0f;
+                for (int i = 0; i < tri.Length; i += 3) volume += Vector3.Dot(v[tri[i]], Vector3.Cross(v[tri[i + 1]], v[tri[i + 2]]));
+                Assert.True(volume > 0f, slab.name);
+            }
             Assert.Equal(13, all.Count(t => t.name.StartsWith("PatronArmor_")));
 
             ChildLocator locator = model.GetComponent<ChildLocator>();
