@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace HexcasterMod.Survivors.Hexcaster.SkillStates
 {
-    // Hexcaster's M1 — one eldritch bolt per tap.
+    // Hexcaster's secondary — one eldritch bolt per tap.
     public class EldritchBlast : BaseSkillState
     {
         public static float baseDuration = 0.35f;
