@@ -65,7 +65,7 @@ namespace HexcasterMod.Survivors.Hexcaster.SkillStates
             // pulls the caster only toward the first.
             bool pulledSelf = false;
 
-            bool brand = characterBody.HasBuff(HexcasterBuffs.patronBuff);
+            bool patron = characterBody.HasBuff(HexcasterBuffs.patronBuff);
             // The patron form widens the bullet radius from 1.2 to 2 and stops it only on world
             // geometry, so it passes through bodies. The normal shot stops at the first thing on
             // the bullet mask.
@@ -84,14 +84,14 @@ namespace HexcasterMod.Survivors.Hexcaster.SkillStates
                 force = 0f,
                 isCrit = RollCrit(),
                 maxDistance = HexcasterStaticValues.graspRange,
-                radius = brand ? 2f : 1.2f,
+                radius = patron ? 2f : 1.2f,
                 smartCollision = true,
                 falloffModel = BulletAttack.FalloffModel.None,
                 tracerEffectPrefab = tracerEffect,
                 hitEffectPrefab = hitEffect,
                 muzzleName = muzzle ? "Muzzle" : "",
                 hitMask = LayerIndex.CommonMasks.bullet,
-                stopperMask = brand ? LayerIndex.world.mask : LayerIndex.CommonMasks.bullet,
+                stopperMask = patron ? LayerIndex.world.mask : LayerIndex.CommonMasks.bullet,
             };
             DamageAPI.AddModdedDamageType(bullet, HexcasterDamageTypes.applyHex);
             DamageAPI.AddModdedDamageType(bullet, HexcasterDamageTypes.graspPull);

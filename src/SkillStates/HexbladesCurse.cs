@@ -61,9 +61,9 @@ namespace HexcasterMod.Survivors.Hexcaster.SkillStates
 
             // The multipliers stack: with both patron and Scepter, the radius is curseRadius times
             // both; each multiplier is 1 when absent.
-            bool brand = characterBody.HasBuff(HexcasterBuffs.patronBuff);
+            bool patron = characterBody.HasBuff(HexcasterBuffs.patronBuff);
             float radius = HexcasterStaticValues.curseRadius
-                * (brand ? HexcasterStaticValues.cursePatronRadiusMultiplier : 1f)
+                * (patron ? HexcasterStaticValues.cursePatronRadiusMultiplier : 1f)
                 * (Scepter ? HexcasterStaticValues.scepterRadiusMultiplier : 1f);
 
             if (isAuthority)
@@ -129,7 +129,7 @@ namespace HexcasterMod.Survivors.Hexcaster.SkillStates
                 }
                 // Wither strength stacks the same way: patron and Scepter multipliers multiply,
                 // and each is 1 when absent.
-                float witherMult = (brand ? HexcasterStaticValues.cursePatronWitherMultiplier : 1f)
+                float witherMult = (patron ? HexcasterStaticValues.cursePatronWitherMultiplier : 1f)
                     * (Scepter ? HexcasterStaticValues.scepterWitherMultiplier : 1f);
                 wither.Activate(witherMult);
             }

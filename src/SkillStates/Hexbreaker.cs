@@ -43,10 +43,10 @@ namespace HexcasterMod.Survivors.Hexcaster.SkillStates
             pushForce = IsSlam ? 600f : (IsThird ? 900f : 500f);
             // Flattened to the horizontal plane so the slam's 3200 forward push has no vertical
             // tilt; the 900 upward part is added separately.
-            var source = characterDirection ? characterDirection.forward : transform.forward;
-            source.y = 0f;
-            source.Normalize();
-            bonusForce = IsSlam ? source * 3200f + Vector3.up * 900f : Vector3.zero;
+            var forward = characterDirection ? characterDirection.forward : transform.forward;
+            forward.y = 0f;
+            forward.Normalize();
+            bonusForce = IsSlam ? forward * 3200f + Vector3.up * 900f : Vector3.zero;
 
             baseDuration = IsSlam ? 0.95f : (IsThird ? 0.7f : 0.45f);
             attackStartPercentTime = IsSlam ? 0.42f : (IsThird ? 0.35f : 0.25f);
@@ -142,10 +142,10 @@ namespace HexcasterMod.Survivors.Hexcaster.SkillStates
                     // With 3 bursts they sit at -30, 0 and 30 degrees; a single burst stays on the
                     // facing.
                     float rot = bursts == 1 ? 0f : ((float)b / (bursts - 1) * 2f - 1f) * arc * 0.4f;
-                    var spot = Quaternion.AngleAxis(rot, Vector3.up) * direction;
+                    var burstDirection = Quaternion.AngleAxis(rot, Vector3.up) * direction;
                     EffectManager.SpawnEffect(shockwaveEffect, new EffectData
                     {
-                        origin = characterBody.footPosition + spot * d,
+                        origin = characterBody.footPosition + burstDirection * d,
                         scale = 3.5f,
                     }, true);
                 }
