@@ -130,7 +130,7 @@ namespace HexcasterMod.Survivors.Hexcaster.SkillStates
             if (distance < 4.5f) return;
 
             var dir = offset / distance;
-            float speed = Mathf.Min(45f, distance * 2.5f);
+            float speed = Mathf.Min(HexcasterStaticValues.graspSelfSpeed, distance * 2.5f);
             // Ungrounding lets the motor take the new velocity, including the 6-unit upward lift,
             // instead of holding to the floor.
             characterMotor.Motor.ForceUnground();

@@ -96,8 +96,8 @@ namespace HexcasterMod.Survivors.Hexcaster.SkillStates
             {
                 searchOrigin = aimRay.origin,
                 searchDirection = aimRay.direction,
-                maxDistanceFilter = 60f,
-                maxAngleFilter = 12f,
+                maxDistanceFilter = HexcasterStaticValues.mistySwapRange,
+                maxAngleFilter = HexcasterStaticValues.mistySwapAngle,
                 teamMaskFilter = TeamMask.none,
                 sortMode = BullseyeSearch.SortMode.Angle,
                 filterByLoS = true
