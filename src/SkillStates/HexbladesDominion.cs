@@ -3,7 +3,7 @@
  */
 namespace HexcasterMod.Survivors.Hexcaster.SkillStates
 {
-    // The Scepter's curse — the same slam, boosted, with a longer hold.
+    // The Scepter's curse — the same burst, boosted, with a longer Cursebrand.
     public class HexbladesDominion : HexbladesCurse
     {
         protected override bool Scepter => true;

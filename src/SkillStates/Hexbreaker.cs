@@ -130,7 +130,7 @@ namespace HexcasterMod.Survivors.Hexcaster.SkillStates
             }
 
             float arc = HexcasterStaticValues.hexbreakerPatronConeAngle;
-            // Rows sit at distances 3, 6.5, 13.5 and so on, up to the configured length. Each row
+            // Rows sit at distances 3, 6.5, 10, 13.5 and so on, up to the configured length. Each row
             // has round(d/4) bursts, clamped to between 1 and 5: 3 gives 1 burst, 6.5 gives 2,
             // 13.5 gives 3.
             for (float d = 3f; d <= length; d += 3.5f)
