@@ -62,9 +62,9 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             if (material) return material;
             try
             {
-                Material chestFx = UnityEngine.AddressableAssets.Addressables
+                Material source = UnityEngine.AddressableAssets.Addressables
                     .LoadAssetAsync<Material>("RoR2/Base/Common/VFX/matGenericTrail.mat").WaitForCompletion();
-                if (chestFx) material = EffectRecolor.RecolorMaterial(chestFx);
+                if (source) material = EffectRecolor.RecolorMaterial(source);
             }
             catch (System.Exception e) { Log.Warning("BladeTrail: couldn't load trail material: " + e.Message); }
             return material;

@@ -81,9 +81,9 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             search.RefreshCandidates();
 
             float interval = 0.5f;
-            // Despite its name, dps holds one tick's damage: body damage 12, coefficient 1 and
-            // multiplier 1 give 6 per tick, or 12 per second.
-            float dps = body.damage * HexcasterStaticValues.curseWitherDamagePerSecond * interval * damageMultiplier;
+            // One tick's damage: body damage 12, coefficient 1 and multiplier 1 give 6 per tick,
+            // or 12 per second.
+            float tickDamage = body.damage * HexcasterStaticValues.curseWitherDamagePerSecond * interval * damageMultiplier;
             done.Clear();
             foreach (HurtBox hurtBox in search.GetResults())
             {
@@ -101,7 +101,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
                 {
                     attacker = gameObject,
                     inflictor = gameObject,
-                    damage = dps,
+                    damage = tickDamage,
                     crit = false,
                     procCoefficient = 0f,
                     position = target.corePosition,

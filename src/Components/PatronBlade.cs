@@ -134,11 +134,11 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
                     Vector3 hover;
                     if (target) {
                         // Circle above the target, so the dive comes down onto it.
-                        float idle2 = Time.time * 1.3f;
+                        float drift = Time.time * 1.3f;
                         // The hover point sits five units above the target on a 2-unit circle, so
                         // the dive comes down from above.
                         hover = target.transform.position + Vector3.up * 5f
-                                + new Vector3(Mathf.Cos(idle2), 0f, Mathf.Sin(idle2)) * 2f;
+                                + new Vector3(Mathf.Cos(drift), 0f, Mathf.Sin(drift)) * 2f;
                     } else {
                         hover = HoverPoint();
                     }

@@ -93,7 +93,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             }
             KeepMaterial();
 
-            bool charging = controller && controller.PatronActive;
+            bool active = controller && controller.PatronActive;
             var fraction = controller ? controller.DisplayFraction(out _) : 0f;
 
             // Any charge above zero shows at least one level.
@@ -105,7 +105,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
 
             // Rises with the charge while loading, and pulses while active.
             var power = level == 0 ? 0f
-                      : charging ? 3.5f + 1.5f * Mathf.Sin(Time.time * 6f)
+                      : active ? 3.5f + 1.5f * Mathf.Sin(Time.time * 6f)
                       : 1f + 2f * fraction;
             // Worked values: loading at fraction 0.5 gives power 2; while active the power swings
             // between 2 and 5, about once a second.
@@ -113,7 +113,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
 
             // Flames show only while active, while the sword is actually drawn and while the model
             // is visible.
-            var wantBurn = charging && swordRenderer.enabled && swordRenderer.gameObject.activeInHierarchy
+            var wantBurn = active && swordRenderer.enabled && swordRenderer.gameObject.activeInHierarchy
                            && model.invisibilityCount <= 0;
             if (wantBurn != burning) SetBurning(wantBurn);
         }
