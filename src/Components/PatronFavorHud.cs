@@ -142,14 +142,14 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             var blade = new Color32[texWidth * texHeight];
             Color metal = new Color(0.85f, 0.92f, 0.85f, 0.95f);
             Color rib = new Color(0.55f, 0.57f, 0.63f, 1f);
-            Color fuller = new Color(0.04f, 0.05f, 0.06f, 0.8f);
-            Color outlineColor = new Color(0.1f, 0.12f, 0.13f, 0.85f);
+            Color bladeColor = new Color(0.04f, 0.05f, 0.06f, 0.8f);
+            Color fullerColor = new Color(0.1f, 0.12f, 0.13f, 0.85f);
             // 4 x 4 subsamples per pixel, so every coverage value is a count out of 16.
             const int samples = 4;
             for (int row = 0; row < texHeight; row++)
                 for (int col = 0; col < texWidth; col++)
                 {
-                    int fullHits = 0, insetHits = 0, bladeOutline = 0;
+                    int fullHits = 0, hiltInsetHits = 0, bladeInsetHits = 0;
                     for (int sy = 0; sy < samples; sy++)
                         for (int sx = 0; sx < samples; sx++)
                         {
@@ -162,23 +162,22 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
                             bool innerBlade = InBlade(x, y, outline);
                             // Inner hilt samples take precedence, so a sample counts toward the
                             // blade interior only when it is not inside the inner hilt.
-                            if (innerHilt) insetHits++; else if (innerBlade) bladeOutline++;
+                            if (innerHilt) hiltInsetHits++; else if (innerBlade) bladeInsetHits++;
                         }
 
                     float n = samples * samples;
                     float coverage = fullHits / n;
-                    float edge = insetHits / n;
-                    float bladeCoverage = bladeOutline / n;
+                    float hiltCoverage = hiltInsetHits / n;
+                    float bladeCoverage = bladeInsetHits / n;
                     // A strip about 4 pixels tall on the centre line between x=83 and the taper
-                    // start gets outlineColor; the rest of the blade interior gets the fuller
-                    // colour.
+                    // start gets fullerColor; the rest of the blade interior gets bladeColor.
                     bool inFuller = Mathf.Abs(row + 0.5f - midY) < 2f && col > 82 && col < taperStart;
-                    Color outlineHere = inFuller ? outlineColor : fuller;
+                    Color interiorColor = inFuller ? fullerColor : bladeColor;
                     Color pixel = metal;
                     // Hilt interior blends toward the rib colour, blade interior toward its own
                     // colour, and the uncovered border stays metal, forming the outline.
-                    pixel = Color.Lerp(pixel, rib, edge);
-                    pixel = Color.Lerp(pixel, outlineHere, bladeCoverage);
+                    pixel = Color.Lerp(pixel, rib, hiltCoverage);
+                    pixel = Color.Lerp(pixel, interiorColor, bladeCoverage);
                     // Alpha follows total coverage, which antialiases the silhouette.
                     pixel.a *= coverage;
                     back[row * texWidth + col] = pixel;
