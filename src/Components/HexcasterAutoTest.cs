@@ -252,10 +252,10 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             body.healthComponent.godMode = true;
             // Disabling the combat directors stops new monsters from spawning during the tests.
             foreach (var director in FindObjectsOfType<CombatDirector>()) director.enabled = false;
-            var cards = body.master ? body.master.GetComponent<PlayerCharacterMasterController>() : null;
+            var playerController = body.master ? body.master.GetComponent<PlayerCharacterMasterController>() : null;
             // Turning off the player master controller keeps real input from overwriting the aim
             // that AimAt sets.
-            if (cards) cards.enabled = false;
+            if (playerController) playerController.enabled = false;
             // Clear the monsters already in the stage.
             foreach (var e in new List<CharacterBody>(CharacterBody.readOnlyInstancesList))
                 if (e && e.teamComponent && e.teamComponent.teamIndex == TeamIndex.Monster && e.healthComponent)
@@ -412,8 +412,8 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             var right = Vector3.Cross(Vector3.up, forward);
             // Places the camera ahead of him and off to his right by half the distance, 1.2 m up.
             // For distance 4, that is 4 m ahead and 2 m to the right.
-            var target = body.corePosition + forward * distance + right * (distance * 0.5f) + Vector3.up * 1.2f;
-            return new Pose(target, Quaternion.LookRotation(body.corePosition - target));
+            var position = body.corePosition + forward * distance + right * (distance * 0.5f) + Vector3.up * 1.2f;
+            return new Pose(position, Quaternion.LookRotation(body.corePosition - position));
         }
 
         // A camera circling him at the given angle from his facing.
@@ -577,19 +577,19 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
 
             // Give the character model a moment to come over.
             yield return new WaitForSeconds(0.5f);
-            var look = specter.modelLocator ? specter.modelLocator.modelTransform : null;
-            var skinned = false;
-            if (look)
-                foreach (var behaviour in look.GetComponents<MonoBehaviour>())
-                    if (behaviour && behaviour.GetType().Name == "SpecterLook") skinned = true;
-            var renderer = look ? look.GetComponentInChildren<SkinnedMeshRenderer>() : null;
+            var model = specter.modelLocator ? specter.modelLocator.modelTransform : null;
+            var hasLook = false;
+            if (model)
+                foreach (var behaviour in model.GetComponents<MonoBehaviour>())
+                    if (behaviour && behaviour.GetType().Name == "SpecterLook") hasLook = true;
+            var renderer = model ? model.GetComponentInChildren<SkinnedMeshRenderer>() : null;
             var material = renderer && renderer.sharedMaterial ? renderer.sharedMaterial.name : "none";
-            Check("specter looks ghostly", skinned && material.Contains("Specter"),
-                "SpecterLook " + skinned + ", material " + material);
+            Check("specter looks ghostly", hasLook && material.Contains("Specter"),
+                "SpecterLook " + hasLook + ", material " + material);
             // The camera sits 4 m from the specter toward him and 1.5 m up, looking at the
             // specter.
-            var pose = specter.corePosition + Vector3.up * 1.5f + Flat(body.corePosition - specter.corePosition) * 4f;
-            Shot("specter", new Pose(pose, Quaternion.LookRotation(specter.corePosition - pose)));
+            var position = specter.corePosition + Vector3.up * 1.5f + Flat(body.corePosition - specter.corePosition) * 4f;
+            Shot("specter", new Pose(position, Quaternion.LookRotation(specter.corePosition - position)));
         }
 
         private IEnumerator TestPatron()
@@ -725,7 +725,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         /// Returns the name of the skill's icon texture, or "none" when there is no definition or
         /// icon.
         /// </summary>
-        internal static string br(GenericSkill s)
+        internal static string IconName(GenericSkill s)
         {
             return s.skillDef && s.skillDef.icon ? s.skillDef.icon.texture.name : "none";
         }
@@ -744,8 +744,8 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             var special = body.skillLocator.special.skillDef ? body.skillLocator.special.skillDef.skillName : "none";
             Check("Ancient Scepter upgrades the special", special == "HexcasterHexbladesDominion", "special is " + special);
             Check("painted skill icons load",
-                br(body.skillLocator.primary) == "texHexPrimary" && br(body.skillLocator.special) == "texHexSpecialScepter",
-                "primary " + br(body.skillLocator.primary) + ", special " + br(body.skillLocator.special));
+                IconName(body.skillLocator.primary) == "texHexPrimary" && IconName(body.skillLocator.special) == "texHexSpecialScepter",
+                "primary " + IconName(body.skillLocator.primary) + ", special " + IconName(body.skillLocator.special));
 
             // Clears the old Cursebrand and refills the special's stock, so the upgraded cast
             // applies a fresh brand.
