@@ -38,7 +38,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         {
             damageMultiplier = multiplier;
             timeLeft = HexcasterStaticValues.curseWitherDuration;
-            tickTimer = 0.5f;
+            tickTimer = HexcasterStaticValues.curseWitherInterval;
         }
 
         private void FixedUpdate()
@@ -53,7 +53,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
 
             // Adding the interval instead of resetting it carries any overshoot into the next
             // wait, keeping ticks on a 0.5 s grid.
-            tickTimer += 0.5f;
+            tickTimer += HexcasterStaticValues.curseWitherInterval;
             Tick();
         }
 
@@ -80,7 +80,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             };
             search.RefreshCandidates();
 
-            float interval = 0.5f;
+            float interval = HexcasterStaticValues.curseWitherInterval;
             // One tick's damage: body damage 12, coefficient 1 and multiplier 1 give 6 per tick,
             // or 12 per second.
             float tickDamage = body.damage * HexcasterStaticValues.curseWitherDamagePerSecond * interval * damageMultiplier;

@@ -102,7 +102,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
                     isCrit = body.RollCrit(),
                     teamIndex = team,
                     attacker = gameObject,
-                    procCoefficient = 0.5f, // Items proc partially
+                    procCoefficient = HexcasterStaticValues.hadarProcCoefficient, // Items proc partially
                     damageType = damageType,
                     damageColorIndex = DamageColorIndex.Default
                 });

@@ -22,8 +22,8 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         // are targeted, and the target is dropped once it is no longer hexed.
         public bool anyEnemy;
 
-        public float range = 40f;
-        public float maxAngle = 60f;
+        public float range = HexcasterStaticValues.eldritchHomingRange;
+        public float maxAngle = HexcasterStaticValues.eldritchHomingAngle;
         public float searchInterval = 0.1f;
 
         private ProjectileTargetComponent targetComponent;

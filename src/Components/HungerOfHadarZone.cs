@@ -54,7 +54,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
             // FixedUpdate. Adding 0.5 instead of resetting keeps any overshoot, so ticks stay at
             // two a second.
             if (tickTimer <= 0f) {
-                tickTimer += 0.5f;
+                tickTimer += HexcasterStaticValues.hungerInterval;
                 Tick();
             }
         }
@@ -76,7 +76,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
             // The per-second damage is halved because there are two ticks a second. With owner
             // damage 12 and a factor of 2, each tick deals 12.
             float tickDamage = owner.damage * HexcasterStaticValues.hungerDamagePerSecond
-                * 0.5f;
+                * HexcasterStaticValues.hungerInterval;
             done.Clear();
             foreach (HurtBox hb in search.GetResults()) {
                 if (!hb || !hb.healthComponent || !hb.healthComponent.alive

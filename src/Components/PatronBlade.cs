@@ -144,7 +144,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
                     }
                     // SmoothDamp uses a smooth time of 0.35 and a speed cap of 32 units a second.
                     transform.position = Vector3.SmoothDamp(transform.position, hover, ref velocity,
-                        returnTime, 32f);
+                        returnTime, HexcasterStaticValues.patronFlySpeed);
                     Vector3 look = target ? target.transform.position - transform.position
                         : velocity.sqrMagnitude > 4f ? velocity : Vector3.down;
                     if (look.sqrMagnitude > 0.01f) {

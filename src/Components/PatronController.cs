@@ -65,7 +65,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         public bool PatronActive => body && body.HasBuff(HexcasterBuffs.patronBuff);
 
         // 0..1 — the favor bar, read from the favor buff's stack count.
-        public float FavorFraction => body ? body.GetBuffCount(HexcasterBuffs.favorBuff) / 100f : 0f;
+        public float FavorFraction => body ? body.GetBuffCount(HexcasterBuffs.favorBuff) / HexcasterStaticValues.favorMax : 0f;
 
         // 0..1 the bar should be drawn at, plus the time left on the buff (seconds,
         // -1 while the bar is filling toward a summon).
