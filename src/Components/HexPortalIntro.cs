@@ -348,7 +348,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             GameObject lightGo = new GameObject("PortalLight");
             lightGo.transform.SetParent(portal.transform, false);
             // Sits 0.35 × height along the portal's forward, e.g. 0.7 units for height 2.
-            lightGo.transform.localPosition = new Vector3(0f, 0f, CloseTime * height);
+            lightGo.transform.localPosition = new Vector3(0f, 0f, 0.35f * height);
             glow = lightGo.AddComponent<Light>();
             glow.type = LightType.Point;
             glow.color = Green;
@@ -413,7 +413,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             { visualBounds = new Bounds(Vector3.up * 2f, new Vector3(4f, 4f, 0.5f)); }
 
             //  scale it to his size by its height, and turn it when its opening faces along X
-            float scale = (CloseStart * height) / Mathf.Max(visualBounds.size.y, 0.01f);
+            float scale = (1.2f * height) / Mathf.Max(visualBounds.size.y, 0.01f);
             // An opening thinner along X than along Z faces along X, so the holder turns it 90°
             // about Y to face the portal's forward.
             bool facesX = visualBounds.size.x < visualBounds.size.z;
@@ -611,7 +611,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             sol.size = new ParticleSystem.MinMaxCurve(1f,
                 new AnimationCurve(
                     new Keyframe(0f, 0f),
-                    new Keyframe(OpenTime, 1f),
+                    new Keyframe(0.3f, 1f),
                     new Keyframe(0.55f, 0.5f),
                     new Keyframe(0.75f, 1f),
                     new Keyframe(1f, 0f)));

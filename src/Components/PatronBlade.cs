@@ -60,7 +60,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
             trail.lifetime = 0.25f;
             glow = gameObject.AddComponent<Light>();
             glow.type = LightType.Point;
-            glow.color = new Color(0.3f, 1f, returnTime);
+            glow.color = new Color(0.3f, 1f, 0.35f);
             glow.range = 8f;
             glow.intensity = 3f;
             // Starting at zero scale lets Update grow the blade in at four units a second,
@@ -78,7 +78,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
             // The blade is a ghost of the Rapier, pale verdant with a deep emission.
             try {
                 material.SetColor("_Color", new Color(0.4f, 0.8f, 0.45f, 1f));
-                material.SetColor("_EmColor", new Color(0.3f, 1f, returnTime));
+                material.SetColor("_EmColor", new Color(0.3f, 1f, 0.35f));
                 material.SetFloat("_EmPower", 2.5f);
                 material.EnableKeyword("_EMISSION");
             } catch { }
