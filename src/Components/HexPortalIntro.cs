@@ -301,7 +301,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
 
             //  how far past his pelvis the portal has to start: the furthest any bone
             //  reaches ahead of it
-            bones = (body as SkinnedMeshRenderer) is SkinnedMeshRenderer skinned && skinned.bones != null && skinned.bones.Length > 0
+            bones = body is SkinnedMeshRenderer skinned && skinned.bones != null && skinned.bones.Length > 0
                 ? skinned.bones : new[] { pelvis };
             // Starts at 0, so bones behind the pelvis never pull the portal back toward him.
             float lead = 0f;

@@ -21,7 +21,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
     public class PatronVoice : MonoBehaviour
     {
         /// <summary>
-        /// the single playback component, made on first use by Instance(); the (bool) checks treat
+        /// the single playback component, made on first use by Instance(); the checks on it treat
         /// a destroyed one as absent
         /// </summary>
         static PatronVoice instance;
@@ -107,7 +107,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         }
 
         //is a line playing
-        public static bool IsPlaying { get { return (bool)instance && instance.header != IntPtr.Zero && !instance.Done(); } }
+        public static bool IsPlaying { get { return instance && instance.header != IntPtr.Zero && !instance.Done(); } }
 
         /// <summary>
         /// returns the live component or builds a fresh GameObject for it; DontDestroyOnLoad keeps
@@ -115,7 +115,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         /// </summary>
         static PatronVoice Instance()
         {
-            if ((bool)instance) return instance;
+            if (instance) return instance;
             GameObject go = new GameObject("HexcasterPatronVoice");
             DontDestroyOnLoad(go);
             return instance = go.AddComponent<PatronVoice>();

@@ -113,11 +113,11 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         {
             // returns on the first slot with that name; baseSkill is used when set, otherwise
             // skillDef, and any skill that is neither offDef nor voiceDef means Text
-            if (!HexcasterStaticValues.whispersEnabled || !(bool)body) return Mode.Off;
+            if (!HexcasterStaticValues.whispersEnabled || !body) return Mode.Off;
             foreach (GenericSkill slot in body.GetComponents<GenericSkill>())
             {
                 if (slot.skillName != loadoutSlotName) continue;
-                var skill = (bool)slot.baseSkill ? slot.baseSkill : slot.skillDef;
+                var skill = slot.baseSkill ? slot.baseSkill : slot.skillDef;
                 if (skill == offDef) return Mode.Off;
                 if (skill == voiceDef) return Mode.Voice;
                 return Mode.Text;
@@ -171,7 +171,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         static bool OnMoon()
         {
             // compares the most recent scene's cached name; with no scene def known it's false
-            return (bool)RoR2.SceneCatalog.mostRecentSceneDef && RoR2.SceneCatalog.mostRecentSceneDef.cachedName == "moon2";
+            return RoR2.SceneCatalog.mostRecentSceneDef && RoR2.SceneCatalog.mostRecentSceneDef.cachedName == "moon2";
         }
 
         //the configured minimum between any two whispers
@@ -194,7 +194,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
 
       // a missing controller counts as inactive; wasPatron starts false, so a Patron already
       // active on the first frame still gets an arrive line
-      bool active = (bool)controller && controller.PatronActive;
+      bool active = controller && controller.PatronActive;
       if (active != wasPatron)
       {
         wasPatron = active;
