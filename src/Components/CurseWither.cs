@@ -80,10 +80,9 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             };
             search.RefreshCandidates();
 
-            float interval = HexcasterStaticValues.curseWitherInterval;
             // One tick's damage: body damage 12, coefficient 1 and multiplier 1 give 6 per tick,
             // or 12 per second.
-            float tickDamage = body.damage * HexcasterStaticValues.curseWitherDamagePerSecond * interval * damageMultiplier;
+            float tickDamage = body.damage * HexcasterStaticValues.curseWitherDamagePerSecond * HexcasterStaticValues.curseWitherInterval * damageMultiplier;
             done.Clear();
             foreach (HurtBox hurtBox in search.GetResults())
             {

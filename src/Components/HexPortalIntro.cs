@@ -724,8 +724,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         {
             try
             {
-                var handle = Addressables.LoadAssetAsync<GameObject>(address);
-                GameObject gameObject = handle.WaitForCompletion();
+                GameObject gameObject = Addressables.LoadAssetAsync<GameObject>(address).WaitForCompletion();
                 if (!gameObject)
                 {
                     return null;

@@ -102,10 +102,6 @@ namespace HexcasterMod.Survivors.Hexcaster.Components {
         Vector3 HoverPoint() {
             // Without an owner, the blade keeps its current place.
             if (!owner) return transform.position;
-            Vector3 forward = owner.inputBank ? owner.inputBank.aimDirection : owner.transform.forward;
-            forward.y = 0f;
-            if (forward.sqrMagnitude < 0.01f) forward = owner.transform.forward;
-            forward.Normalize();
             // The blade circles the owner at radius 5, one lap about every 7.9 seconds at 0.8
             // radians a second. It sits 3.5 units up and bobs 0.4 either way.
             float angle = Time.time * 0.8f;
