@@ -1,9 +1,9 @@
 /*
- * Pulls an effect's colours toward the static `purple` colour, scaled by each colour's own
+ * Pulls an effect's colours toward the static `green` colour, scaled by each colour's own
  * brightness, so dark parts stay dark and bright parts stay bright. Recolor walks an object's
  * particles, renderers and lights. Materials are copied and tinted, and any _RemapTex lookup
  * texture is rebuilt by RampFrom, which caches results per source texture and colour. The
- * overloads that take a colour swap `purple` for the length of the call and restore it in finally,
+ * overloads that take a colour swap `green` for the length of the call and restore it in finally,
  * so the helpers that read the field use that colour and an exception still puts the default back.
  */
 using RoR2;
@@ -22,18 +22,18 @@ namespace HexcasterMod.Survivors.Hexcaster
         // recolors an object in place in a target color - see Recolor(obj) for more info
         public static void Recolor(GameObject obj, Color color)
         {
-            var saved = purple;
-            purple = color;
+            var saved = green;
+            green = color;
             rampOverride = MakeRamp(color);
             try
             {
-                // The one-argument Recolor, TintMaterial and RampFrom all read `purple`, so they
+                // The one-argument Recolor, TintMaterial and RampFrom all read `green`, so they
                 // pick up the requested colour here.
                 Recolor(obj);
             }
             finally
             {
-                purple = saved;
+                green = saved;
                 Object.Destroy(rampOverride);
                 rampOverride = null;
             }
@@ -61,7 +61,7 @@ namespace HexcasterMod.Survivors.Hexcaster
         }
 
 
-        // recolors every recolorable piece of an existing object -- in place in the Purp color
+        // recolors every recolorable piece of an existing object -- in place in the green color
         public static void Recolor(GameObject obj)
         {
             // particles
@@ -112,7 +112,7 @@ namespace HexcasterMod.Survivors.Hexcaster
 
             // lights
             foreach (var l in obj.GetComponentsInChildren<Light>(true))
-                l.color = purple;
+                l.color = green;
         }
 
 
@@ -120,7 +120,7 @@ namespace HexcasterMod.Survivors.Hexcaster
         // specific to single materials as well for very specific use cases
         public static Material RecolorMaterial(Material original)
         {
-            // Uses the current `purple` through TintMaterial.
+            // Uses the current `green` through TintMaterial.
             var m = new Material(original);
             TintMaterial(m);
             return m;
@@ -128,8 +128,8 @@ namespace HexcasterMod.Survivors.Hexcaster
 
         public static Material RecolorMaterial(Material original, Color color)
         {
-            var saved = purple;
-            purple = color;
+            var saved = green;
+            green = color;
             try
             {
                 var m = new Material(original);
@@ -143,7 +143,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             }
             finally
             {
-                purple = saved;
+                green = saved;
             }
         }
 
@@ -280,7 +280,7 @@ namespace HexcasterMod.Survivors.Hexcaster
 
             // ramp getting copied for texture remaps
             if (material.HasProperty("_RemapTex"))
-                material.SetTexture("_RemapTex", RampFrom(material.GetTexture("_RemapTex"), purple));
+                material.SetTexture("_RemapTex", RampFrom(material.GetTexture("_RemapTex"), green));
         }
 
         static Color Tint(Color c)
@@ -289,7 +289,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             // colour (0.3, 1, 0.35), an input of (1, 0.5, 0.2) has brightness 1 and becomes about
             // (0.37, 0.95, 0.34), with alpha unchanged.
             float lum = Mathf.Max(c.r, Mathf.Max(c.g, c.b));
-            var full = new Color(purple.r * lum, purple.g * lum, purple.b * lum, c.a);
+            var full = new Color(green.r * lum, green.g * lum, green.b * lum, c.a);
             var tinted = Color.Lerp(c, full, strength);
             tinted.a = c.a;
             return tinted;
@@ -331,20 +331,20 @@ namespace HexcasterMod.Survivors.Hexcaster
         }
 
         // single shared default color ramp, built once and cached
-        static Texture2D purpleRamp;
+        static Texture2D greenRamp;
 
         // override ramp for the effect thats actively being recolored
-        // since the purple ramp is otherwise used EVERYWHERE
+        // since the green ramp is otherwise used EVERYWHERE
         static Texture2D rampOverride;
 
-        static Texture2D GetPurpleRamp()
+        static Texture2D GetGreenRamp()
         {
-            if (purpleRamp)
-                return purpleRamp;
+            if (greenRamp)
+                return greenRamp;
 
             var made = new Texture2D(256, 8, TextureFormat.RGBA32, false);
             made.wrapMode = TextureWrapMode.Clamp;
-            purpleRamp = made;
+            greenRamp = made;
             var dark = new Color(0.01f, 0.08f, 0.02f, 1f);
             var deep = new Color(0.2f, 0.85f, 0.25f, 1f);
             var bright = new Color(0.8f, 1f, 0.75f, 1f);
@@ -354,16 +354,16 @@ namespace HexcasterMod.Survivors.Hexcaster
                 var c = t < 0.6f ? Color.Lerp(dark, deep, t / 0.6f) : Color.Lerp(deep, bright, (t - 0.6f) / 0.4f);
                 c.a = Mathf.SmoothStep(0f, 1f, t / 0.45f);
                 for (int y = 0; y < 8; y++)
-                    purpleRamp.SetPixel(x, y, c);
+                    greenRamp.SetPixel(x, y, c);
             }
-            purpleRamp.Apply();
-            return purpleRamp;
+            greenRamp.Apply();
+            return greenRamp;
         }
 
         /// <summary>
         /// The default tint read by every helper; the colour overloads change it only for the
         /// length of their call.
         /// </summary>
-        public static Color purple = new Color(0.3f, 1f, 0.35f);
+        public static Color green = new Color(0.3f, 1f, 0.35f);
     }
 }

@@ -67,7 +67,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             gradient.SetKeys(
                 new[] {
                     new GradientColorKey(new Color(0.8f, 1f, 0.75f), 0f),
-                    new GradientColorKey(EffectRecolor.purple, 0.4f),
+                    new GradientColorKey(EffectRecolor.green, 0.4f),
                     new GradientColorKey(new Color(0.02f, 0.25f, 0.06f), 1f)
                 },
                 new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0.6f, 0.5f), new GradientAlphaKey(0f, 1f) });
@@ -78,7 +78,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             //glow, since it actually had one
             var light = buildObject.AddComponent<Light>();
             light.type = LightType.Point;
-            light.color = EffectRecolor.purple;
+            light.color = EffectRecolor.green;
             light.range = 7f;
             light.intensity = 4f;
 

@@ -220,7 +220,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             {
                 Light light = ghost.AddComponent<Light>();
                 light.type = LightType.Point;
-                light.color = EffectRecolor.purple;
+                light.color = EffectRecolor.green;
                 // The range follows the scale, so the main ghost gets 5 × 1.6 = 8 and the storm
                 // ghost gets 5 × 0.8 = 4.
                 light.range = 5f * scale;

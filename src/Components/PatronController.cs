@@ -417,7 +417,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             // is not set; with neither, null is returned and no look is applied.
             Material source = CharacterModel.ghostMaterial ? CharacterModel.ghostMaterial : LegacyResourcesAPI.Load<Material>("Materials/matGhostEffect");
             if (!source) return null;
-            specterMaterial = EffectRecolor.RecolorMaterial(source, EffectRecolor.purple);
+            specterMaterial = EffectRecolor.RecolorMaterial(source, EffectRecolor.green);
             specterMaterial.name = "matHexcasterSpecter";
             // Opacity scales the alpha of whichever tint properties the shader has, and the alpha
             // boost below, by the same clamped factor.

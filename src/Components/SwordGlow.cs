@@ -76,7 +76,7 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             // A copy, so emission changes here do not reach other users of the base material.
             material = new Material(RapierModel.GetMaterial()) { name = "matHexcasterSwordGlow" };
             if (material.HasProperty("_EmTex")) material.SetTexture("_EmTex", mask);
-            if (material.HasProperty("_EmColor")) material.SetColor("_EmColor", EffectRecolor.purple);
+            if (material.HasProperty("_EmColor")) material.SetColor("_EmColor", EffectRecolor.green);
             if (material.HasProperty("_EmPower")) material.SetFloat("_EmPower", 0f);
 
             Redraw(0);

@@ -83,7 +83,7 @@ namespace HexcasterMod.Tests
             foreach (string name in new[] { "HexcasterEldritchBlastImpact", "HexcasterCurseEruption", "HexcasterMistyStepEffect", "HexcasterGraspTracer", "HexcasterHungerPulse" })
             {
                 GameObject effect = pack.effectDefs.Single(e => e.prefab.name == name).prefab;
-                Assert.Equal(EffectRecolor.purple, effect.GetComponentInChildren<Light>(true).color);
+                Assert.Equal(EffectRecolor.green, effect.GetComponentInChildren<Light>(true).color);
             }
             GameObject bolt = pack.projectilePrefabs.Single(p => p.name == "HexcasterEldritchBlastProjectile");
             Assert.Equal("HexcasterEldritchBlastGhost", bolt.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab.name);
