@@ -255,13 +255,13 @@ namespace HexcasterMod.Survivors.Hexcaster
             // the storm's bolt: a clone of the main one, faster, chasing any enemy inside its wide cone
             eldritchStormProjectilePrefab = PrefabAPI.InstantiateClone(eldritchBlastProjectilePrefab, "HexcasterEldritchStormProjectile");
 
-            ProjectileSimple led = eldritchStormProjectilePrefab.GetComponent<ProjectileSimple>();
-            if (led)
+            ProjectileSimple stormSimple = eldritchStormProjectilePrefab.GetComponent<ProjectileSimple>();
+            if (stormSimple)
             {
                 // Only the speed and lifetime change, and the steering settings carried over from
                 // the main bolt still apply.
-                led.desiredForwardSpeed = 75f;
-                led.lifetime = 2.5f;
+                stormSimple.desiredForwardSpeed = 75f;
+                stormSimple.lifetime = 2.5f;
             }
 
             HexcasterMod.Survivors.Hexcaster.Components.HexHomingTargetFinder storm = eldritchStormProjectilePrefab.GetComponent<HexcasterMod.Survivors.Hexcaster.Components.HexHomingTargetFinder>();

@@ -29,10 +29,10 @@ namespace HexcasterMod.Survivors.Hexcaster
         public static void Init(AssetBundle assetBundle)
         {
             // the vanilla death mark icon stands in when the bundle's icon can't load
-            string caligulaAddress = "RoR2/Base/DeathMark/bdDeathMark.asset";
+            string deathMarkAddress = "RoR2/Base/DeathMark/bdDeathMark.asset";
             // Unlike LoadIcon, this fallback has no try block around it.
             Sprite icon = HexcasterIcons.Sprite("texHexIcon.png")
-                ?? UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<BuffDef>(caligulaAddress).WaitForCompletion().iconSprite;
+                ?? UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<BuffDef>(deathMarkAddress).WaitForCompletion().iconSprite;
 
             hexDebuff = Content.CreateAndAddBuff("HexcasterHex",
                 icon,
@@ -42,7 +42,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             // Falls back to the same game icon as the hex.
             cursebrandBuff = Content.CreateAndAddBuff("HexcasterCursebrand",
                 HexcasterIcons.Sprite("texCursebrandIcon.png")
-                    ?? LoadIcon(caligulaAddress),
+                    ?? LoadIcon(deathMarkAddress),
                 new Color(0.55f, 1f, 0.4f),
                 false, false);
 
@@ -59,7 +59,7 @@ namespace HexcasterMod.Survivors.Hexcaster
                 false, false);
 
             specterBuff = Content.CreateAndAddBuff("HexcasterAccursedSpecter",
-                UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<BuffDef>(caligulaAddress).WaitForCompletion().iconSprite,
+                UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<BuffDef>(deathMarkAddress).WaitForCompletion().iconSprite,
                 new Color(0.4f, 0.9f, 0.7f),
                 false, false);
 

@@ -193,13 +193,13 @@ namespace HexcasterMod.Survivors.Hexcaster
                 // turn rather than produce an undefined rotation.
                 Quaternion turn = sd.sqrMagnitude > 1e-6f && td.sqrMagnitude > 1e-6f ? Quaternion.FromToRotation(sd, td) : Quaternion.identity;
                 Vector3 e = w - sp;
-                Vector3 len = sd.normalized; //down the limb
-                Vector3 side = len * Vector3.Dot(e, len); //the part of the offset along the limb, scaled with its length
+                Vector3 dir = sd.normalized; //down the limb
+                Vector3 along = dir * Vector3.Dot(e, dir); //the part of the offset along the limb, scaled with its length
                 // The offset along the limb stretches with the limb's length, and the offset
                 // across it thickens. For example, 0.1 along and 0.05 across with lengthRatio 1.2
                 // becomes 0.12 along and 0.0675 across, then is turned and added to the target
                 // bone position.
-                p = tp + turn * (side * lengthRatio + (e - side) * limbThicknessRatio);
+                p = tp + turn * (along * lengthRatio + (e - along) * limbThicknessRatio);
                 rot = turn * rot;
                 scale = limbThicknessRatio;
             }

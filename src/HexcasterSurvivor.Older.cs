@@ -242,7 +242,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             AddPassiveDisplay();
             AddPrimarySkills();
             AddSecondarySkills();
-            AddUtiitySkills();
+            AddUtilitySkills();
             AddSpecialSkills();
         }
 
@@ -335,7 +335,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             Modules.Skills.AddSecondarySkills(bodyPrefab, blast);
         }
 
-        private void AddUtiitySkills()
+        private void AddUtilitySkills()
         {
             Modules.Skills.CreateGenericSkillWithSkillFamily(bodyPrefab, SkillSlot.Utility);
             SkillDef misty = Modules.Skills.CreateSkillDef(new Modules.SkillDefInfo

@@ -306,7 +306,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             }
 
             // scale just the most detailed skinned mesh's root bone, not sibling pieces
-            SkinnedMeshRenderer orbed = null;
+            SkinnedMeshRenderer mostDetailed = null;
             // Picks the skinned renderer with the most vertices among those that have a root bone.
             // The first such renderer becomes the candidate, and a later one replaces it only when
             // both meshes exist and its vertex count is strictly higher, so a tie keeps the first.
@@ -316,12 +316,12 @@ namespace HexcasterMod.Survivors.Hexcaster
                 {
                     continue;
                 }
-                if (!orbed || (smr.sharedMesh && orbed.sharedMesh && smr.sharedMesh.vertexCount > orbed.sharedMesh.vertexCount))
+                if (!mostDetailed || (smr.sharedMesh && mostDetailed.sharedMesh && smr.sharedMesh.vertexCount > mostDetailed.sharedMesh.vertexCount))
                 {
-                    orbed = smr;
+                    mostDetailed = smr;
                 }
             }
-            Transform bone = orbed ? orbed.rootBone : null;
+            Transform bone = mostDetailed ? mostDetailed.rootBone : null;
             // Climbs from the root bone to the ancestor directly under the model transform, so the
             // whole skeleton scales from its top. A chain that never reaches the model logs a
             // warning and leaves everything unscaled.
@@ -622,7 +622,7 @@ namespace HexcasterMod.Survivors.Hexcaster
 
             AddSecondarySkills();
 
-            AddUtiitySkills();
+            AddUtilitySkills();
 
             AddSpecialSkills();
             AddPatronVoiceOption();
@@ -721,7 +721,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             hexbladeSkillDef = primaryStepped;
 
             //alternate primary, two steps, built but not added to the family
-            SteppedSkillDef primaryStepped2 = Skills.CreateSkillDef<SteppedSkillDef>(new SkillDefInfo
+            SteppedSkillDef lifedrinkerDef = Skills.CreateSkillDef<SteppedSkillDef>(new SkillDefInfo
             (
                 "HexcasterLifedrinker",
                 HEXCASTER_PREFIX + "PRIMARY_LIFEDRINKER_NAME",
@@ -731,9 +731,9 @@ namespace HexcasterMod.Survivors.Hexcaster
                 "Weapon",
                 true
             ));
-            primaryStepped2.stepCount = 2;
-            primaryStepped2.keywordTokens = new string[] { HEXCASTER_PREFIX + "KEYWORD_HEX" };
-            primaryStepped2.stepGraceDuration = 0.6f;
+            lifedrinkerDef.stepCount = 2;
+            lifedrinkerDef.keywordTokens = new string[] { HEXCASTER_PREFIX + "KEYWORD_HEX" };
+            lifedrinkerDef.stepGraceDuration = 0.6f;
 
             //  Hexbreaker, three steps
             SteppedSkillDef hexbreakerDef = Skills.CreateSkillDef<SteppedSkillDef>(new SkillDefInfo
@@ -834,7 +834,7 @@ namespace HexcasterMod.Survivors.Hexcaster
         /// Misty Step runs on the "Body" machine at PrioritySkill, holds two charges, requires a
         /// fresh press and forces sprint for the duration of the state.
         /// </summary>
-        private void AddUtiitySkills()
+        private void AddUtilitySkills()
         {
             Skills.CreateGenericSkillWithSkillFamily(bodyPrefab, SkillSlot.Utility, false);
 
@@ -891,7 +891,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             // the same machine as the secondaries.
             Skills.CreateGenericSkillWithSkillFamily(bodyPrefab, SkillSlot.Special, false);
 
-            SkillDef whipDef = Skills.CreateSkillDef(new SkillDefInfo
+            SkillDef curseDef = Skills.CreateSkillDef(new SkillDefInfo
             {
                 skillName = "HexcasterHexbladesCurse",
                 skillNameToken = HEXCASTER_PREFIX + "SPECIAL_CURSE_NAME",
@@ -925,7 +925,7 @@ namespace HexcasterMod.Survivors.Hexcaster
                 mustKeyPress = false
             });
 
-            Skills.AddSpecialSkills(bodyPrefab, whipDef);
+            Skills.AddSpecialSkills(bodyPrefab, curseDef);
 
             // scepter upgrade, registered only when AncientScepter is loaded
             SkillDef scepterDef = Skills.CreateSkillDef(new SkillDefInfo
@@ -935,7 +935,7 @@ namespace HexcasterMod.Survivors.Hexcaster
                 skillDescriptionToken = HEXCASTER_PREFIX + "SPECIAL_SCEPTER_DESCRIPTION",
                 keywordTokens = new string[] { HEXCASTER_PREFIX + "KEYWORD_HEX", HEXCASTER_PREFIX + "KEYWORD_CURSEBRAND" },
                 beginSkillCooldownOnSkillEnd = false,
-                skillIcon = HexcasterIcons.Sprite("texHexSpecialScepter.png") ?? whipDef.icon,
+                skillIcon = HexcasterIcons.Sprite("texHexSpecialScepter.png") ?? curseDef.icon,
                 activationState = new SerializableEntityStateType(typeof(HexbladesDominion)),
                 activationStateMachineName = "Weapon2",
                 interruptPriority = InterruptPriority.Skill,
@@ -1163,10 +1163,10 @@ namespace HexcasterMod.Survivors.Hexcaster
             {
                 // The patron controller is told about every hit a caster lands on a hexed target
                 // that was not rejected, including killing blows.
-                PatronController doom = mark.GetComponent<PatronController>();
-                if (doom)
+                PatronController patron = mark.GetComponent<PatronController>();
+                if (patron)
                 {
-                    doom.OnHitHexedEnemy(damageInfo);
+                    patron.OnHitHexedEnemy(damageInfo);
                 }
                 // primary hits extend the hex they land on
                 if (self.alive && (damageInfo.damageType.damageSource & DamageSource.Primary) != 0)
@@ -1345,18 +1345,18 @@ namespace HexcasterMod.Survivors.Hexcaster
             {
                 return;
             }
-            // Despite its name, toPuller points from the puller to the victim. The target point is
-            // therefore 3.5 from the puller on the victim's side. For a victim 10 east, the target
-            // is 3.5 east and the victim must move 6.5 west.
-            Vector3 toPuller = victim.corePosition - puller.corePosition;
+            // fromPuller points from the puller to the victim, so the target point is 3.5 from the
+            // puller on the victim's side. For a victim 10 east, the target is 3.5 east and the
+            // victim must move 6.5 west.
+            Vector3 fromPuller = victim.corePosition - puller.corePosition;
             // skip enemies that are already close
-            if (toPuller.magnitude < 4.5f)
+            if (fromPuller.magnitude < 4.5f)
             {
                 // Victims closer than 4.5 are left alone, so the pull never makes a move of less
                 // than 1.
                 return;
             }
-            Vector3 target = puller.corePosition + toPuller.normalized * 3.5f;
+            Vector3 target = puller.corePosition + fromPuller.normalized * 3.5f;
             Vector3 delta = target - victim.corePosition;
             if (victim.characterMotor)
             {
@@ -1449,10 +1449,10 @@ namespace HexcasterMod.Survivors.Hexcaster
 
             // The patron controller is notified whenever a caster was found, even if that caster
             // was dead and got no heal.
-            PatronController doom = hexer ? hexer.GetComponent<PatronController>() : null;
-            if (doom)
+            PatronController patron = hexer ? hexer.GetComponent<PatronController>() : null;
+            if (patron)
             {
-                doom.OnHexedEnemyDied(report.victimBody);
+                patron.OnHexedEnemyDied(report.victimBody);
             }
 
             // cursebrand spreads the hex to more nearby enemies on a kill

@@ -62,38 +62,38 @@ namespace HexcasterMod.Survivors.Hexcaster {
 		/// 115 is open at the back.
 		/// </summary>
 		static List<Plate> Plates() {
-			var left = new List<Plate>();
+			var plates = new List<Plate>();
 			foreach (var isLeft in new[] { true, false }) {
 				var side = isLeft ? "Left" : "Right";
 				var Lr = isLeft ? "L" : "R";
 
 				// p0 to p1 runs from 0 to π/2 because a cap samples its profile by the angle from
 				// its axis in radians, not by distance along the bone.
-				left.Add(new Plate { name = "Pauldron" + Lr, bone = side + "Arm", toward = side + "ForeArm",
+				plates.Add(new Plate { name = "Pauldron" + Lr, bone = side + "Arm", toward = side + "ForeArm",
 					kind = Kind.Cap, profile = PatronArmorProfiles.Shoulder,
 					p0 = 0f, p1 = 1.5708f, a0 = -180f, a1 = 180f,
 					capMax = 58f, capOut = 24f, margin = 0.02f, gem = true });
 
-				left.Add(Band("Rerebrace" + Lr, side + "Arm", side + "ForeArm", PatronArmorProfiles.UpperArm,
+				plates.Add(Band("Rerebrace" + Lr, side + "Arm", side + "ForeArm", PatronArmorProfiles.UpperArm,
 					-0.10f, 0.6f, 0.14f, 0.36f, -60f, 240f, 0.012f));
-				left.Add(Band("Vambrace" + Lr, side + "ForeArm", side + "Hand", PatronArmorProfiles.ForeArm,
+				plates.Add(Band("Vambrace" + Lr, side + "ForeArm", side + "Hand", PatronArmorProfiles.ForeArm,
 					0f, 1f, 0.25f, 0.88f, -80f, 260f, 0.008f));
 
 				// t0 dips below the start of the bone so the knee overlaps the greave instead of stopping short.
-				left.Add(Band("Knee" + Lr, side + "Leg", side + "Foot", PatronArmorProfiles.Shin,
+				plates.Add(Band("Knee" + Lr, side + "Leg", side + "Foot", PatronArmorProfiles.Shin,
 					-0.15f, 1f, -0.13f, 0.09f, -70f, 70f, 0.014f, true));
-				left.Add(Band("Greave" + Lr, side + "Leg", side + "Foot", PatronArmorProfiles.Shin,
+				plates.Add(Band("Greave" + Lr, side + "Leg", side + "Foot", PatronArmorProfiles.Shin,
 					-0.15f, 1f, 0.08f, 0.80f, -115f, 115f, 0.01f));
 			}
 			// The Breastplate's ±92 and the Backplate's 88 to 272 overlap by 4 degrees at each
 			// side.
-			left.Add(Band("Breastplate", "Spine", "Neck", PatronArmorProfiles.Torso,
+			plates.Add(Band("Breastplate", "Spine", "Neck", PatronArmorProfiles.Torso,
 				-0.10f, 0.8f, 0.06f, 0.84f, -92f, 92f, 0.012f, true, dip: 0.22f, keel: 0.012f));
-			left.Add(Band("Backplate", "Spine", "Neck", PatronArmorProfiles.Torso,
+			plates.Add(Band("Backplate", "Spine", "Neck", PatronArmorProfiles.Torso,
 				-0.10f, 0.8f, 0.06f, 0.7f, 88f, 272f, 0.012f, dip: 0.16f));
-			left.Add(Band("Fauld", "Spine", "Neck", PatronArmorProfiles.Torso,
+			plates.Add(Band("Fauld", "Spine", "Neck", PatronArmorProfiles.Torso,
 				-0.10f, 0.8f, -0.10f, 0.08f, -110f, 110f, 0.02f));
-			return left;
+			return plates;
 		}
 
 		public static void Attach(GameObject model) {

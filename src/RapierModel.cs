@@ -291,11 +291,11 @@ namespace HexcasterMod.Survivors.Hexcaster
                     int count = reader.ReadInt32();
                     stabyPalette = new Color[count];
                     for (int i = 0; i < count; i++) stabyPalette[i] = new Color(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), 1);
-                    int tris = reader.ReadInt32();
-                    stabyVertices = new List<Vector3>(tris);
-                    stabyNormals = new List<Vector3>(tris);
-                    stabyMaterialIndices = new List<int>(tris);
-                    for (int i = 0; i < tris; i++)
+                    int vertexCount = reader.ReadInt32();
+                    stabyVertices = new List<Vector3>(vertexCount);
+                    stabyNormals = new List<Vector3>(vertexCount);
+                    stabyMaterialIndices = new List<int>(vertexCount);
+                    for (int i = 0; i < vertexCount; i++)
                     {
                         stabyVertices.Add(new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()));
                         stabyNormals.Add(new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()));
@@ -304,7 +304,7 @@ namespace HexcasterMod.Survivors.Hexcaster
                         {
                             // The UV list is only created when the marker is present; without it
                             // the list stays null and UsePaintedTexture answers no.
-                            stabyUVs = stabyUVs ?? new List<Vector2>(tris);
+                            stabyUVs = stabyUVs ?? new List<Vector2>(vertexCount);
                             stabyUVs.Add(new Vector2(reader.ReadSingle(), reader.ReadSingle()));
                         }
                     }

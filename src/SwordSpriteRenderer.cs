@@ -60,7 +60,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             // becomes depth.
             bool orient = (maxX - minX) >= (maxZ - minZ); // sword extends along the longer horizontal axis
             float planeLo = orient ? minX : minZ, planeHi = orient ? maxX : maxZ;
-            float bladeLo = 0, bladeHi = 0;
+            float bladeCentre = 0, bladeHalfWidth = 0;
             int bc = 0;
             for (int i = 0; i < n; i++)
             {
@@ -68,24 +68,24 @@ namespace HexcasterMod.Survivors.Hexcaster
                 // Only vertices between 30% and 80% of the way from bladeBase up to hi are used.
                 // For example, bladeBase=1 and hi=3 keep y in [1.6, 2.6].
                 if (y < bladeBase + 0.30f * (hi - bladeBase) || y > bladeBase + 0.80f * (hi - bladeBase)) continue;
-                bladeLo += orient ? pos[i*3] : pos[i*3+2];
+                bladeCentre += orient ? pos[i*3] : pos[i*3+2];
                 bc++;
             }
-            // bladeLo becomes the mean horizontal position of the band vertices, which serves as
+            // bladeCentre becomes the mean horizontal position of the band vertices, which serves as
             // the blade's centre line.
-            if (bc > 0) bladeLo /= bc;
+            if (bc > 0) bladeCentre /= bc;
             for (int i = 0; i < n; i++)
             {
                 float y = pos[i*3+1];
                 if (y < bladeBase + 0.30f * (hi - bladeBase) || y > bladeBase + 0.80f * (hi - bladeBase)) continue;
-                // bladeHi becomes the largest distance of any band vertex from that centre line,
+                // bladeHalfWidth becomes the largest distance of any band vertex from that centre line,
                 // which serves as the half-width.
-                bladeHi = Math.Max(bladeHi, Math.Abs((orient ? pos[i*3] : pos[i*3+2]) - bladeLo));
+                bladeHalfWidth = Math.Max(bladeHalfWidth, Math.Abs((orient ? pos[i*3] : pos[i*3+2]) - bladeCentre));
             }
             // With no band vertices, the centre stays 0 and the half-width falls back to the whole
             // plane extent.
-            if (bc == 0) bladeHi = planeHi - planeLo;
-            bladeHi *= 1.15f;
+            if (bc == 0) bladeHalfWidth = planeHi - planeLo;
+            bladeHalfWidth *= 1.15f;
             // Sword height (y) runs along the image x axis and fills the width minus both margins.
             // For example, width 64 and a y range of 2 give s=29, and a plane extent of 0.5 gives
             // outH=ceil(14.5+6)=21.
@@ -95,7 +95,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             int W = width * supersample, H = outH * supersample;
             // Converts depth differences to supersample pixels, so the normal is taken in one
             // uniform scale.
-            float invS = s * supersample;
+            float depthScale = s * supersample;
             float ODx = margin * supersample;
             var depth = new float[W * H];
             var accR = new float[W * H]; var accG = new float[W * H]; var accB = new float[W * H];
@@ -125,8 +125,8 @@ namespace HexcasterMod.Survivors.Hexcaster
                     su[k] = uv[vIdx*2]; sv[k] = uv[vIdx*2 + 1];
                 }
 
-                float e1x = sx[1]-sx[0], e1y = sy[1]-sy[0], e1z = (st[1]-st[0]) * invS;
-                float e2x = sx[2]-sx[0], e2y = sy[2]-sy[0], e2z = (st[2]-st[0]) * invS;
+                float e1x = sx[1]-sx[0], e1y = sy[1]-sy[0], e1z = (st[1]-st[0]) * depthScale;
+                float e2x = sx[2]-sx[0], e2y = sy[2]-sy[0], e2z = (st[2]-st[0]) * depthScale;
                 // Edge cross product, giving the triangle's face normal in screen space.
                 float nx = e1y*e2z - e1z*e2y, ny = e1z*e2x - e1x*e2z, nz = e1x*e2y - e1y*e2x;
                 float nl = (float)Math.Sqrt(nx*nx + ny*ny + nz*nz);
@@ -144,10 +144,10 @@ namespace HexcasterMod.Survivors.Hexcaster
                 // The triangle's bounding box, clamped to the buffer.
                 int xs = Math.Max(0, (int)Math.Floor(Math.Min(sx[0], Math.Min(sx[1], sx[2]))));
                 int xe = Math.Min(W - 1, (int)Math.Ceiling(Math.Max(sx[0], Math.Max(sx[1], sx[2]))));
-                int ys2 = Math.Max(0, (int)Math.Floor(Math.Min(sy[0], Math.Min(sy[1], sy[2]))));
+                int ys = Math.Max(0, (int)Math.Floor(Math.Min(sy[0], Math.Min(sy[1], sy[2]))));
                 int ye = Math.Min(H - 1, (int)Math.Ceiling(Math.Max(sy[0], Math.Max(sy[1], sy[2]))));
 
-                for (int yy = ys2; yy <= ye; yy++)
+                for (int yy = ys; yy <= ye; yy++)
                     for (int xx = xs; xx <= xe; xx++)
                     {
                         // Barycentrics are taken at the sample centre. Dividing by the signed area
@@ -178,10 +178,10 @@ namespace HexcasterMod.Survivors.Hexcaster
                         accCov[pix] = true;
 
                         // blade mask: above the blade base and within the blade's half-width of its centre line
-                        float platOut = (yy + 0.5f - ODx) / (s * supersample) + planeLo - bladeLo;
+                        float platOut = (yy + 0.5f - ODx) / (s * supersample) + planeLo - bladeCentre;
                         // The sample counts as blade when its interpolated height is at or above
                         // bladeBase and it lies within the padded half-width.
-                        accBlade[pix] = (elev[0]*b1 + elev[1]*b2 + elev[2]*b3 >= bladeBase && Math.Abs(platOut) <= bladeHi);
+                        accBlade[pix] = (elev[0]*b1 + elev[1]*b2 + elev[2]*b3 >= bladeBase && Math.Abs(platOut) <= bladeHalfWidth);
                     }
             }
 
@@ -189,7 +189,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             var oBlk  = new float[width * outH];
             var oR = new float[width * outH]; var oG = new float[width * outH]; var oB = new float[width * outH];
             // Holds the sample count per pixel (9), used to turn counts into fractions.
-            float invN = supersample * supersample;
+            float sampleCount = supersample * supersample;
 
             for (int by = 0; by < outH; by++)
                 for (int bx = 0; bx < width; bx++)
@@ -206,8 +206,8 @@ namespace HexcasterMod.Survivors.Hexcaster
                     int op = by * width + bx;
                     // Coverage is the covered fraction of nine samples. Colour is averaged over
                     // covered samples only, so edge pixels keep full brightness.
-                    oCov[op] = cs / invN;
-                    oBlk[op] = bl / invN;
+                    oCov[op] = cs / sampleCount;
+                    oBlk[op] = bl / sampleCount;
                     if (cs > 0) { oR[op] = rr / cs; oG[op] = gg / cs; oB[op] = bb / cs; }
                 }
 
