@@ -135,7 +135,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             }
 
             // The storm clone later lowers this to 360, so its bolt turns more slowly.
-            steering.rotationSpeed = 540f;
+            steering.rotationSpeed = HexcasterStaticValues.eldritchHomingTurnSpeed;
             steering.yAxisOnly = false;
 
             // Both the target finder and the applyHex damage type are copied into the Patron and
@@ -241,7 +241,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             {
                 // Scaled, then floored at 8. With a radius of 2 and a multiplier of 3, 6 is raised
                 // to 8. With a radius of 4, the result of 12 is kept.
-                patronExplosion.blastRadius = Mathf.Max(patronExplosion.blastRadius * HexcasterStaticValues.patronBlastRadiusMultiplier, 8f);
+                patronExplosion.blastRadius = Mathf.Max(patronExplosion.blastRadius * HexcasterStaticValues.patronBlastRadiusMultiplier, HexcasterStaticValues.patronBlastMinRadius);
                 // With no falloff, targets at the edge of the blast take the same damage as those
                 // at its centre.
                 patronExplosion.falloffModel = BlastAttack.FalloffModel.None;

@@ -178,24 +178,23 @@ namespace HexcasterMod.Survivors.Hexcaster
 
             // 6. Patron Favor
             const string favor = "6. Patron Favor";
-            // The explicit 100f is the slider maximum, a full 100 Favor, and the 2 is
-            // rebalancedIn.
+            // The slider maximum is a full bar of Favor, and the 2 is rebalancedIn.
             HexcasterStaticValues.favorPerPrimaryHit = Bind(favor, "Per rapier hit",
-                HexcasterStaticValues.favorPerPrimaryHit, "Favor (out of 100) per rapier hit on a hexed enemy.", 100f, 2);
+                HexcasterStaticValues.favorPerPrimaryHit, "Favor (out of 100) per rapier hit on a hexed enemy.", HexcasterStaticValues.favorMax, 2);
             HexcasterStaticValues.favorPerSecondaryHit = Bind(favor, "Per Eldritch Blast hit",
-                HexcasterStaticValues.favorPerSecondaryHit, "Favor per Eldritch Blast hit on a hexed enemy.", 100);
+                HexcasterStaticValues.favorPerSecondaryHit, "Favor per Eldritch Blast hit on a hexed enemy.", HexcasterStaticValues.favorMax);
             HexcasterStaticValues.favorPerSpecialHit = Bind(favor, "Per Hexblade Curse hit",
-                HexcasterStaticValues.favorPerSpecialHit, "Favor per Hexblade's Curse hit on an already-hexed enemy.", 100);
+                HexcasterStaticValues.favorPerSpecialHit, "Favor per Hexblade's Curse hit on an already-hexed enemy.", HexcasterStaticValues.favorMax);
             HexcasterStaticValues.favorPerKill = Bind(favor, "Per hexed kill",
-                HexcasterStaticValues.favorPerKill, "Favor when a hexed enemy dies.", 100, 2);
+                HexcasterStaticValues.favorPerKill, "Favor when a hexed enemy dies.", HexcasterStaticValues.favorMax, 2);
             HexcasterStaticValues.favorPerEliteKill = Bind(favor, "Per hexed elite kill",
-                HexcasterStaticValues.favorPerEliteKill, "Favor when a hexed elite dies (instead of the normal amount).", 100, 2);
+                HexcasterStaticValues.favorPerEliteKill, "Favor when a hexed elite dies (instead of the normal amount).", HexcasterStaticValues.favorMax, 2);
             HexcasterStaticValues.favorPerBossKill = Bind(favor, "Per hexed boss kill",
-                HexcasterStaticValues.favorPerBossKill, "Favor when a hexed boss dies.", 100, 2);
+                HexcasterStaticValues.favorPerBossKill, "Favor when a hexed boss dies.", HexcasterStaticValues.favorMax, 2);
             HexcasterStaticValues.favorDrainDelay = Bind(favor, "Drain delay",
                 HexcasterStaticValues.favorDrainDelay, "Seconds without gaining Favor before it starts draining.", 60);
             HexcasterStaticValues.favorDrainRate = Bind(favor, "Drain rate",
-                HexcasterStaticValues.favorDrainRate, "Favor lost per second while draining.", 100, 2);
+                HexcasterStaticValues.favorDrainRate, "Favor lost per second while draining.", HexcasterStaticValues.favorMax, 2);
 
             // 7. Patron
             const string patron = "7. Patron";

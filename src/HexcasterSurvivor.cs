@@ -441,11 +441,11 @@ namespace HexcasterMod.Survivors.Hexcaster
             sweep.transform.SetParent(aimPivot.transform, false);
             sweep.transform.localPosition = new Vector3(0f, 0f, 4.25f);
             sweep.transform.localRotation = Quaternion.identity;
-            sweep.transform.localScale = new Vector3(13f, 4.5f, 10.5f);
+            sweep.transform.localScale = new Vector3(HexcasterStaticValues.sweepWidth, 4.5f, 10.5f);
             Prefabs.SetupHitBoxGroup(characterModelObject, "SweepGroup", sweep.transform);
 
             //big to feel like a punch when it lands
-            float punchLength = 11f;
+            float punchLength = HexcasterStaticValues.hexbreakerReach;
             GameObject punch = new GameObject("PunchHitbox");
             punch.transform.SetParent(aimPivot.transform, false);
             punch.transform.localPosition = new Vector3(0f, 0f, punchLength * 0.5f);
@@ -454,7 +454,7 @@ namespace HexcasterMod.Survivors.Hexcaster
 
             // Same reach as the punch box (0 to 11 forward), but 7 wide and 5 tall instead of 4 by
             // 4.
-            float knockLength = 11f;
+            float knockLength = HexcasterStaticValues.hexbreakerReach;
             GameObject bash = new GameObject("BashHitbox");
             bash.transform.SetParent(aimPivot.transform, false);
             bash.transform.localPosition = new Vector3(0f, 0f, knockLength * 0.5f);
@@ -463,7 +463,7 @@ namespace HexcasterMod.Survivors.Hexcaster
 
             // Builds a 75-degree forward cone out of five boxes under the group name
             // "ShockwavePatronGroup".
-            MakeShockwaveHitbox("ShockwavePatronGroup", HexcasterStaticValues.hexbreakerPatronShockwaveLength, 75f);
+            MakeShockwaveHitbox("ShockwavePatronGroup", HexcasterStaticValues.hexbreakerPatronShockwaveLength, HexcasterStaticValues.hexbreakerPatronConeAngle);
 
             // The trail and glow are added only when the locator finds "SwordModel" and the
             // component is not already there, so running this twice adds no duplicates.
@@ -775,7 +775,7 @@ namespace HexcasterMod.Survivors.Hexcaster
                 //1 interrupt priority meaning direct inputs can cancel it
                 interruptPriority = InterruptPriority.Skill,
                 baseRechargeInterval = 2f,
-                baseMaxStock = 2,
+                baseMaxStock = HexcasterStaticValues.eldritchBlastCharges,
                 rechargeStock = 1,
                 requiredStock = 1,
                 stockToConsume = 1,
@@ -848,7 +848,7 @@ namespace HexcasterMod.Survivors.Hexcaster
                 activationStateMachineName = "Body",
                 interruptPriority = InterruptPriority.PrioritySkill,
                 baseRechargeInterval = HexcasterStaticValues.mistyStepCooldown,
-                baseMaxStock = 2,
+                baseMaxStock = HexcasterStaticValues.mistyStepCharges,
                 rechargeStock = 1,
                 requiredStock = 1,
                 stockToConsume = 1,
@@ -1294,7 +1294,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             float lastHit;
             // Throttled per attacker GameObject using fixedTime. A hit at 10.00 retaliates, one at
             // 10.20 is skipped, and one at 10.25 retaliates again, because 0.25 is not below 0.25.
-            if (agathysLastHit.TryGetValue(attacker.gameObject, out lastHit) && now - lastHit < 0.25f)
+            if (agathysLastHit.TryGetValue(attacker.gameObject, out lastHit) && now - lastHit < HexcasterStaticValues.agathysRetaliateCooldown)
             {
                 return;
             }
@@ -1356,7 +1356,7 @@ namespace HexcasterMod.Survivors.Hexcaster
                 // than 1.
                 return;
             }
-            Vector3 target = puller.corePosition + fromPuller.normalized * 3.5f;
+            Vector3 target = puller.corePosition + fromPuller.normalized * HexcasterStaticValues.graspStopDistance;
             Vector3 delta = target - victim.corePosition;
             if (victim.characterMotor)
             {
