@@ -185,10 +185,9 @@ namespace HexcasterMod.Survivors.Hexcaster
                 var dark = color * 0.08f;
                 var bright = Color.Lerp(color, Color.white, 0.7f);
 
-                var made = new Texture2D(width, height, TextureFormat.RGBA32, false);
-                made.wrapMode = TextureWrapMode.Clamp;
-                made.filterMode = FilterMode.Bilinear;
-                ramp = made;
+                ramp = new Texture2D(width, height, TextureFormat.RGBA32, false);
+                ramp.wrapMode = TextureWrapMode.Clamp;
+                ramp.filterMode = FilterMode.Bilinear;
                 for (int y = 0; y < height; y++)
                 {
                     for (int x = 0; x < width; x++)
@@ -237,9 +236,8 @@ namespace HexcasterMod.Survivors.Hexcaster
         public static Texture2D MakeRamp(Color color)
         {
             // Clamp wrap keeps lookups at the ends from wrapping around to the other side.
-            var made = new Texture2D(256, 8, TextureFormat.RGBA32, false);
-            made.wrapMode = TextureWrapMode.Clamp;
-            var ramp = made;
+            var ramp = new Texture2D(256, 8, TextureFormat.RGBA32, false);
+            ramp.wrapMode = TextureWrapMode.Clamp;
             // dark's alpha is set to 1 because scaling the colour also scales its alpha.
             var dark = color * 0.08f; 
             dark.a = 1f;
@@ -342,9 +340,8 @@ namespace HexcasterMod.Survivors.Hexcaster
             if (greenRamp)
                 return greenRamp;
 
-            var made = new Texture2D(256, 8, TextureFormat.RGBA32, false);
-            made.wrapMode = TextureWrapMode.Clamp;
-            greenRamp = made;
+            greenRamp = new Texture2D(256, 8, TextureFormat.RGBA32, false);
+            greenRamp.wrapMode = TextureWrapMode.Clamp;
             var dark = new Color(0.01f, 0.08f, 0.02f, 1f);
             var deep = new Color(0.2f, 0.85f, 0.25f, 1f);
             var bright = new Color(0.8f, 1f, 0.75f, 1f);

@@ -153,10 +153,9 @@ namespace HexcasterMod.Survivors.Hexcaster
         {
             try
             {
-                var handle = Addressables.LoadAssetAsync<Material>(address);
                 // WaitForCompletion blocks the calling thread until the load ends. Any exception,
                 // such as one from a bad address, yields null.
-                return handle.WaitForCompletion();
+                return Addressables.LoadAssetAsync<Material>(address).WaitForCompletion();
             }
             catch
             {

@@ -16,7 +16,6 @@ using RoR2.ExpansionManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.ResourceManagement.ResourceLocations;
 
 namespace HexcasterMod.Survivors.Hexcaster
@@ -309,8 +308,7 @@ namespace HexcasterMod.Survivors.Hexcaster
             {
                 // Any exception is logged and turned into null, so callers can chain fallbacks
                 // with ??.
-                AsyncOperationHandle<GameObject> handle = Addressables.LoadAssetAsync<GameObject>(address);
-                return handle.WaitForCompletion();
+                return Addressables.LoadAssetAsync<GameObject>(address).WaitForCompletion();
             }
             catch (Exception error)
             {

@@ -1311,12 +1311,11 @@ namespace HexcasterMod.Survivors.Hexcaster
             // GenericUtility with SlowOnHit added, so the retaliation also slows the attacker.
             DamageTypeCombo combo = DamageTypeCombo.GenericUtility;
             combo.damageType |= DamageType.SlowOnHit;
-            HealthComponent h = attacker.healthComponent;
             // Damage is the caster's damage times the retaliation coefficient, times the patron
             // multiplier while patronBuff is active. With damage 12, coefficient 2 and a
             // multiplier of 1.5, that is 36. It rolls its own crit and has a proc coefficient of
             // 0.
-            h.TakeDamage(new DamageInfo
+            attacker.healthComponent.TakeDamage(new DamageInfo
             {
                 attacker = hexcaster.gameObject,
                 inflictor = hexcaster.gameObject,
