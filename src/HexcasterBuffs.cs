@@ -1,5 +1,5 @@
 /*
- * Creates and registers the survivor's seven buffs through Content.CreateAndAddBuff and keeps each
+ * Creates and registers the survivor's eight buffs through Content.CreateAndAddBuff and keeps each
  * one in a static field for other code to read. Icons come from the mod's own sprites first, and
  * otherwise from the game's buff assets. favorBuff and specterBossBuff are given no icon and are
  * marked hidden. hexDebuff must be created before patronBuff, because patronBuff can borrow its

@@ -67,7 +67,7 @@ namespace HexcasterMod.Survivors.Hexcaster
                 " it that way. My patron says that when this world is free, so am I." +
                 " Until then it is hungry, and there is so very much here that deserves the curse.";
 
-            // Language.Add(string key, string value, string lang)
+            // Language.Add(string token, string text)
 
             Language.Add(prefix + "NAME", "Hexcaster");
             Language.Add(prefix + "DESCRIPTION", desc);

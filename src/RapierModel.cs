@@ -15,7 +15,7 @@ namespace HexcasterMod.Survivors.Hexcaster
 {
     public static class RapierModel
     {
-        //the sword blade and its blue energy layer
+        //the built-in blade's steel and the Staby Staby model's material
         static Material steelMaterial;
         static Material stabyMaterial;
 
