@@ -43,9 +43,9 @@ namespace HexcasterMod.Modules
         }
 
         // the body's own machine: it starts in initialState and returns to mainState
-        public static EntityStateMachine AddMainEntityStateMachine(GameObject bodyPrefab, string machineName, System.Type mainStateType, System.Type initalStateType)
+        public static EntityStateMachine AddMainEntityStateMachine(GameObject bodyPrefab, string machineName, System.Type mainStateType, System.Type initialStateType)
         {
-            EntityStateMachine machine = AddMachine(bodyPrefab, machineName, mainStateType, initalStateType);
+            EntityStateMachine machine = AddMachine(bodyPrefab, machineName, mainStateType, initialStateType);
 
             CharacterDeathBehavior deathBehavior = bodyPrefab.GetComponent<CharacterDeathBehavior>();
             if (deathBehavior)
@@ -82,12 +82,12 @@ namespace HexcasterMod.Modules
             return machine;
         }
 
-        private static EntityStateMachine AddMachine(GameObject bodyPrefab, string machineName, System.Type mainStateType, System.Type initalStateType)
+        private static EntityStateMachine AddMachine(GameObject bodyPrefab, string machineName, System.Type mainStateType, System.Type initialStateType)
         {
             EntityStateMachine machine = bodyPrefab.AddComponent<EntityStateMachine>();
             machine.customName = machineName;
             machine.mainStateType = new SerializableEntityStateType(mainStateType);
-            machine.initialStateType = new SerializableEntityStateType(initalStateType);
+            machine.initialStateType = new SerializableEntityStateType(initialStateType);
 
             NetworkStateMachine networkMachine = bodyPrefab.GetComponent<NetworkStateMachine>();
             if (networkMachine)
