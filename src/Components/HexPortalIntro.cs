@@ -706,16 +706,16 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
                 new[] { "flare", "glow", "flash", "spark" });
             // Same prefab as burst. Harvest takes the first material matching any word, so the two
             // differ only when an earlier material holds "glow" but none of the other words.
-            Material burst2 = Harvest("RoR2/Base/ImpBoss/ImpVoidspikeExplosion.prefab",
+            Material spark = Harvest("RoR2/Base/ImpBoss/ImpVoidspikeExplosion.prefab",
                 new[] { "flash", "spark", "flare" });
 
             smokeMat = blink ? EffectRecolor.RecolorMaterial(blink, Green) : SoftMaterial(0.35f);
             flareMat = burst ? EffectRecolor.RecolorMaterial(burst, Green) : SoftMaterial(0.15f);
-            sparkMat = burst2 ? EffectRecolor.RecolorMaterial(burst2, Green) : flareMat;
+            sparkMat = spark ? EffectRecolor.RecolorMaterial(spark, Green) : flareMat;
 
             Log.Info("[HexPortal] materials: smoke=" + (blink ? blink.name : "fallback")
                 + ", flare=" + (burst ? burst.name : "fallback")
-                + ", spark=" + (burst2 ? burst2.name : "fallback"));
+                + ", spark=" + (spark ? spark.name : "fallback"));
         }
 
         //  Takes a particle material from one of the game's effect prefabs, preferring
