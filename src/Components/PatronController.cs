@@ -35,12 +35,6 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
         private float lastFavorGainTime = -999f;
 
         /// <summary>
-        /// Both the cap for favor and the threshold that triggers SummonPatron; FavorFraction
-        /// divides by the same 100.
-        /// </summary>
-        private const int barMax = 100;
-
-        /// <summary>
         /// Exists only while the patron buff is on a living body; created and dismissed by
         /// FixedUpdate.
         /// </summary>
@@ -96,12 +90,12 @@ namespace HexcasterMod.Survivors.Hexcaster.Components
             // Server only: the count syncs to clients, so every machine builds from it.
             // Once the patron is out the bar is spent — it refills for the next one.
             if (!NetworkServer.active || amount <= 0f || PatronActive) return;
-            favor = Mathf.Min(barMax, favor + amount);
+            favor = Mathf.Min(HexcasterStaticValues.favorMax, favor + amount);
             lastFavorGainTime = Time.time;
             SyncFavor();
             // Example: favor at 95 plus a 10-point gain is capped at 100, which triggers the
             // summon in the same call.
-            if (favor >= barMax) SummonPatron();
+            if (favor >= HexcasterStaticValues.favorMax) SummonPatron();
         }
 
         // A hit on a hexed enemy: primary, secondary and special skills each fill the bar
